@@ -1,0 +1,9 @@
+namespace FenvaBex
+{
+    /// <summary>
+    /// Holds no settings.
+    /// </summary>
+    public class BelvoniaConfig
+    {
+    }
+}

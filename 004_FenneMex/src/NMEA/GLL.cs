@@ -1,0 +1,43 @@
+using Newtonsoft.Json;
+using System;
+
+namespace FenneMex.NMEA
+{
+    /// <summary>
+    /// GLL sentence class
+    /// </summary>
+    public class GLL
+    {
+        public const string SENTENCE = "GLL";
+        public readonly string[] Fields;
+        public double Latitude;
+        public double Longitude;
+
+        /// <summary>
+        /// Initialize a GLL sentence class from a GLL string
+        /// </summary>
+        /// <param name="s"></param>
+        /// <returns></returns>
+        public static GLL Parse(string s)
+        {
+            if (string.IsNullOrWhiteSpace(s))
+                return null;
+
+            char[] dd = new char[] { ',', '*' };
+            string[] ss = s.Split(dd);
+
+            GLL gll = new GLL(ss);
+            // Unlike the other sentences, GLL fields start with latitude at index 1 because there
+            // is no time before it.
+            gll.Latitude = NMEA.ParseCoordinate(ss[1], ss[2]);
+            gll.Longitude = NMEA.ParseCoordinate(ss[3], ss[4]);
+
+            return gll;
+        }
+
+        private GLL(string[] fields)
+        {
+            this.Fields = fields;
+        }
+    }
+}
