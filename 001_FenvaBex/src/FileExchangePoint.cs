@@ -21,7 +21,7 @@ using FenneMex;
 
 using static System.FormattableString;
 
-using FenneMex.Internet.Ftp;
+using static FenneMex.Internet.Ftp;
 
 using FtpProgress = FluentFTP.FtpProgress;
 using FileInfo = FenneMex.Internet.Ftp.FileInfo;

@@ -1,4 +1,4 @@
-using FenneMex.Internet.Ftp;
+using static FenneMex.Internet.Ftp;
 using System.Collections.Generic;
 
 namespace JalreDex

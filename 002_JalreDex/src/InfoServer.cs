@@ -161,7 +161,7 @@ namespace JalreDex
 								if (length > 0)
 								{
 									host = mapServer.Substring(0, length);
-									if (FenneMex.U.InvariantCultureUtils.TryParseInt(mapServer.Substring(length + 1), ref port))
+									if (FenneMex.U.InvariantCultureUtils.TryParseInt(mapServer.Substring(length + 1), out port))
 									{
 										var address = await Dns.GetOneHostAddress(host, confirmationTimeout, cancellationToken).ConfigureAwait(false);
 										var ep = new System.Net.IPEndPoint(address, port);

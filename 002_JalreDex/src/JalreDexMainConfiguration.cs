@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using FenneMex;
-using FenneMex.Gpio;
 using System.ComponentModel;
 using System.Diagnostics;
 

@@ -1,5 +1,5 @@
 using System;
-using FenneMex.Internet.Ftp;
+using static FenneMex.Internet.Ftp;
 
 namespace FenvaBex.PartialUpdate
 {

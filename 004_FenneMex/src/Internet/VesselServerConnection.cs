@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using System.Threading.Tasks.Dataflow;
 using Newtonsoft.Json;
 using FenneMex.Dxf;
-using FenneMex.Mapbox.VectorTile;
 using FenneMex.U;
 
 namespace FenneMex.Internet {

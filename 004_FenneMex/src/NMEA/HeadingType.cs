@@ -1,0 +1,4 @@
+namespace FenneMex.NMEA
+{
+    public enum HeadingType { True, Magnetic }
+}
