@@ -1,6 +1,4 @@
-using Ninja.WebSockets;
 using FenneMex.Internet;
-using FenneMex.Sonar.Mbes;
 using FenneMex.U;
 using System;
 

@@ -1,5 +1,4 @@
 using FenneMex.Internet;
-using FenneMex.Sonar.Mbes;
 using FenneMex.U;
 using System.Threading.Tasks.Dataflow;
 
