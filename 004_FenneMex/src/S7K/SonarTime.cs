@@ -84,7 +84,7 @@ namespace FenneMex.S7K
             int sec = (int)this.seconds;
             var dt_year = new DateTime(this.year, 1, 1, this.hours, this.minutes, sec, DateTimeKind.Utc);
             var later = seconds - sec;
-            return dt_year.AddSeconds(later + (day - 1) * 86400);
+            return dt_year.AddSeconds(later + (day - 1) * 86400.0);
         }
     }
 
