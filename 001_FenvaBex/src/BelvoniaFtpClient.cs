@@ -160,7 +160,7 @@ namespace FenvaBex
             {
                 var result = await _FtpClient.DownloadFileAsync(localPath, remotePath, existsMode, verifyOptions, progress, token);
                 _SetIsOnline(true);
-                return result;
+                return result == FtpStatus.Success;
             }
             catch (Exception)
             {
@@ -199,11 +199,11 @@ namespace FenvaBex
             }
         }
 
-        public async Task SetModifiedTimeAsync(string path, DateTime date, FtpDate type = FtpDate.Original, CancellationToken token = default)
+        public async Task SetModifiedTimeAsync(string path, DateTime date, CancellationToken token = default)
         {
             try
             {
-                await _FtpClient.SetModifiedTimeAsync(path, date, type, token);
+                await _FtpClient.SetModifiedTimeAsync(path, date, token);
                 _SetIsOnline(true);
             }
             catch (Exception)
@@ -213,11 +213,11 @@ namespace FenvaBex
             }
         }
 
-        public async Task<DateTime> GetModifiedTimeAsync(string path, FtpDate type = FtpDate.Original, CancellationToken token = default)
+        public async Task<DateTime> GetModifiedTimeAsync(string path, CancellationToken token = default)
         {
             try
             {
-                var result = await _FtpClient.GetModifiedTimeAsync(path, type, token);
+                var result = await _FtpClient.GetModifiedTimeAsync(path, token);
                 _SetIsOnline(true);
                 return result;
             }
@@ -234,7 +234,7 @@ namespace FenvaBex
             {
                 var result = await _FtpClient.UploadAsync(fileData, remotePath, existsMode, createRemoteDir, progress, token);
                 _SetIsOnline(true);
-                return result;
+                return result == FtpStatus.Success;
             }
             catch (Exception)
             {
@@ -249,7 +249,7 @@ namespace FenvaBex
             {
                 var result = await _FtpClient.UploadFileAsync(localPath, remotePath, existsMode, createRemoteDir, verifyOptions, progress, token);
                 _SetIsOnline(true);
-                return result;
+                return result == FtpStatus.Success;
             }
             catch (Exception)
             {

@@ -450,7 +450,7 @@ namespace FenvaBex
 						var local_content_utc = local_fileinfo.LastWriteTime.ToUniversalTime();
 						// The remote timestamp is set to the local write time in UTC, so later
 						// comparisons see matching times.
-						await ftp_client.SetModifiedTimeAsync(remote_filepath, local_content_utc, FtpDate.Original, cancellationToken);
+						await ftp_client.SetModifiedTimeAsync(remote_filepath, local_content_utc, cancellationToken);
 						return local_fileinfo.Length;
 					}
 					// else continue main while loop:
@@ -517,7 +517,7 @@ namespace FenvaBex
 					{
 						// Move was successful, fix the last write time and return
 						var destination_last_write_time_utc = destinationLastWriteTime.ToUniversalTime();
-						await ftp_client.SetModifiedTimeAsync(destination_path, destination_last_write_time_utc, FtpDate.Original, cancellationToken);
+						await ftp_client.SetModifiedTimeAsync(destination_path, destination_last_write_time_utc, cancellationToken);
 
 						// Job done successfully
 						break;
@@ -595,7 +595,7 @@ namespace FenvaBex
 			var my_time_utc = my_time.ToUniversalTime();
 			// The modified time is relabelled as UTC without conversion, so the offset is only
 			// right if the server reports its stamp in UTC.
-			var server_time = DateTime.SpecifyKind(await ftp_client.GetModifiedTimeAsync(filepath, FtpDate.Original, cancellationToken), DateTimeKind.Utc);
+			var server_time = DateTime.SpecifyKind(await ftp_client.GetModifiedTimeAsync(filepath, cancellationToken), DateTimeKind.Utc);
 			// The offset is local UTC minus the server's stamp. A server clock 3 seconds behind
 			// gives +3 s here.
 			var utc_offset = my_time_utc.Subtract(server_time);
