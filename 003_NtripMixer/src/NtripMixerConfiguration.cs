@@ -136,8 +136,27 @@ namespace NtripMixer
 			set { SetPropertyAndNotifyIfNeeded(ref _VesselName, value); }
 		}
 
+		/// <summary>
+		/// Loading the .ini with DefaultValueHandling.Populate zeroes the members that have no
+		/// [DefaultValue], and a new configuration leaves some null: this fills them in.
+		/// </summary>
 		internal void FixIfNeeded()
 		{
+			if (_ServerPort == 0) { ServerPort = SERVER_PORT_DEFAULT; }
+			if (_NtripHost == null) { NtripHost = NTRIP_HOST_DEFAULT; }
+			if (_NtripPort == 0) { NtripPort = NTRIP_PORT_DEFAULT; }
+			if (_NtripUsername == null) { NtripUsername = NTRIP_USERNAME_DEFAULT; }
+			if (_NtripPassword == null) { NtripPassword = NTRIP_PASSWORD_DEFAULT; }
+			if (_NtripStream == null) { NtripStream = NTRIP_STREAM_DEFAULT; }
+			if (_GpsLatitude == 0 && _GpsLongitude == 0)
+			{
+				var defaults = new NtripMixerConfiguration();
+				GpsLatitude = defaults.GpsLatitude;
+				GpsLongitude = defaults.GpsLongitude;
+			}
+			if (_NtripStreams == null) { NtripStreams = new ObservableCollection<string>(); }
+			if (_MapServerAddress == null) { MapServerAddress = FenneMex.Internet.VesselServerConnection.DEFAULT_MAPSERVER; }
+			if (_VesselName == null) { VesselName = "Zalvimex"; }
 		}
 	}
 }

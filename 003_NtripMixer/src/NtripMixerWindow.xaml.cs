@@ -15,7 +15,7 @@ namespace NtripMixer
         private DispatcherTimer _Timer;
         private System.Windows.Forms.NotifyIcon _NotifyIcon;
 
-        private NtripMixerModelView MV = new NtripMixerModelView();
+        private NtripMixerModelView MV = new NtripMixerModelView() { LogFilePath = App.LogFilePath };
 
         public NtripMixerWindow()
         {
