@@ -12,6 +12,8 @@ using FenneMex;
 using FenneMex.Internet;
 using FenneMex.NMEA;
 
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("Tests")]
+
 namespace NtripMixer
 {
 	/// <summary>
@@ -158,6 +160,7 @@ namespace NtripMixer
 		/// </summary>
 		async Task<SocketEx> ConnectToCaster(string path, CancellationToken cancellationToken)
 		{
+			if (string.IsNullOrWhiteSpace(Config.NtripHost)) { throw new Exception("no NTRIP host is set"); }
 			var socket = new SocketEx(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 			try
 			{
@@ -203,25 +206,23 @@ namespace NtripMixer
 		/// </summary>
 		public void SendLastCoordinatesToNtrip()
 		{
-			SendToNtrip(GGA.LineOf(DateTime.UtcNow, new Point(GpsLongitude, GpsLatitude)));
+			var line = GGA.LineOf(DateTime.UtcNow, new Point(GpsLongitude, GpsLatitude));
+			Log(SendToNtrip(line) ? "Sent to NTRIP: " + line : "Not connected to NTRIP, not sent: " + line);
 		}
 
-		void SendToNtrip(string line)
+		bool SendToNtrip(string line)
 		{
 			var socket = _NtripSocket;
-			if (socket == null)
-			{
-				Log("Not connected to NTRIP, not sent: " + line);
-				return;
-			}
+			if (socket == null) { return false; }
 			try
 			{
 				lock (socket) { socket.WriteLine(line); }
-				Log("Sent to NTRIP: " + line);
+				return true;
 			}
 			catch (Exception ex)
 			{
 				Log("Cannot send to NTRIP: " + ex.Message);
+				return false;
 			}
 		}
 

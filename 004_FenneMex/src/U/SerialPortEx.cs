@@ -1,17 +1,20 @@
 using System;
+using System.IO;
 using System.IO.Ports;
 using System.Text;
+using System.Threading.Tasks;
 
 namespace FenneMex.U
 {
     /// <summary>
     /// A serial port read line by line. Open blocks while the port is open and reads it, so a caller
-    /// retries by calling Open again; Dispose ends the reading and makes every later Open throw.
+    /// retries by calling Open again; Dispose ends the reading (within half a second) and makes every
+    /// later Open throw.
     /// </summary>
     public class SerialPortEx : PropertyChangedNotifier, IDisposable
     {
         private readonly object _Lock = new object();
-        private SerialPort _Port;
+        private Stream _Output;
         private volatile bool _IsDisposed;
 
         private string _PortName = "COM1";
@@ -46,29 +49,39 @@ namespace FenneMex.U
         /// </summary>
         public void Open()
         {
-            var port = new SerialPort(PortName, BaudRate) { ReadTimeout = 500 };
+            Stream input, output;
             lock (_Lock)
             {
                 if (_IsDisposed) { throw new ObjectDisposedException(nameof(SerialPortEx)); }
-                port.Open();
-                _Port = port;
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                {
+                    // Mono's SerialPort sets DTR, which a pseudo terminal refuses: off Windows the device
+                    // is read and written as a file, with the line settings it has (stty, socat).
+                    input = new FileStream(PortName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 1);
+                    output = new FileStream(PortName, FileMode.Open, FileAccess.Write, FileShare.ReadWrite, 1);
+                }
+                else
+                {
+                    var port = new SerialPort(PortName, BaudRate);
+                    port.Open();
+                    input = output = port.BaseStream;
+                }
+                _Output = output;
             }
             IsOpen = true;
             try
             {
                 var buffer = new byte[4096];
                 var line = new StringBuilder();
-                while (!_IsDisposed)
+                while (true)
                 {
-                    int count;
-                    try
+                    var read = input.ReadAsync(buffer, 0, buffer.Length);
+                    while (Task.WaitAny(new Task[] { read }, 500) < 0)
                     {
-                        count = port.Read(buffer, 0, buffer.Length);
+                        if (_IsDisposed) { return; }
                     }
-                    catch (TimeoutException)
-                    {
-                        continue;
-                    }
+                    var count = read.GetAwaiter().GetResult();
+                    if (count == 0) { throw new EndOfStreamException(PortName + " has ended"); }
                     for (int i = 0; i < count; ++i)
                     {
                         var c = (char)buffer[i];
@@ -88,8 +101,9 @@ namespace FenneMex.U
             {
                 lock (_Lock)
                 {
-                    _Port = null;
-                    port.Close();
+                    _Output = null;
+                    input.Dispose();
+                    output.Dispose();
                 }
                 IsOpen = false;
             }
@@ -102,7 +116,8 @@ namespace FenneMex.U
         {
             lock (_Lock)
             {
-                _Port?.Write(buffer, offset, count);
+                _Output?.Write(buffer, offset, count);
+                _Output?.Flush();
             }
         }
 
