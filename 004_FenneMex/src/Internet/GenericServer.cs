@@ -109,15 +109,18 @@ namespace FenneMex.Internet
         }
 
         public Dispatcher Dispatcher { get; set; }
+        private readonly Control _Control;
 
         public GenericServer(Control windowsFormsDispatcher)
             : base(windowsFormsDispatcher)
         {
+            _Control = windowsFormsDispatcher;
         }
 
         public GenericServer(Dispatcher wpfDispatcher)
             : base(wpfDispatcher)
         {
+            Dispatcher = wpfDispatcher;
         }
         #endregion
 
@@ -301,6 +304,8 @@ namespace FenneMex.Internet
                 var d = Dispatcher;
                 if (d != null)
                     d.BeginInvoke(new Action(() => _ConnectionsUI.Remove(connection)));
+                else
+                    _Control?.BeginInvoke(new Action(() => _ConnectionsUI.Remove(connection)));
                 OnDisconnected(connection);
             }
             Log(client_name + ": Disconnected.");
@@ -356,6 +361,8 @@ namespace FenneMex.Internet
                                     var d = Dispatcher;
                                     if (d != null)
                                         d.BeginInvoke(new Action(() => _ConnectionsUI.Add(connection)));
+                                    else
+                                        _Control?.BeginInvoke(new Action(() => _ConnectionsUI.Add(connection)));
                                     OnConnected(connection);
                                     // Not awaited: each client runs on its own while this loop
                                     // keeps accepting.

@@ -1,0 +1,140 @@
+using JalreDex;
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Tests
+{
+    public class JalreDexTests : IDisposable
+    {
+        readonly CancellationTokenSource _Cts = new CancellationTokenSource();
+        readonly ConcurrentQueue<string> _Log = new ConcurrentQueue<string>();
+        readonly TcpListener _MapServer = new TcpListener(IPAddress.Loopback, 0);
+
+        // Mono's Dispatcher lacks BeginInvoke(Delegate, object[]): the servers get none.
+        public JalreDexTests()
+        {
+            _MapServer.Start();
+        }
+
+        public void Dispose()
+        {
+            _Cts.Cancel();
+            _MapServer.Stop();
+        }
+
+        string MapServerAddress(TcpListener listener) => "127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+
+        static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            var port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        static void WaitFor(Func<bool> condition, int seconds = 10)
+        {
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < until, "timed out");
+                Thread.Sleep(20);
+            }
+        }
+
+        static TcpClient Accept(TcpListener listener, int seconds = 10)
+        {
+            var task = listener.AcceptTcpClientAsync();
+            Assert.True(task.Wait(TimeSpan.FromSeconds(seconds)), "no connection");
+            task.Result.ReceiveTimeout = 10000;
+            return task.Result;
+        }
+
+        static string ReadExactly(TcpClient client, int length)
+        {
+            var buffer = new byte[length];
+            for (int n = 0; n < length;)
+            {
+                var r = client.GetStream().Read(buffer, n, length - n);
+                Assert.True(r > 0, "connection closed");
+                n += r;
+            }
+            return Encoding.ASCII.GetString(buffer);
+        }
+
+        static string ReadLine(TcpClient client)
+        {
+            var sb = new StringBuilder();
+            while (!sb.ToString().EndsWith("\r\n"))
+                sb.Append(ReadExactly(client, 1));
+            return sb.ToString();
+        }
+
+        static void Send(TcpClient client, string text)
+        {
+            var bytes = Encoding.ASCII.GetBytes(text);
+            client.GetStream().Write(bytes, 0, bytes.Length);
+        }
+
+        /// <summary>
+        /// An !AIVDM line carrying the text, with the XOR of the characters between '!' and '*'.
+        /// </summary>
+        static void AssertStatusLine(string text, string line)
+        {
+            var body = "AIVDM,1,1,,A," + text + ",0";
+            byte sum = 0;
+            foreach (var c in body) sum ^= (byte)c;
+            Assert.Equal("!" + body + "*" + sum.ToString("X2") + "\r\n", line);
+        }
+
+        InfoServer StartServer(string mapServer, string vessel, out Task run)
+        {
+            var server = new InfoServer(null) { Port = FreePort(), MapServer = mapServer };
+            run = server.Start(vessel, (source, message) => _Log.Enqueue(source + ": " + message), _Cts.Token);
+            WaitFor(() => _Log.Any(m => m.Contains("UDP: Started")));
+            return server;
+        }
+
+        TcpClient ConnectClient(InfoServer server)
+        {
+            var client = new TcpClient();
+            client.Connect(IPAddress.Loopback, server.Port);
+            client.ReceiveTimeout = 10000;
+            return client;
+        }
+
+        [Fact]
+        public void StatusBroadcastReachesAllClients()
+        {
+            var server = StartServer("", "VESSEL", out var run);
+            using (var a = ConnectClient(server))
+            using (var b = ConnectClient(server))
+            {
+                // Each new client first gets the last status.
+                AssertStatusLine("Just started!", ReadLine(a));
+                AssertStatusLine("Just started!", ReadLine(b));
+
+                server.BroadcastMessage("Depth 12,5 m");
+                server.BroadcastMessage("Depth 12,5 m");
+                server.BroadcastMessage("Idle");
+                foreach (var client in new[] { a, b })
+                {
+                    AssertStatusLine("Depth 12;5 m", ReadLine(client));
+                    AssertStatusLine("Idle", ReadLine(client));
+                }
+                // A client connecting later gets the latest status.
+                using (var c = ConnectClient(server))
+                    AssertStatusLine("Idle", ReadLine(c));
+            }
+            Assert.False(run.IsCompleted);
+        }
+    }
+}
