@@ -136,5 +136,66 @@ namespace Tests
             }
             Assert.False(run.IsCompleted);
         }
+
+        [Fact]
+        public void NmeaLinesOverTcpAndUdpReachTheMapServerPrefixed()
+        {
+            var server = StartServer(MapServerAddress(_MapServer), "VESSEL", out var run);
+            using (var map = Accept(_MapServer))
+            using (var client = ConnectClient(server))
+            using (var udp = new UdpClient())
+            {
+                WaitFor(() => server.IsClientConnected);
+                // Lines are forwarded once the queue is drained on connecting.
+                Thread.Sleep(200);
+                ReadLine(client);
+                Send(client, "$GPGGA,1*00\r\n$GPHDT,2*00\r\n");
+                Assert.Equal("VESSEL$GPGGA,1*00\r\nVESSEL$GPHDT,2*00\r\n", ReadExactly(map, 38));
+                var datagram = Encoding.ASCII.GetBytes("$GPVTG,3*00\r\n");
+                udp.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, server.Port));
+                Assert.Equal("VESSEL$GPVTG,3*00\r\n", ReadExactly(map, 19));
+            }
+            Assert.False(run.IsCompleted);
+        }
+
+        [Fact]
+        public void EmptyMapServerWaitsAndAChangeReconnects()
+        {
+            var server = StartServer("", "V", out var run);
+            using (var client = ConnectClient(server))
+            {
+                ReadLine(client);
+                // Every eighth line publishes the batch.
+                var lines = Enumerable.Range(1, 9).Select(i => "$GPGGA," + i).ToArray();
+                Send(client, string.Join("\r\n", lines) + "\r\n");
+                WaitFor(() => server.LastLinesReceived != null);
+                Assert.Equal(string.Join(Environment.NewLine, lines.Take(8)), server.LastLinesReceived);
+                Assert.False(server.IsClientConnected);
+                Assert.False(run.IsCompleted);
+
+                server.MapServer = MapServerAddress(_MapServer);
+                using (var first = Accept(_MapServer))
+                {
+                    WaitFor(() => server.IsClientConnected);
+                    // A change before the queue is drained on connecting is dropped.
+                    Thread.Sleep(200);
+                    var second = new TcpListener(IPAddress.Loopback, 0);
+                    second.Start();
+                    try
+                    {
+                        server.MapServer = MapServerAddress(second);
+                        using (var map = Accept(second, 30))
+                        {
+                            Assert.Equal(0, first.GetStream().Read(new byte[1], 0, 1));
+                            WaitFor(() => server.IsClientConnected);
+                            Thread.Sleep(200);
+                            Send(client, "$GPHDT,1\r\n");
+                            Assert.Equal("V$GPHDT,1\r\n", ReadExactly(map, 11));
+                        }
+                    }
+                    finally { second.Stop(); }
+                }
+            }
+        }
     }
 }
