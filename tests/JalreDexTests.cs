@@ -1,6 +1,7 @@
 using JalreDex;
 using System;
 using System.Collections.Concurrent;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -95,12 +96,20 @@ namespace Tests
             Assert.Equal("!" + body + "*" + sum.ToString("X2") + "\r\n", line);
         }
 
+        /// <summary>
+        /// As the window does: settings loaded from the .ini, fixed, then the InfoServer started.
+        /// </summary>
         InfoServer StartServer(string mapServer, string vessel, out Task run)
         {
-            var server = new InfoServer(null) { Port = FreePort(), MapServer = mapServer };
-            run = server.Start(vessel, (source, message) => _Log.Enqueue(source + ": " + message), _Cts.Token);
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ini");
+            File.WriteAllText(path, FormattableString.Invariant(
+                $"{{\"FEP\":{{\"ShipName\":\"{vessel}\"}},\"InfoServer\":{{\"Port\":{FreePort()},\"MapServer\":\"{mapServer}\"}}}}"));
+            var config = FenneMex.Json.U.LoadFileOrDefault<JalreDexConfiguration>(path);
+            File.Delete(path);
+            config.FixIfNeeded(null);
+            run = config.InfoServer.Start(config.FEP.ShipName, (source, message) => _Log.Enqueue(source + ": " + message), _Cts.Token);
             WaitFor(() => _Log.Any(m => m.Contains("UDP: Started")));
-            return server;
+            return config.InfoServer;
         }
 
         TcpClient ConnectClient(InfoServer server)
@@ -196,6 +205,22 @@ namespace Tests
                     finally { second.Stop(); }
                 }
             }
+        }
+
+        [Fact]
+        public void EnumerateFilesInLocalDirectorySkipsDatedLastHistoryFiles()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(dir);
+            try
+            {
+                foreach (var name in new[] { "SURVEY2020.dtm", "2020-01-02__5__LAST.DTM", "2020-01-02__17__last_tug.dtm", "2020-01-02__LAST.DTM" })
+                    File.WriteAllText(Path.Combine(dir, name), "");
+                var config = new JalreDexConfiguration { LocalDirectory = dir };
+                Assert.Equal(new[] { "2020-01-02__LAST.DTM", "SURVEY2020.dtm" },
+                    config.EnumerateFilesInLocalDirectory("*.*").Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+            }
+            finally { Directory.Delete(dir, true); }
         }
     }
 }
