@@ -125,6 +125,18 @@ namespace FenneMex.Dtm
         }
 
         /// <summary>
+        /// The values of one grid cell, as SetByIndex writes them into the lists.
+        /// </summary>
+        public struct DepthPoint
+        {
+            public int num;
+            public double val;
+            public double sdv;
+            public double min;
+            public double max;
+        }
+
+        /// <summary>
         /// Updates points with a given index to target
         /// </summary>
         /// <param name="index"></param>
@@ -247,7 +259,7 @@ namespace FenneMex.Dtm
             NUM = CreateInitializedList(totalLength, 0);
         }
 
-        public static readonly double DTM_NaN;
+        public static readonly double DTM_NaN = double.NaN;
 
         public double this[int y, int x]
         {

@@ -215,7 +215,8 @@ namespace FenneMex.Dtm
                         int size = header.Length & ~TYPE_MASK;
 
                         int count = size / 32;
-                        byte[] buffer = _ReadToBuffer(size);
+                        // The closing header only repeats the length, with no content after it.
+                        byte[] buffer = type == TYPE_END ? null : _ReadToBuffer(size);
 
                         switch (type)
                         {
@@ -324,7 +325,7 @@ namespace FenneMex.Dtm
 
             h.Type = descriptor.Type;
 
-            int contentLength = h.Type == TypeSection.SPECIALINFO ? h.Length & ~TYPE_MASK : h.Length;
+            int contentLength = h.Type != TypeSection.SPECIALINFO ? h.Length : (h.Length & TYPE_MASK) == TYPE_END ? 0 : h.Length & ~TYPE_MASK;
             if (h.Length < 0 || contentLength > Length - Position)
             {
                 throw new ApplicationException(string.Format("Invalid length {0} of section {1} at offset {2}", h.Length, h.Name, h.Position));
