@@ -194,9 +194,8 @@ namespace FenneMex.Foreshore
 			return Path.Combine(seabedDirectory, FormattableString.Invariant($"{prefix}{Math.Abs(tileOffset.X)}x{prefiy}{Math.Abs(tileOffset.Y)}.sbf"));
 		}
 		/// <summary>
-		/// The tiles are added to project.Tiles after construction, so TilesMatrix is never filled
-		/// from them here. Reading through the indexer returns UNKNOWN_DEPTH until the matrix is
-		/// rebuilt.
+		/// The tiles are added to project.Tiles after construction, so TilesMatrix is built again
+		/// once they are all read.
 		/// </summary>
 		public static Project Load(Action<string,string> log, string dirpath)
 		{
@@ -225,6 +224,7 @@ namespace FenneMex.Foreshore
 					project.Tiles.Add(tile) ;
 				}
 			}
+			(project.TilesMatrixOrigin, project.TilesMatrix) = CreateTilesMatrix(project.Tiles);
 			return project;
 		}
 		public void SaveAsDtm(Document dtm)

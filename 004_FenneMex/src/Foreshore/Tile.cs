@@ -17,6 +17,11 @@ namespace FenneMex.Foreshore
 
         public const Double DEPTH_TO_METERS = 0.01;
 
+        /// <summary>
+        /// The depth of a pixel that has none (Int16.MaxValue).
+        /// </summary>
+        public const Int16 UNKNOWN_DEPTH = 32767;
+
         private DateTime _LastWriteTimeUtc = DateTime.MinValue;
         private Int64 _LastWriteTimeUnix;
         public Point Offset;
