@@ -362,6 +362,7 @@ namespace FenneMex.Dtm
 			donor.Areas = new List<Area>();
 			donor.Grid = this.Grid;
 			donor.AreaWidth = this.AreaWidth;
+			donor._Settings = this._Settings;
 			foreach (var a in Areas)
 			{
 				var ar = DrawingRectangleOfArea(a);
@@ -419,6 +420,7 @@ namespace FenneMex.Dtm
 					current.Areas = new List<Area> { areaScan.Area };
 					current.Grid = this.Grid;
 					current.AreaWidth = this.AreaWidth;
+					current._Settings = this._Settings;
 					// Diagonal neighbours count as adjacent, so areas touching only at a corner
 					// end up in the same document.
 					new AreaScanner { Destination = current.Areas, Areas = areaDictionary }.ScanAndAdd(kvp.Key);
@@ -585,6 +587,8 @@ namespace FenneMex.Dtm
 			result.Areas = new List<Area>();
 			result.Grid = newGrid;
 			result.AreaWidth = this.AreaWidth;
+			// Rescaled areas hold NUM, VAL and SDV, as a new document's areas do.
+			result._Settings = new DocumentSettings(result.AreaWidth, newGrid, new[] { SectionName.MUNi, SectionName.LAVd, SectionName.VDSd });
 
 			// Perform the rescale operation
 			var old_areaWidth = AreaWidth;
@@ -953,8 +957,9 @@ namespace FenneMex.Dtm
 				{
 					bitmap = new System.Drawing.Bitmap(rc1.Width, rc1.Height);
 				}
-				catch (ArgumentException)
+				catch (ArgumentException e)
 				{
+					argumentException = e;
 					ratio++;
 					rc1.Width = rc.Width / ratio;
 					rc1.Height = rc.Height / ratio;
@@ -1098,7 +1103,7 @@ namespace FenneMex.Dtm
 				});
 				area_settings.Add(wrlb_lclb);
 				if (doth_MUNi)
-					area_settings.Add(Section.CreateIntegers32(name: SECTIONNAME_MUNi, int32s: a.NUM));
+					area_settings.Add(Section.CreateIntegers32(name: SECTIONNAME_MUNi, values: a.NUM));
 				if (doth_LAVd)
 					area_settings.Add(Section.CreateFloats64(SECTIONNAME_LAVd, a.VAL));
 				if (doth_VDSd)

@@ -226,7 +226,8 @@ namespace FenneMex.SvgWriter
 
         internal void BoundsUnionWithPoint(Point pt)
         {
-            this.Bounds = Rect.Union(this.Bounds, pt);
+            // Mono's Rect.Union with Rect.Empty gives NaN sizes, so the first point starts the bounds.
+            this.Bounds = this.Bounds.IsEmpty ? new Rect(pt, pt) : Rect.Union(this.Bounds, pt);
         }
 
         #endregion
