@@ -89,6 +89,7 @@ namespace Tests
             Assert.Single(Directory.GetFiles(Path.Combine(dir, "SeabedData")));
             project.Clear();
             Assert.Empty(Directory.GetFiles(Path.Combine(dir, "SeabedData")));
+            Assert.Equal(UNKNOWN, project[11, 11]);
         }
 
         [Fact]

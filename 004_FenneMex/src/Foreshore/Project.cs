@@ -627,7 +627,7 @@ namespace FenneMex.Foreshore
 			TilesMatrix = matrix;
 		}
 		/// <summary>
-		/// TilesMatrix is not rebuilt here, so it still holds the removed tiles.
+		/// TilesMatrix is rebuilt here, so it no longer holds the removed tiles.
 		/// </summary>
 		public void Clear()
 		{
@@ -636,6 +636,7 @@ namespace FenneMex.Foreshore
 				File.Delete(GetTileFilePath(Settings.SeabedPath, tile.Offset));
 			}
 			Tiles.Clear();
+			(TilesMatrixOrigin, TilesMatrix) = CreateTilesMatrix(Tiles);
 		}
 
 		internal class AreaBuffer
