@@ -162,10 +162,11 @@ namespace netDxf
                         imageDefinitions[r.String(5)] = new ImageDefinition(r.String(1) ?? "");
                     else if (r.Type == "LAYOUT")
                     {
-                        // The block record follows the AcDbLayout subclass marker.
+                        // The name and the block record follow the AcDbLayout subclass marker.
                         int marker = r.Pairs.FindIndex(p => p.Key == 100 && p.Value == "AcDbLayout");
-                        var record = marker < 0 ? null : r.Pairs.Skip(marker + 1).FirstOrDefault(p => p.Key == 330).Value;
-                        var layout = new Layout(r.String(1) ?? "");
+                        var layoutPairs = r.Pairs.Skip(marker + 1).ToList();
+                        var layout = new Layout(layoutPairs.FirstOrDefault(p => p.Key == 1).Value ?? "");
+                        var record = layoutPairs.FirstOrDefault(p => p.Key == 330).Value;
                         layoutBlockRecords.Add((layout, record));
                         doc._Layouts.Add(layout);
                     }

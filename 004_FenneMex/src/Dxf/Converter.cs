@@ -103,19 +103,21 @@ namespace FenneMex.Dxf
             // Starts from Rect.Empty, so a document with no lines, polylines or images returns
             // Empty.
             Rect r = Rect.Empty;
+            // Mono's Rect.Union with Rect.Empty gives NaN sizes, so the first point or image starts the bounds.
+            void Union(Rect b) => r = r.IsEmpty ? b : Rect.Union(r, b);
 
             foreach (var line in doc.Lines)
             {
-                r.Union(new Point(line.StartPoint.X, line.StartPoint.Y));
-                r.Union(new Point(line.EndPoint.X, line.EndPoint.Y));
+                Union(new Rect(line.StartPoint.X, line.StartPoint.Y, 0, 0));
+                Union(new Rect(line.EndPoint.X, line.EndPoint.Y, 0, 0));
             }
 
             foreach (var pl in doc.LwPolylines)
                 foreach (var vertex in pl.Vertexes)
-                    r.Union(new Point(vertex.Position.X, vertex.Position.Y));
+                    Union(new Rect(vertex.Position.X, vertex.Position.Y, 0, 0));
 
             foreach (var img in doc.Images)
-                r.Union(img.ToRect());
+                Union(img.ToRect());
 
             return r;
         }
