@@ -7,6 +7,7 @@ using System.Windows;
 using System.Xml;
 using System.Xml.Linq;
 using FenneMex.Dxf;
+using FenneMex.DtmEx;
 using FenneMex.SvgWriter;
 using netDxf;
 using Newtonsoft.Json.Linq;
@@ -22,7 +23,7 @@ namespace Tests
         readonly string _Dxf;
 
         // Two layers (Walls red with lineweight 50, Notes ACI 7), a line, a green polyline, an
-        // arc, a text and an attribute definition in model space; "|" separates the pairs.
+        // arc, a text, an attribute definition in model space and an image; "|" separates the pairs.
         const string DRAWING =
             "0 SECTION|2 TABLES|0 TABLE|2 LAYER|0 LAYER|2 Walls|62 1|370 50|0 LAYER|2 Notes|62 7|0 ENDTAB|0 ENDSEC|" +
             "0 SECTION|2 ENTITIES|" +
@@ -31,7 +32,8 @@ namespace Tests
             "0 ARC|8 Notes|10 0|20 0|30 0|40 10|50 0|51 90|" +
             "0 TEXT|8 Notes|62 7|10 2|20 3|30 0|40 1.5|1 Quay 1|50 30|" +
             "0 ATTDEF|8 Notes|10 4|20 4|30 0|40 2|1 x|2 TITLE|3 Title?|" +
-            "0 ENDSEC|0 EOF";
+            "0 IMAGE|8 Photo|10 0|20 0|30 0|11 0.5|21 0|31 0|12 0|22 0.5|32 0|13 8|23 8|340 2A|" +
+            "0 ENDSEC|0 SECTION|2 OBJECTS|0 IMAGEDEF|5 2A|1 survey.png|0 ENDSEC|0 EOF";
 
         public DxfTests()
         {
@@ -112,38 +114,51 @@ namespace Tests
             var bounds = (Rect)typeof(Converter).GetMethod("GetBoundsDxf", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { dxf });
             Assert.Equal(new Rect(0, 0, 10, 5), bounds);
 
+            // A DTM named as the image lies beside the drawing: the image is drawn from it.
+            using (var dtm = new FenneMex.DtmEx.Document(Path.Combine(_Dir, "survey.dtm"), DocumentMode.WRITEONLY, new DocumentSettings(8, 0.5, new[] { SectionName.MUNi, SectionName.LAVd })))
+            {
+                var depths = Enumerable.Repeat(-12.5, 64).ToArray();
+                dtm.AddEmptyArea(new System.Drawing.Point(0, 0), DateTimeOffset.FromUnixTimeSeconds(1000), 0, 0).SetContent(SectionName.LAVd, depths, 0, 64);
+                dtm.Flush();
+            }
+            var log = new List<string>();
             XElement Svg(IEnumerable<Layer> layers)
             {
                 var ms = new MemoryStream();
                 using (var w = new Writer(ms, Writer.Options.NONE))
-                    convert.Invoke(null, new object[] { (Action<string, string>)((a, b) => { }), w, dxf, _Dir, layers, null, ConversionOptions.BACKGROUND_BLACK });
+                    convert.Invoke(null, new object[] { (Action<string, string>)((a, b) => log.Add(a)), w, dxf, _Dir, layers, null, ConversionOptions.BACKGROUND_BLACK });
                 using (var r = XmlReader.Create(new MemoryStream(ms.ToArray()), new XmlReaderSettings { DtdProcessing = DtdProcessing.Ignore }))
                     return XDocument.Load(r).Root;
             }
 
             XNamespace ns = "http://www.w3.org/2000/svg";
             var groups = Svg(null).Elements(ns + "g").ToArray();
+            Assert.Equal(4, groups.Length);
+            Assert.Equal(new[] { "DTM" }, log);
+            Assert.NotNull(groups[0].Element(ns + "style"));
+            var image = groups[0].Descendants(ns + "image").Single();
+            Assert.StartsWith("data:image/png;base64,", (string)image.Attribute(XName.Get("href", "http://www.w3.org/1999/xlink")));
+            Assert.Equal("4.00", (string)image.Attribute("width"));
             // Lines and polylines get a group each for layer Walls: red, lineweight 50, no fill.
-            Assert.Equal(3, groups.Length);
-            foreach (var g in groups.Take(2))
+            foreach (var g in groups.Skip(1).Take(2))
             {
                 Assert.Equal("#FF0000", (string)g.Attribute("stroke"));
                 Assert.Equal("50.0", (string)g.Attribute("stroke-width"));
                 Assert.Equal("none", (string)g.Attribute("fill"));
             }
-            var line = groups[0].Element(ns + "path");
+            var line = groups[1].Element(ns + "path");
             Assert.Equal("M0.00 0.00 L10.00 0.00", (string)line.Attribute("d"));
             Assert.Null(line.Attribute("stroke"));
-            var polyline = groups[1].Element(ns + "path");
+            var polyline = groups[2].Element(ns + "path");
             Assert.Equal("M0.00 0.00 L5.00 5.00 L10.00 0.00", (string)polyline.Attribute("d"));
             Assert.Equal("#00FF00", (string)polyline.Attribute("stroke"));
             // ACI 7 is white on a black background; the font is four times the text height.
-            var text = groups[2].Element(ns + "text");
+            var text = groups[3].Element(ns + "text");
             Assert.Equal("Quay 1", text.Value);
             Assert.Equal("white", (string)text.Attribute("fill"));
             Assert.Equal("6", (string)text.Attribute("font-size"));
 
-            var onlyNotes = Svg(new[] { new Layer { Name = "walls", IsEnabled = false } });
+            var onlyNotes = Svg(new[] { new Layer { Name = "walls", IsEnabled = false }, new Layer { Name = "Photo", IsEnabled = false } });
             Assert.Empty(onlyNotes.Descendants(ns + "path"));
             Assert.Single(onlyNotes.Descendants(ns + "text"));
         }
