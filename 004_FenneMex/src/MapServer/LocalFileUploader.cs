@@ -74,7 +74,7 @@ namespace FenneMex.MapServer
             }
         }
 
-        public void Upload(string destinationFilepath, MemoryStream sourceData, TaskCompletionSource<bool> taskCompletion)
+        public void Upload(string destinationFilepath, MemoryStream sourceData, TaskCompletionSource<bool> taskCompletion = null)
         {
             // Requests that arrive before Run starts or after it ends are logged and dropped, and
             // their TaskCompletion is never completed.

@@ -6,7 +6,7 @@ using SharpCompress.Archives;
 using SharpCompress.Archives.Rar;
 using SharpCompress.Common;
 using FenneMex.U;
-using MapProject;
+using static FenneMex.MapServer.MapProject;
 using System.Windows;
 using System.Diagnostics.CodeAnalysis;
 using FileInfo = FenneMex.U.FileInfo;

@@ -1,4 +1,3 @@
-using Ninja.WebSockets;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -16,6 +15,7 @@ using System.Globalization;
 using FenneMex.GeoTransform;
 using FenneMex.Json;
 using System.Runtime.CompilerServices;
+using Point = System.Windows.Point;
 
 namespace FenneMex.MapServer
 {

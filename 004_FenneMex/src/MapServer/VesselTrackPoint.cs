@@ -7,6 +7,7 @@ using System.IO;
 using System.IO.Compression;
 using System.Linq;
 using System.Windows;
+using FileInfo = System.IO.FileInfo;
 
 namespace FenneMex.MapServer
 {
