@@ -2259,7 +2259,7 @@ namespace FenneMex.MapServer
 			return project;
 		}
 
-		internal void Store ()
+		public void Store ()
 		{
 			String iniFile = Path.Combine (MyWorkDirectory, PROJECT_FILENAME);
 			Json.U.StoreFileIfChanged (iniFile, this);

@@ -22,7 +22,7 @@ namespace FenneMex.MapServer
   public class Vessel : PropertyChangedNotifier
   {
     /// <summary>
-    /// Frontend path of the daily log file that the buffered lines are appended to. It changes when
+    /// Frontend path (local path without an uploader) of the daily log file that the buffered lines are appended to. It changes when
     /// the UTC day or the project changes.
     /// </summary>
     private string _LogfilePath;
@@ -93,7 +93,7 @@ namespace FenneMex.MapServer
 
     /// <summary>
     /// The caller's field is cleared before the checks, so a stream is never uploaded twice. With
-    /// no path, the buffered lines are dropped.
+    /// no path, the buffered lines are dropped; with no uploader they are appended to the local file.
     /// </summary>
     private static void FlushLogFileStreamIfAny(ref MemoryStream logfileStream, WebServerUploader uploader, string logfilePath)
     {
@@ -103,7 +103,14 @@ namespace FenneMex.MapServer
         return;
       // Rewinds the stream so the upload starts from the first buffered byte.
       temp_stream.Seek(0, System.IO.SeekOrigin.Begin);
-      uploader?.PostAppendFileRequest(logfilePath, temp_stream);
+      if (uploader != null)
+      {
+        uploader.PostAppendFileRequest(logfilePath, temp_stream);
+        return;
+      }
+      Directory.CreateDirectory(Path.GetDirectoryName(logfilePath));
+      using (var file = U.FileUtils.NewFileStream(logfilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
+        temp_stream.CopyTo(file);
     }
 
     /// <summary>
@@ -540,7 +547,7 @@ namespace FenneMex.MapServer
         FlushLogFileStreamIfAny(ref _LogfileStream, VM.FrontendUploader, _LogfilePath);
         string log_directory = GetVesselLogDirectory(project, Name);
         string full_logfile_path = GetLogFilePath(log_directory, utcNow);
-        _LogfilePath = MapServerViewModel.ServerPathToFrontendPath(full_logfile_path);
+        _LogfilePath = VM.FrontendUploader == null ? full_logfile_path : MapServerViewModel.ServerPathToFrontendPath(full_logfile_path);
         _LogfileProjectName = ProjectName;
         _LogfileStart = utcNow;
 

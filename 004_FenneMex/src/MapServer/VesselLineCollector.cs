@@ -109,9 +109,11 @@ namespace FenneMex.MapServer
       }
       return result;
     }
-    (DateTime, string) AssignToLine(int index, ref bool has_duplicate, string s)
+    /// <summary>
+    /// Returns the line flushed by a duplicate value, or else the result the caller already holds.
+    /// </summary>
+    (DateTime, string) AssignToLine(int index, ref bool has_duplicate, string s, (DateTime, string) result)
     {
-      var result = NULL_RESULT;
       if (_Line[index] != null)
       {
         result = FlushLine();
@@ -154,21 +156,21 @@ namespace FenneMex.MapServer
           _Line[INDEX_LONGITUDE] = U.InvariantCultureUtils.FloatToString(loc.X);
         }
         if (pos.Z != null)
-          result = AssignToLine(INDEX_Z, ref ignore_either_coordinates, U.InvariantCultureUtils.FloatToString(pos.Z.Value));
+          result = AssignToLine(INDEX_Z, ref ignore_either_coordinates, U.InvariantCultureUtils.FloatToString(pos.Z.Value), result);
       }
       if (message.VesselPosition is Messages.VesselPosition vp)
       {
         if (vp.SpeedKnots != null)
-          result = AssignToLine(INDEX_SPEED_KNOTS, ref ignore_either_coordinates, U.InvariantCultureUtils.FloatToString(vp.SpeedKnots.Value));
+          result = AssignToLine(INDEX_SPEED_KNOTS, ref ignore_either_coordinates, U.InvariantCultureUtils.FloatToString(vp.SpeedKnots.Value), result);
         if (vp.StatusTimeNetUtc != null)
         {
           var status_time_ts = U.Time.ToJavascript((long)vp.StatusTimeNetUtc.Value);
-          result = AssignToLine(INDEX_STATUS_TIME_JS, ref ignore_either_coordinates, U.InvariantCultureUtils.Int64ToString(status_time_ts));
+          result = AssignToLine(INDEX_STATUS_TIME_JS, ref ignore_either_coordinates, U.InvariantCultureUtils.Int64ToString(status_time_ts), result);
         }
         if (!string.IsNullOrEmpty(vp.Status))
-          result = AssignToLine(INDEX_STATUS, ref ignore_either_coordinates, vp.Status);
+          result = AssignToLine(INDEX_STATUS, ref ignore_either_coordinates, vp.Status, result);
         if (vp.PositionKm != null)
-          result = AssignToLine(INDEX_POSITION_KM, ref ignore_either_coordinates, U.InvariantCultureUtils.FloatToString(vp.PositionKm.Value));
+          result = AssignToLine(INDEX_POSITION_KM, ref ignore_either_coordinates, U.InvariantCultureUtils.FloatToString(vp.PositionKm.Value), result);
       }
       if (message.VesselPartHeading is Messages.VesselPartHeading vph)
       {
@@ -177,7 +179,7 @@ namespace FenneMex.MapServer
         {
           if (Header[i] == vph.Name)
           {
-            result = AssignToLine(i, ref ignore_either_coordinates, U.InvariantCultureUtils.FloatToString(vph.Heading));
+            result = AssignToLine(i, ref ignore_either_coordinates, U.InvariantCultureUtils.FloatToString(vph.Heading), result);
             break;
           }
         }

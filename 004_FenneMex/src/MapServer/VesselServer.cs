@@ -296,6 +296,8 @@ namespace FenneMex.MapServer
                 var nmea_queue = new BufferBlock<NmeaMessageReceived>();
                 var task_udp_processor = Task.Run(()=> UdpProcessor(listenPort, nmea_queue, cancellationToken));
                 Task<NmeaMessageReceived> task_receive = null;
+                // Without a special connection each sender gets its own, as a TCP client does.
+                var udp_connections = new System.Collections.Generic.Dictionary<EndPoint, VesselConnection>();
                 while (!cancellationToken.IsCancellationRequested)
                 {
                     // A pending receive is kept across iterations, so no queued message is lost
@@ -309,7 +311,10 @@ namespace FenneMex.MapServer
                         task_receive = null;
                         try
                         {
-                            this.OnLineReceived(this.SpecialConnection, msg.NmeaLine);
+                            var connection = this.SpecialConnection;
+                            if (connection == null && !udp_connections.TryGetValue(msg.RemoteEndPoint, out connection))
+                                udp_connections.Add(msg.RemoteEndPoint, connection = new VesselConnection());
+                            this.OnLineReceived(connection, msg.NmeaLine);
                         }
                         catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
                         {
