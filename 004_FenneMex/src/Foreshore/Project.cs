@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using Point = System.Drawing.Point;
+using FileInfo = System.IO.FileInfo;
 using Size = System.Drawing.Size;
 
 namespace FenneMex.Foreshore

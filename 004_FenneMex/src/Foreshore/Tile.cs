@@ -6,6 +6,7 @@ using System.IO;
 using System.Windows;
 using static System.FormattableString;
 using Point = System.Drawing.Point;
+using FileInfo = System.IO.FileInfo;
 
 namespace FenneMex.Foreshore
 {
