@@ -71,15 +71,15 @@ namespace FenneMex.MapServer
         }
 
         /// <summary>
-        /// Accepts a line whose checksum is valid either as a whole or counted from its first '$'.
-        /// This lets a prefixed line such as "ABC$GPGGA,...*hh" pass. A '$' at index 0 is already
-        /// covered by the first check.
+        /// Accepts a line whose checksum is valid either as a whole or counted from its last '$'.
+        /// This lets a prefixed line such as "ABC$GPGGA,...*hh" pass, and "$ABC$GPGGA,...*hh" as a
+        /// datagram gives it. A '$' at index 0 only is already covered by the first check.
         /// </summary>
         static bool IsChecksum2Ok(string s)
         {
             if (NMEA.NMEA.IsChecksumOk(s))
                 return true;
-            var i = s.IndexOf('$');
+            var i = s.LastIndexOf('$');
             if (i <= 0)
                 return false;
             return NMEA.NMEA.IsChecksumOk(s.Substring(i));
