@@ -547,7 +547,8 @@ namespace FenneMex.MapServer
 					}
 				}
 				if (targetGroup == null) {
-					targetGroup = new DtmGroup ();
+					// Starts at the matrix's bounds: Mono's Rect.Union with Rect.Empty gives NaN.
+					targetGroup = new DtmGroup { Bounds = m.Bounds };
 					groups.Add (targetGroup);
 				}
 

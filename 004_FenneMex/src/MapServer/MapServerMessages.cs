@@ -34,8 +34,8 @@ namespace FenneMex.MapServer {
 		/// </summary>
 		public static TaskFile LoadFromFile(String filepath, Int32 pointColumn) {
 			var sections = U.WindowsIniFile.LoadFile(filepath);
-			// Bounds starts as Rect.Empty so the first union yields a zero-size rectangle at the
-			// first point.
+			// Bounds starts as Rect.Empty and becomes a zero-size rectangle at the first point (Mono's
+			// Rect.Union with Rect.Empty gives NaN).
 			var res = new TaskFile() { Name = Path.GetFileNameWithoutExtension(filepath), Points = new List<Point>(), Bounds = Rect.Empty };
 			foreach (var sec in sections.Values) {
 				for (Int32 pi = 1; ; pi++) {
@@ -48,7 +48,7 @@ namespace FenneMex.MapServer {
 					Double y = Double.Parse(vals[pointColumn + 1], CultureInfo.InvariantCulture);
 					var p = new Point(x, y);
 					res.Points.Add(p);
-					res.Bounds = Rect.Union(res.Bounds, p);
+					res.Bounds = res.Bounds.IsEmpty ? new Rect(p, p) : Rect.Union(res.Bounds, p);
 				} //for points
 			} //for sections
 			return res;

@@ -1,0 +1,270 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using FenneMex.DtmEx;
+using FenneMex.MapServer;
+using FenneMex.MapServer.Messages;
+using Newtonsoft.Json.Linq;
+using Xunit;
+using DPoint = System.Drawing.Point;
+
+namespace Tests
+{
+    public class MapServerTests : IDisposable
+    {
+        private readonly string _Dir = Path.Combine(Path.GetTempPath(), "MapServerTests" + Guid.NewGuid().ToString("N"));
+        // Local UTM35V coordinates near 24.73 E 59.43 N in cells of 20 m, on the 16-cell area grid.
+        private const int X0 = 371000 / 20 / 16 * 16, Y0 = 6590000 / 20 / 16 * 16;
+
+        public MapServerTests()
+        {
+            // The sample that the README starts, copied next to the tests by the build.
+            var sample = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sample");
+            foreach (var file in Directory.GetFiles(sample, "*", SearchOption.AllDirectories))
+            {
+                var target = Path.Combine(_Dir, file.Substring(sample.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+        }
+
+        public void Dispose()
+        {
+            try { Directory.Delete(_Dir, true); } catch (IOException) { }
+        }
+
+        private static string Nmea(string prefix, string body)
+            => $"{prefix}${body}*{body.Aggregate(0, (c, ch) => c ^ ch):X2}";
+
+        /// <summary>
+        /// A .dtm file of areas of 16 x 16 cells of 20 m at (x, y) in grid cells, cell i holding depth(i).
+        /// </summary>
+        private static void WriteDtm(string path, Func<int, double> depth, params (int X, int Y)[] areas)
+        {
+            using (var doc = new Document(path, DocumentMode.WRITEONLY, new DocumentSettings(16, 20, new[] { SectionName.MUNi, SectionName.LAVd })))
+            {
+                foreach (var a in areas)
+                {
+                    var values = Enumerable.Range(0, 256).Select(depth).ToArray();
+                    doc.AddEmptyArea(new DPoint(a.X, a.Y), DateTimeOffset.UtcNow, values.Min(), values.Max()).SetContent(SectionName.LAVd, values, 0, values.Length);
+                }
+                doc.Flush();
+            }
+        }
+
+        private static void WriteZippedDtm(string zipPath, Func<int, double> depth, params (int X, int Y)[] areas)
+        {
+            var dtm = Path.ChangeExtension(zipPath, ".dtm");
+            Directory.CreateDirectory(Path.GetDirectoryName(zipPath));
+            WriteDtm(dtm, depth, areas);
+            using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
+                zip.CreateEntryFromFile(dtm, Path.GetFileName(dtm));
+            File.Delete(dtm);
+        }
+
+        private static void WaitFor(Func<bool> condition, int seconds, Func<string> message)
+        {
+            var end = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < end, message());
+                Thread.Sleep(100);
+            }
+        }
+
+        private static int FreePort()
+        {
+            while (true)
+            {
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                try { using (new UdpClient(new IPEndPoint(IPAddress.Loopback, port))) return port; }
+                catch (SocketException) { }
+            }
+        }
+
+        private static Process StartServer(string settingsPath, StringBuilder output)
+        {
+            var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MapServer.exe");
+            bool isWindows = Environment.OSVersion.Platform == PlatformID.Win32NT;
+            var psi = new ProcessStartInfo(isWindows ? exe : "mono", (isWindows ? "" : $"\"{exe}\" ") + $"\"{settingsPath}\"")
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
+            };
+            var process = Process.Start(psi);
+            DataReceivedEventHandler append = (s, e) => { lock (output) output.AppendLine(e.Data); };
+            process.OutputDataReceived += append;
+            process.ErrorDataReceived += append;
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            return process;
+        }
+
+        private static int Count(StringBuilder output, string text)
+        {
+            lock (output) return output.ToString().Split('\n').Count(l => l.Contains(text));
+        }
+
+        [Fact]
+        public void Server_TakesVesselLinesByTcpAndUdp_AndExportsDroppedDtm()
+        {
+            var settingsPath = Path.Combine(_Dir, "settings.json");
+            var settings = JObject.Parse(File.ReadAllText(settingsPath));
+            int port = FreePort();
+            settings["VesselPort"] = port;
+            settings["ExportIntervalSeconds"] = 1;
+            File.WriteAllText(settingsPath, settings.ToString());
+            var output = new StringBuilder();
+            using (var server = StartServer(settingsPath, output))
+            {
+                try
+                {
+                    Func<string> log = () => { lock (output) return output.ToString(); };
+                    WaitFor(() => Count(output, "Harbour: SUCCESS") == 1 && Count(output, "Started at port") == 1, 60, log);
+                    Assert.True(File.Exists(Path.Combine(_Dir, "web", "Harbour", "Task_ALL.geojson")));
+
+                    using (var tcp = new TcpClient("127.0.0.1", port))
+                    using (var udp = new UdpClient())
+                    {
+                        var lines = Nmea("BOAT1", "GPGGA,120000.00,5926.4000,N,02445.0000,E,1,08,1.0,5.0,M,0.0,M,,") + "\r\n" + Nmea("BOAT1", "GPHDT,123.4,T") + "\r\n";
+                        tcp.GetStream().Write(Encoding.ASCII.GetBytes(lines), 0, lines.Length);
+                        WaitFor(() => Count(output, "BOAT1 at longitude 24.750000 latitude 59.440000") == 1, 20, log);
+                        var datagram = Encoding.ASCII.GetBytes(Nmea("BOAT1", "GPGGA,120001.00,5926.5000,N,02445.1000,E,1,08,1.0,5.0,M,0.0,M,,") + "\r\n");
+                        udp.Send(datagram, datagram.Length, "127.0.0.1", port);
+                        WaitFor(() => Count(output, "BOAT1 at longitude 24.751667 latitude 59.441667") == 1, 20, log);
+                    }
+                    var rawLog = Directory.GetFiles(Path.Combine(_Dir, "work", "Vessels", "BOAT1", "Log")).Single();
+                    Assert.Equal(3, File.ReadAllLines(rawLog).Count(l => l.StartsWith("BOAT1$GP")));
+
+                    // A DTM dropped into the source directory is exported at the next pass.
+                    var source = Path.Combine(_Dir, "source", "Harbour");
+                    WriteDtm(Path.Combine(source, "Depth.tmp"), i => -10 - i % 16 * 0.1, (X0, Y0));
+                    File.Move(Path.Combine(source, "Depth.tmp"), Path.Combine(source, "Depth.dtm"));
+                    WaitFor(() => Count(output, "Harbour: SUCCESS") == 2, 120, log);
+                    var map = Path.Combine(_Dir, "map", "DTM");
+                    Assert.NotEmpty(Directory.GetFiles(map, "*.png", SearchOption.AllDirectories));
+                    Assert.NotEmpty(Directory.GetFiles(map, "*.pbf", SearchOption.AllDirectories));
+                    Assert.True(File.Exists(Path.Combine(_Dir, "web", "Harbour", "Task_SHOW.geojson")));
+                    // Nothing changed: the following passes export nothing.
+                    Thread.Sleep(2500);
+                    Assert.Equal(2, Count(output, "Harbour: START"));
+
+                    server.StandardInput.Close();
+                    Assert.True(server.WaitForExit(30000), log());
+                    Assert.Equal(0, server.ExitCode);
+                    Assert.Contains("\"LastUpdated\"", File.ReadAllText(Path.Combine(_Dir, "work", "Projects", "Harbour", "project.ini")));
+                }
+                finally
+                {
+                    if (!server.HasExited) server.Kill();
+                }
+            }
+        }
+
+        [Fact]
+        public void WrongSettingsPath_GivesClearError()
+        {
+            var output = new StringBuilder();
+            using (var server = StartServer(Path.Combine(_Dir, "missing.json"), output))
+            {
+                Assert.True(server.WaitForExit(30000));
+                Assert.Equal(1, server.ExitCode);
+                Thread.Sleep(200);
+                Assert.Contains("Cannot read the settings file", output.ToString());
+            }
+        }
+
+        private (MapServerViewModel, MapProject, Vessel) LoadSample()
+        {
+            var vm = new MapServerViewModel { MapDirectory = Path.Combine(_Dir, "map"), PyPyDirectory = "" };
+            var project = MapProject.Load(vm, Path.Combine(_Dir, "work", "Projects", "Harbour"), "Harbour");
+            project.SourceDirectory = Path.Combine(_Dir, "source", "Harbour");
+            project.WebDirectory = Path.Combine(_Dir, "web", "Harbour");
+            Directory.CreateDirectory(project.WebDirectory);
+            vm.Projects.Add(project);
+            var vessel = Vessel.Load(vm, Path.Combine(_Dir, "work", "Vessels", "BOAT1"), "BOAT1");
+            vm.Vessels.Add(vessel);
+            return (vm, project, vessel);
+        }
+
+        [Fact]
+        public void VesselLines_UpdateVessel_AndReachBroadcastQueueWithCollectedLines()
+        {
+            var (vm, _, _) = LoadSample();
+            var server = new VesselServer { VM = vm };
+            var connection = new VesselConnection();
+            server.OnLineReceived(connection, Nmea("BOAT1", "GPGGA,120000.00,5926.4000,N,02445.0000,E,1,08,1.0,5.0,M,0.0,M,,"));
+            server.OnLineReceived(connection, Nmea("BOAT1", "GPVTG,45.0,T,,M,5.5,N,10.2,K,A"));
+            server.OnLineReceived(connection, Nmea("BOAT1", "GPHDT,123.4,T"));
+            server.OnLineReceived(connection, "BOAT1Dredging,59.44,24.75");
+            // A group older than 0.3 s is flushed by the next message, which carries its line.
+            Thread.Sleep(400);
+            server.OnLineReceived(connection, Nmea("BOAT1", "GPHDT,124.0,T"));
+
+            Assert.True(server.VesselsBroadcastQueue.TryReceiveAll(out var messages));
+            Assert.Equal(24.75, messages[0].VesselPosition.Location.Value.X, 9);
+            Assert.Equal(59.44, messages[0].VesselPosition.Location.Value.Y, 9);
+            Assert.Equal(5.5, ((VesselPosition)messages[1].VesselPosition).SpeedKnots);
+            Assert.Equal(123.4, messages[2].VesselPartHeading.Heading);
+            Assert.Equal("Dredging", ((VesselPosition)messages[3].VesselPosition).Status);
+            var line = messages[4].VesselLogLine.Line.Split(',');
+            Assert.Equal(new[] { "59.44", "24.75", "", "5.5", "", "Dredging", "", "123.4" }, line.Skip(1));
+            Assert.Equal(4, File.ReadAllLines(Directory.GetFiles(Path.Combine(_Dir, "work", "Vessels", "BOAT1", "Log")).Single()).Length);
+        }
+
+        [Fact]
+        public void PartialUpdate_BuildsLastDtm_AppliesNewDiff_AndProjectJobsWork()
+        {
+            var (vm, project, _) = LoadSample();
+            project.IsPartialUpdate = true;
+            var source = project.SourceDirectory;
+            var period = Path.Combine(source, "History_BOAT1", PartialUpdateScan.PARTIALZIP_DIRECTORY, "2024_01_01__00_00");
+            WriteZippedDtm(Path.Combine(period, "FIRST_BOAT1_2024_01_01__00_00.zip"), i => -10, (X0, Y0), (X0 + 16, Y0));
+            WriteZippedDtm(Path.Combine(period, "1_BOAT1_2024_01_01__00_01.zip"), i => -11, (X0, Y0));
+            Assert.True(project.ExportMapIfNecessary(DateTime.Now, false));
+            project.LastUpdated = DateTime.Now;
+            var last = Path.Combine(source, MapProject.TEMPORARY_DIRECTORY, MapProject.FILENAME_LAST_DTM);
+            Func<double, double> depthAt = x => { using (var d = new Document(last, DocumentMode.READONLY)) return d.GetDepthAt(new System.Windows.Point(x, Y0 * 20 + 100)); };
+            Assert.Equal(-11, depthAt(X0 * 20 + 100));
+            Assert.Equal(-10, depthAt(X0 * 20 + 420));
+            Assert.Equal("BOAT1;2024_01_01__00_00;1", project.LastPartialUpdate);
+
+            WriteZippedDtm(Path.Combine(period, "2_BOAT1_2024_01_01__00_02.zip"), i => -12, (X0 + 16, Y0));
+            Assert.True(project.ExportMapIfNecessary(DateTime.Now, false));
+            project.LastUpdated = DateTime.Now;
+            Assert.Equal(-11, depthAt(X0 * 20 + 100));
+            Assert.Equal(-12, depthAt(X0 * 20 + 420));
+            Assert.False(project.ExportMapIfNecessary(DateTime.Now, false));
+
+            project.ExportDepthsGeojson(Path.Combine(_Dir, "depths.geojson"), 15);
+            Assert.Contains("\"Point\"", File.ReadAllText(Path.Combine(_Dir, "depths.geojson")));
+
+            // The vessel's CSV log: moving, then stopped for a while.
+            var logDirectory = Vessel.GetVesselLogDirectory(project, "BOAT1");
+            Directory.CreateDirectory(logDirectory);
+            var start = FenneMex.U.Time.ToJavascript(new DateTime(2024, 1, 1, 8, 0, 0, DateTimeKind.Utc));
+            File.WriteAllLines(Path.Combine(logDirectory, "20240101.txt"), new[] { "TimestampJS,Latitude,Longitude" }
+                .Concat(Enumerable.Range(0, 40).Select(i => FormattableString.Invariant($"{start + i * 60000},{59.44 + Math.Min(i, 20) * 0.001},24.75"))));
+            var output = Path.Combine(_Dir, "out");
+            Directory.CreateDirectory(output);
+            project.ExportVesselTrack("BOAT1", output);
+            Assert.Contains("WORK BEGIN DEPTH", File.ReadAllText(Path.Combine(output, "VesselTrack_BOAT1.txt")));
+            project.ExportVesselTrackAsDxf("BOAT1", output, 1);
+            Assert.NotEmpty(Directory.GetFiles(output, "BOAT1__2024_01_01__2024_01_01*.dxf"));
+
+            Assert.Equal("Cache cleared, no boundary file given.", project.ClearCacheAndTiles());
+            Assert.False(Directory.Exists(Path.Combine(_Dir, "work", "Projects", "Harbour", "DTM")));
+        }
+    }
+}
