@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
@@ -43,15 +44,17 @@ namespace Tests
             => $"{prefix}${body}*{body.Aggregate(0, (c, ch) => c ^ ch):X2}";
 
         /// <summary>
-        /// A .dtm file of areas of 16 x 16 cells of 20 m at (x, y) in grid cells, cell i holding depth(i).
+        /// A .dtm file of areas of size x size cells of grid metres at (x, y) in cells, cell i holding depth(i).
         /// </summary>
-        private static void WriteDtm(string path, Func<int, double> depth, params (int X, int Y)[] areas)
+        private static void WriteDtm(string path, Func<int, double> depth, params (int X, int Y)[] areas) => WriteDtm(path, 16, 20, depth, areas);
+
+        private static void WriteDtm(string path, int size, double grid, Func<int, double> depth, params (int X, int Y)[] areas)
         {
-            using (var doc = new Document(path, DocumentMode.WRITEONLY, new DocumentSettings(16, 20, new[] { SectionName.MUNi, SectionName.LAVd })))
+            using (var doc = new Document(path, DocumentMode.WRITEONLY, new DocumentSettings(size, grid, new[] { SectionName.MUNi, SectionName.LAVd })))
             {
                 foreach (var a in areas)
                 {
-                    var values = Enumerable.Range(0, 256).Select(depth).ToArray();
+                    var values = Enumerable.Range(0, size * size).Select(depth).ToArray();
                     doc.AddEmptyArea(new DPoint(a.X, a.Y), DateTimeOffset.UtcNow, values.Min(), values.Max()).SetContent(SectionName.LAVd, values, 0, values.Length);
                 }
                 doc.Flush();
@@ -245,6 +248,8 @@ namespace Tests
             project.LastUpdated = DateTime.Now;
             Assert.Equal(-11, depthAt(X0 * 20 + 100));
             Assert.Equal(-12, depthAt(X0 * 20 + 420));
+            // A damaged newer diff is passed over, so nothing changed.
+            File.WriteAllText(Path.Combine(period, "3_BOAT1_2024_01_01__00_03.zip"), "PK incomplete");
             Assert.False(project.ExportMapIfNecessary(DateTime.Now, false));
 
             project.ExportDepthsGeojson(Path.Combine(_Dir, "depths.geojson"), 15);
@@ -265,6 +270,26 @@ namespace Tests
 
             Assert.Equal("Cache cleared, no boundary file given.", project.ClearCacheAndTiles());
             Assert.False(Directory.Exists(Path.Combine(_Dir, "work", "Projects", "Harbour", "DTM")));
+        }
+
+        [Fact]
+        public void RockDetection_FindsRock_WritesRockFile_AndRefreshSnapsItBack()
+        {
+            var (_, project, _) = LoadSample();
+            // Flat at -10 m with a 5 x 5 cell rock at -8 m around cell (16, 16), cells of 0.5 m.
+            WriteDtm(Path.Combine(project.SourceDirectory, "Rock.dtm"), 32, 0.5, i => Math.Abs(i % 32 - 16) <= 2 && Math.Abs(i / 32 - 16) <= 2 ? -8 : -10, (0, 0));
+            var settings = project.GetRockDetectionSettingsCreateIfNeeded();
+            settings.GetDtmFilePathsCreateIfNeeded().Add("Rock.dtm");
+            var rock = settings.DetectRocks(project.SourceDirectory).Single();
+            Assert.Equal((-8.0, RockFile.USERID_AUTOMATIC), (rock.Z, rock.UserId));
+            Assert.InRange(rock.Location.X, 7, 9.5);
+            new[] { rock }.Write(project.FilepathRocks);
+            var read = RockFile.Read(project.FilepathRocks).Single();
+            Assert.Equal(rock.ToLine(), read.ToLine());
+            read.Location = new System.Windows.Point(read.Location.X + 0.5, read.Location.Y + 0.5);
+            read.Z = 0;
+            settings.RefreshRocks(new List<RockFile> { read }, project.SourceDirectory);
+            Assert.Equal(-8, read.Z);
         }
     }
 }
