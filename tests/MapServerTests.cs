@@ -127,6 +127,10 @@ namespace Tests
             int port = FreePort();
             settings["VesselPort"] = port;
             settings["ExportIntervalSeconds"] = 1;
+            var source = Path.Combine(_Dir, "source", "Harbour");
+            var map = Path.Combine(_Dir, "map", "DTM");
+            // A zipped DTM 5 km east is there from the start.
+            WriteZippedDtm(Path.Combine(source, "East.zip"), i => -20, (X0 + 256, Y0));
             File.WriteAllText(settingsPath, settings.ToString());
             var output = new StringBuilder();
             using (var server = StartServer(settingsPath, output))
@@ -136,6 +140,8 @@ namespace Tests
                     Func<string> log = () => { lock (output) return output.ToString(); };
                     WaitFor(() => Count(output, "Harbour: SUCCESS") == 1 && Count(output, "Started at port") == 1, 60, log);
                     Assert.True(File.Exists(Path.Combine(_Dir, "web", "Harbour", "Task_ALL.geojson")));
+                    Assert.Equal(1, Count(output, "East.zip/East.dtm"));
+                    int pngCount = Directory.GetFiles(map, "*.png", SearchOption.AllDirectories).Length;
 
                     using (var tcp = new TcpClient("127.0.0.1", port))
                     using (var udp = new UdpClient())
@@ -151,12 +157,10 @@ namespace Tests
                     Assert.Equal(3, File.ReadAllLines(rawLog).Count(l => l.StartsWith("BOAT1$GP")));
 
                     // A DTM dropped into the source directory is exported at the next pass.
-                    var source = Path.Combine(_Dir, "source", "Harbour");
                     WriteDtm(Path.Combine(source, "Depth.tmp"), i => -10 - i % 16 * 0.1, (X0, Y0));
                     File.Move(Path.Combine(source, "Depth.tmp"), Path.Combine(source, "Depth.dtm"));
                     WaitFor(() => Count(output, "Harbour: SUCCESS") == 2, 120, log);
-                    var map = Path.Combine(_Dir, "map", "DTM");
-                    Assert.NotEmpty(Directory.GetFiles(map, "*.png", SearchOption.AllDirectories));
+                    Assert.True(Directory.GetFiles(map, "*.png", SearchOption.AllDirectories).Length > pngCount);
                     Assert.NotEmpty(Directory.GetFiles(map, "*.pbf", SearchOption.AllDirectories));
                     Assert.True(File.Exists(Path.Combine(_Dir, "web", "Harbour", "Task_SHOW.geojson")));
                     // Nothing changed: the following passes export nothing.
