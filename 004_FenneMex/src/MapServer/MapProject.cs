@@ -547,7 +547,8 @@ namespace FenneMex.MapServer
 					}
 				}
 				if (targetGroup == null) {
-					targetGroup = new DtmGroup ();
+					// Starts at the matrix's bounds: Mono's Rect.Union with Rect.Empty gives NaN.
+					targetGroup = new DtmGroup { Bounds = m.Bounds };
 					groups.Add (targetGroup);
 				}
 
@@ -2259,7 +2260,7 @@ namespace FenneMex.MapServer
 			return project;
 		}
 
-		internal void Store ()
+		public void Store ()
 		{
 			String iniFile = Path.Combine (MyWorkDirectory, PROJECT_FILENAME);
 			Json.U.StoreFileIfChanged (iniFile, this);
