@@ -6,6 +6,7 @@ using System.IO;
 using System.Windows;
 using static System.FormattableString;
 using Point = System.Drawing.Point;
+using FileInfo = System.IO.FileInfo;
 
 namespace FenneMex.Foreshore
 {
@@ -16,6 +17,11 @@ namespace FenneMex.Foreshore
         public const Int32 METERS_TO_DEPTH = 100;
 
         public const Double DEPTH_TO_METERS = 0.01;
+
+        /// <summary>
+        /// The depth of a pixel that has none (Int16.MaxValue).
+        /// </summary>
+        public const Int16 UNKNOWN_DEPTH = 32767;
 
         private DateTime _LastWriteTimeUtc = DateTime.MinValue;
         private Int64 _LastWriteTimeUnix;
