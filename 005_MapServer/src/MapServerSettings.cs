@@ -21,6 +21,12 @@ namespace MapServer
         [DefaultValue(10110)]
         public int VesselPort { get; set; }
 
+        /// <summary>
+        /// The port the web users connect to over WebSocket.
+        /// </summary>
+        [DefaultValue(10111)]
+        public int WebUserPort { get; set; }
+
         [DefaultValue("map")]
         public string MapDirectory { get; set; }
 

@@ -9,7 +9,7 @@ namespace MapServer
 {
     /// <summary>
     /// Starts the map server: loads the projects and vessels of the work directory, serves the vessels
-    /// on the vessel port (TCP and UDP), exports changed projects at an interval and stores the
+    /// on the vessel port (TCP and UDP) and the web users on the web user port, exports changed projects at an interval and stores the
     /// projects and vessels. Runs until Ctrl+C or the end of its input.
     /// </summary>
     public static class Program
@@ -84,10 +84,12 @@ namespace MapServer
                     vm.Log("Vessel server", FormattableString.Invariant($"{vesselServer.LastPosition.Name} at longitude {p.X:F6} latitude {p.Y:F6}"));
             };
             var serverTask = vesselServer.Start(settings.VesselPort, cancellationToken);
+            var webUserServer = new WebUserServer { VM = vm, VesselServer = vesselServer, WebUsersDirectory = Path.GetFullPath(Path.Combine(settings.WorkDirectory, WebUserServer.WEBUSERS_DIRECTORY)) };
+            var webUserTask = webUserServer.Start(settings.WebUserPort, cancellationToken);
             var exportTask = Task.Run(() => ExportLoop(vm, TimeSpan.FromSeconds(settings.ExportIntervalSeconds), cancellationToken));
             try
             {
-                await Task.WhenAll(serverTask, exportTask);
+                await Task.WhenAll(serverTask, exportTask, webUserTask);
             }
             catch (OperationCanceledException)
             {

@@ -230,6 +230,7 @@ namespace FenneMex.MapServer.Messages {
 
 	[JsonObject(MemberSerialization.OptIn)]
 	public class ToWebUser {
+		[JsonProperty]
 		public LoginResponse Login { get; set; }
 		[JsonProperty]
 		public Position VesselPosition { get; set; }

@@ -128,7 +128,7 @@ namespace FenneMex.MapServer
 				// prefixed with the raw UTC tick count, so a position received just after local
 				// midnight goes to the new day's file even if its timestamp is earlier.
 				File.AppendAllText(Path.Combine(this.MyWorkDirectory, FormattableString.Invariant($"{year:D4}{month:D2}{day:D2}.txt")),
-					FormattableString.Invariant($"{pos.TimestampNetUtc}:") + NMEA.NMEA.AppendChecksum(line) + "\r\n");
+					FormattableString.Invariant($"{pos.TimestampNetUtc}:") + line + "\r\n");
 			}
 			this._LastPositionDateTime = now;
 		}
