@@ -109,11 +109,23 @@ namespace Tests
                 var rocks = (JArray)await Receive(ws, "ListAllRocks");
                 Assert.Equal("u1", (string)rocks.Single()["Name"]);
                 Assert.Equal(27.001, (double)rocks[0]["Location"][0], 4);
+                await Send(ws, new { DeleteRock = new { Location = new[] { 27.001, 59.001 } } });
+                await Receive(ws, "DeleteRock");
+                await Send(ws, new { ConsoleLog = "page loaded" });
+                await Send(ws, new { ListAllRocks = true });
+                Assert.Empty(await Receive(ws, "ListAllRocks"));
+                Assert.EndsWith("page loaded", File.ReadAllText(Directory.GetFiles(Path.Combine(_Dir, "work", "WebUsers", "u1"), "*-log.txt").Single()).Trim());
 
                 var index = Path.Combine(_Dir, "source", "Harbour", "Geotag", "index.json");
                 await Send(ws, new { AddGeotag = new[] { 27.002, 59.002 } });
                 var geotag = (string)(await Receive(ws, "AddGeotag"))["Key"];
                 Assert.Contains(geotag, File.ReadAllText(index));
+                await Send(ws, new { ChangeGeotag = new { Key = geotag, Value = new { Description = "Wreck" } } });
+                Assert.Equal("Wreck", (string)(await Receive(ws, "ChangeGeotag"))["Value"]["Description"]);
+                await Send(ws, new { UploadImageToGeotag = new { Key = geotag, Value = new { Name = "p 1.jpg", Data = "AQID" } } });
+                Assert.Equal("p_1.jpg", (string)(await Receive(ws, "UploadImageToGeotag"))["Value"]);
+                Assert.True(File.Exists(Path.Combine(_Dir, "web", "Harbour", "Geotag", geotag, "p_1.jpg")));
+                Assert.Contains("Wreck", File.ReadAllText(index));
                 await Send(ws, new { DeleteGeotag = geotag });
                 Assert.Equal(geotag, (string)await Receive(ws, "DeleteGeotag"));
                 Assert.DoesNotContain(geotag, File.ReadAllText(index));
