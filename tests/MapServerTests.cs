@@ -126,6 +126,7 @@ namespace Tests
             var settings = JObject.Parse(File.ReadAllText(settingsPath));
             int port = FreePort();
             settings["VesselPort"] = port;
+            settings["WebUserPort"] = FreePort();
             settings["ExportIntervalSeconds"] = 1;
             File.WriteAllText(settingsPath, settings.ToString());
             var output = new StringBuilder();

@@ -53,7 +53,7 @@ namespace Tests
 
         async Task<ClientWebSocket> Connect()
         {
-            for (var deadline = DateTime.UtcNow.AddSeconds(30); !_Output.Any(l => l.Contains("Web user server: Started")); )
+            for (var deadline = DateTime.UtcNow.AddSeconds(30); !_Output.Any(l => l.Contains("Web user server: Listening")); )
             {
                 Assert.True(DateTime.UtcNow < deadline, "the map server did not start: " + string.Join("\n", _Output));
                 await Task.Delay(100);

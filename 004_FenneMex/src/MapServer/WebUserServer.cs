@@ -56,7 +56,7 @@ namespace FenneMex.MapServer
             Directory.CreateDirectory(WebUsersDirectory);
             var listener = new TcpListener(IPAddress.Any, portNumber);
             listener.Start();
-            VM.Log("Web user server", $"Started at port {portNumber}");
+            VM.Log("Web user server", $"Listening on port {portNumber}");
             var task_broadcast = BroadcastVesselMessages(cancellationToken);
             using (cancellationToken.Register(listener.Stop))
             {
