@@ -126,6 +126,7 @@ namespace Tests
             var settings = JObject.Parse(File.ReadAllText(settingsPath));
             int port = FreePort();
             settings["VesselPort"] = port;
+            settings["WebUserPort"] = FreePort();
             settings["ExportIntervalSeconds"] = 1;
             var source = Path.Combine(_Dir, "source", "Harbour");
             var map = Path.Combine(_Dir, "map", "DTM");
