@@ -383,6 +383,7 @@ namespace FenneMex.Internet {
                 // Throwing here hands control to RunAsync, which waits and then reconnects.
                 throw exceptionCaught;
             }
+            ServerConfiguration = serverSettings;
             if (!_StartupTcs.Task.IsCompleted) {
                 _StartupTcs.SetResult(RESPONSE_OK);
                 _UserStartupTcs?.SetResult(serverSettings);
