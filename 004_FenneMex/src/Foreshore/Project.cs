@@ -8,6 +8,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using Point = System.Drawing.Point;
+using FileInfo = System.IO.FileInfo;
 using Size = System.Drawing.Size;
 
 namespace FenneMex.Foreshore
@@ -194,9 +195,8 @@ namespace FenneMex.Foreshore
 			return Path.Combine(seabedDirectory, FormattableString.Invariant($"{prefix}{Math.Abs(tileOffset.X)}x{prefiy}{Math.Abs(tileOffset.Y)}.sbf"));
 		}
 		/// <summary>
-		/// The tiles are added to project.Tiles after construction, so TilesMatrix is never filled
-		/// from them here. Reading through the indexer returns UNKNOWN_DEPTH until the matrix is
-		/// rebuilt.
+		/// The tiles are added to project.Tiles after construction, so TilesMatrix is built again
+		/// once they are all read.
 		/// </summary>
 		public static Project Load(Action<string,string> log, string dirpath)
 		{
@@ -225,6 +225,7 @@ namespace FenneMex.Foreshore
 					project.Tiles.Add(tile) ;
 				}
 			}
+			(project.TilesMatrixOrigin, project.TilesMatrix) = CreateTilesMatrix(project.Tiles);
 			return project;
 		}
 		public void SaveAsDtm(Document dtm)

@@ -71,15 +71,15 @@ namespace FenneMex.MapServer
         }
 
         /// <summary>
-        /// Accepts a line whose checksum is valid either as a whole or counted from its first '$'.
-        /// This lets a prefixed line such as "ABC$GPGGA,...*hh" pass. A '$' at index 0 is already
-        /// covered by the first check.
+        /// Accepts a line whose checksum is valid either as a whole or counted from its last '$'.
+        /// This lets a prefixed line such as "ABC$GPGGA,...*hh" pass, and "$ABC$GPGGA,...*hh" as a
+        /// datagram gives it. A '$' at index 0 only is already covered by the first check.
         /// </summary>
         static bool IsChecksum2Ok(string s)
         {
             if (NMEA.NMEA.IsChecksumOk(s))
                 return true;
-            var i = s.IndexOf('$');
+            var i = s.LastIndexOf('$');
             if (i <= 0)
                 return false;
             return NMEA.NMEA.IsChecksumOk(s.Substring(i));
@@ -296,6 +296,8 @@ namespace FenneMex.MapServer
                 var nmea_queue = new BufferBlock<NmeaMessageReceived>();
                 var task_udp_processor = Task.Run(()=> UdpProcessor(listenPort, nmea_queue, cancellationToken));
                 Task<NmeaMessageReceived> task_receive = null;
+                // Without a special connection each sender gets its own, as a TCP client does.
+                var udp_connections = new System.Collections.Generic.Dictionary<EndPoint, VesselConnection>();
                 while (!cancellationToken.IsCancellationRequested)
                 {
                     // A pending receive is kept across iterations, so no queued message is lost
@@ -309,7 +311,10 @@ namespace FenneMex.MapServer
                         task_receive = null;
                         try
                         {
-                            this.OnLineReceived(this.SpecialConnection, msg.NmeaLine);
+                            var connection = this.SpecialConnection;
+                            if (connection == null && !udp_connections.TryGetValue(msg.RemoteEndPoint, out connection))
+                                udp_connections.Add(msg.RemoteEndPoint, connection = new VesselConnection());
+                            this.OnLineReceived(connection, msg.NmeaLine);
                         }
                         catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
                         {
