@@ -28,6 +28,16 @@ namespace MapServer
         public string PyPyDirectory { get; set; }
 
         /// <summary>
+        /// The front-end web server's upload script; when set, tiles and vessel logs go there
+        /// instead of MapDirectory, with FrontendUser and FrontendPassword as Basic authentication.
+        /// </summary>
+        public string FrontendUploadUrl { get; set; }
+
+        public string FrontendUser { get; set; }
+
+        public string FrontendPassword { get; set; }
+
+        /// <summary>
         /// Time between two scans of the projects for changed sources.
         /// </summary>
         [DefaultValue(60.0)]

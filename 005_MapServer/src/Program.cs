@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using FenneMex.Internet;
 using FenneMex.MapServer;
 
 namespace MapServer
@@ -55,6 +56,9 @@ namespace MapServer
         {
             var vm = new MapServerViewModel { MapDirectory = Path.GetFullPath(settings.MapDirectory), PyPyDirectory = settings.PyPyDirectory };
             vm.LocalUploader = new LocalFileUploader(vm.Log);
+            if (!string.IsNullOrEmpty(settings.FrontendUploadUrl))
+                vm.FrontendUploader = new WebServerUploader(settings.FrontendUploadUrl, vm.Log,
+                    settings.FrontendUser == null ? null : new BasicAuthenticationHeaderValue(settings.FrontendUser, settings.FrontendPassword));
             var uploaderTask = Task.Run(() => vm.LocalUploader.Run(CancellationToken.None));
 
             var projectsDirectory = Path.Combine(settings.WorkDirectory, PROJECTS_DIRECTORY);
@@ -96,6 +100,7 @@ namespace MapServer
             {
                 Store(vm);
                 vm.LocalUploader.Stop();
+                vm.FrontendUploader?.Dispose();
                 await uploaderTask;
                 vm.Log("MapServer", "Stopped");
             }

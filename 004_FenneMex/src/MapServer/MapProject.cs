@@ -453,7 +453,7 @@ namespace FenneMex.MapServer
 				}
 
 				Server?.LogProjectActivity (this, "Converting DXF-s to vector tiles", ProjectState.RUNNING);
-				String argv0 = Path.Combine (Path.GetDirectoryName (typeof (MapProject).Assembly.CodeBase), "tippecanoe.exe");
+				String argv0 = Path.Combine (Path.GetDirectoryName (new Uri (typeof (MapProject).Assembly.CodeBase).LocalPath), "tippecanoe.exe");
 				String tiles_dir = Path.Combine (tempdir, "tiles");
 				String geojson_filepaths_joined = String.Join (" ", geojson_filepaths);
 				String clip_clause = "";
