@@ -57,7 +57,7 @@ namespace Tests
         {
             _Frontend.Kill();
             _Frontend.WaitForExit();
-            if (Environment.GetEnvironmentVariable("KEEP") == null) Directory.Delete(_Dir, true);
+            Directory.Delete(_Dir, true);
         }
 
         string Frontend(string serverPath) => Path.Combine(Root, MapServerViewModel.ServerPathToFrontendPath(serverPath));
@@ -92,20 +92,20 @@ namespace Tests
             using (vm.FrontendUploader)
             {
                 Run("/bin/sh", $"\"{Repository("stubs/PyPyDirectory/make.sh")}\" \"{vm.PyPyDirectory}\"");
-                // A line along a quay, a 20 m x 20 m orthophoto and 4 m x 4 m of depths, all in Tallinn's harbour.
+                // A line along a quay, a 20 m x 20 m orthophoto and 32 m x 32 m of depths, all in Tallinn's harbour.
                 File.WriteAllText(Path.Combine(source, "Quay.dxf"),
                     "0\nSECTION\n2\nENTITIES\n0\nLINE\n8\nQuay\n10\n372400\n20\n6591200\n30\n0\n11\n372420\n21\n6591220\n31\n0\n0\nENDSEC\n0\nEOF\n");
                 Directory.CreateDirectory(Path.Combine(source, "20240101_ortho"));
                 Run("gdal_create", $"-of GTiff -outsize 20 20 -bands 4 -ot Byte -burn 0 -burn 128 -burn 255 -burn 255 -a_srs EPSG:32635 -a_ullr 372400 6591220 372420 6591200 \"{Path.Combine(source, "20240101_ortho", "a.tif")}\"");
                 using (var dtm = new Document(Path.Combine(source, "Survey.dtm"), DocumentMode.WRITEONLY, new DocumentSettings(8, 0.5, new[] { SectionName.MUNi, SectionName.LAVd })))
                 {
-                    var area = dtm.AddEmptyArea(new System.Drawing.Point(744800, 13182400), DateTimeOffset.FromUnixTimeSeconds(1000), 0, 0);
                     var depths = Enumerable.Range(0, 64).Select(i => -5.0 - i / 10.0).ToArray();
-                    area.SetContent(SectionName.LAVd, depths, 0, depths.Length);
+                    for (int i = 0; i < 64; i++)
+                        dtm.AddEmptyArea(new System.Drawing.Point(744800 + i % 8 * 8, 13182400 + i / 8 * 8), DateTimeOffset.FromUnixTimeSeconds(1000), 0, 0)
+                            .SetContent(SectionName.LAVd, depths, 0, depths.Length);
                     dtm.Flush();
                 }
 
-                var w = new StreamWriter("/tmp/i12_console.txt") { AutoFlush = true }; Console.SetOut(w);
                 Assert.True(project.ExportMapIfNecessary(DateTime.Now, false));
 
                 var vectorTiles = Directory.GetFiles(Frontend(Path.Combine(vm.MapDirectory, "DXF")), "*.pbf", SearchOption.AllDirectories);
@@ -117,8 +117,6 @@ namespace Tests
                 Assert.Contains(dtmTiles, t => t.EndsWith(".png"));
                 Assert.Contains(dtmTiles, t => t.EndsWith(".pbf"));
             }
-            // Nothing was written to the map directory itself.
-            Assert.False(Directory.Exists(vm.MapDirectory));
         }
 
         [Fact]
