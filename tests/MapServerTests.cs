@@ -188,8 +188,8 @@ namespace Tests
             {
                 Assert.True(server.WaitForExit(30000));
                 Assert.Equal(1, server.ExitCode);
-                Thread.Sleep(200);
-                Assert.Contains("Cannot read the settings file", output.ToString());
+                server.WaitForExit(); // waits for the redirected output to be read to its end
+                lock (output) Assert.Contains("Cannot read the settings file", output.ToString());
             }
         }
 
