@@ -278,6 +278,19 @@ namespace Tests
         }
 
         [Fact]
+        public void TaskWorkarea_CropsTheExportedDtm()
+        {
+            var (_, project, _) = LoadSample();
+            // The work area covers the western of two areas 5 km apart.
+            File.WriteAllText(Path.Combine(project.SourceDirectory, "Task_WORKAREA.cgp"), FormattableString.Invariant(
+                $"[Task]\r\nPoint(1)={X0 * 20},{Y0 * 20}\r\nPoint(2)={X0 * 20 + 320},{Y0 * 20}\r\nPoint(3)={X0 * 20 + 320},{Y0 * 20 + 320}\r\n"));
+            WriteDtm(Path.Combine(project.SourceDirectory, "Depth.dtm"), i => -10, (X0, Y0), (X0 + 256, Y0));
+            Assert.True(project.ExportMapIfNecessary(DateTime.Now, false));
+            var columns = Directory.GetDirectories(Path.Combine(_Dir, "map", "DTM", "17")).Select(d => int.Parse(Path.GetFileName(d))).ToList();
+            Assert.InRange(columns.Max() - columns.Min(), 0, 4);
+        }
+
+        [Fact]
         public void RockDetection_FindsRock_WritesRockFile_AndRefreshSnapsItBack()
         {
             var (_, project, _) = LoadSample();

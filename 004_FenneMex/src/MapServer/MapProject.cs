@@ -518,7 +518,7 @@ namespace FenneMex.MapServer
 		{
 			if (cropArea != null) {
 				if (!cropArea.Value.IsEmpty) {
-					doc.Crop (cropArea.Value);
+					doc = doc.Crop (cropArea.Value);
 				}
 			}
 			// An empty file is logged but still split. It yields no parts, so nothing is added.
