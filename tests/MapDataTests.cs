@@ -35,6 +35,8 @@ namespace Tests
                 var mapPath = Path.Combine(_Dir, "z" + zoom);
                 var tiles = DepthPoint.ToMapTiles(new Dictionary<string, List<DepthPoint>> { { "depth", points } }, zoom, "2026-12-14");
                 Assert.Equal(points.Count, tiles.Values.Sum(DepthPoint.CountPoints));
+                // The first point lies in the tile that TileSystem (and so the PNG tiles) gives it.
+                Assert.Contains(TileSystem.PixelToTile(TileSystem.MetersToPixel(points[0].Point, zoom)), tiles.Keys);
                 foreach (var kv in tiles)
                 {
                     var path = MVT.TileFilePath(mapPath, zoom, kv.Key);

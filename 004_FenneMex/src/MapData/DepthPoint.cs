@@ -102,8 +102,7 @@ namespace FenneMex.MapData
                             }
                         }
                         // extentとタイルサイズの違いで、どうしても隙間が生じる
-                        // 高さ256は左下原点で、mvtデータは左上原点なので注意
-                        var pxy = TileSystem.PixelToMeters(new Point(m0.X + x * extentRatio, m0.Y - 256 + y * extentRatio), zoom);
+                        var pxy = TileSystem.PixelToMeters(new Point(m0.X + x * extentRatio, m0.Y + y * extentRatio), zoom);
                         // Source is not read back, so reloaded points always have a null Source.
                         a.Add(Create(pxy, depth, null));
                     }

@@ -218,12 +218,10 @@ namespace FenneMex.MapData
             // https://docs.microsoft.com/en-us/bingmaps/articles/bing-maps-tile-system
             // タイル座標、タイル内座標
             var m = TileSystem.MetersToPixel(meters, zoom);
-            // The + 256 and the Y terms below suggest pixel Y grows upward here, the inverse of
-            // Load's m0.Y - 256.
-            var tileXY = new System.Drawing.Point((int)(m.X / 256.0), (int)((m.Y + 256) / 256.0));
+            var tileXY = new System.Drawing.Point((int)(m.X / 256.0), (int)(m.Y / 256.0));
             // Scales to the 4096 grid. Example: pixel X 300 falls in tile 1 at local 16 * 44 =
             // 704. The rounding can produce 4096 at a tile edge.
-            var localXY = new System.Drawing.Point((int)Math.Round(16 * (m.X - 256 * tileXY.X)), (int)Math.Round(16 * (m.Y - 256 * tileXY.Y + 256)));
+            var localXY = new System.Drawing.Point((int)Math.Round(16 * (m.X - 256 * tileXY.X)), (int)Math.Round(16 * (m.Y - 256 * tileXY.Y)));
             return (tileXY, localXY);
         }
 
@@ -233,7 +231,7 @@ namespace FenneMex.MapData
             // https://docs.microsoft.com/en-us/bingmaps/articles/bing-maps-tile-system
             // タイル座標、タイル内座標
             var m = TileSystem.MetersToPixel(meters, zoom);
-            return new System.Drawing.Point((int)(m.X / 256.0), (int)((m.Y + 256) / 256.0));
+            return new System.Drawing.Point((int)(m.X / 256.0), (int)(m.Y / 256.0));
         }
 
         /// <summary>メートルのRect範囲に含まれるMVT標準タイルを取得する</summary>
