@@ -60,6 +60,8 @@ namespace Tests
                 Assert.Equal((8, 1, 0.0), doc.Settings.CoordinateToGridAndIndex(4.75));
                 Assert.Equal(-20 + 17, doc.GetDepthAt(new WPoint(4.75, 1.25)));
                 Assert.True(double.IsNaN(doc.GetDepthAt(new WPoint(40, 1))));
+                // West of every area: the cell lies in the area at grid -8, not in the one at 0.
+                Assert.True(double.IsNaN(doc.GetDepthAt(new WPoint(-0.3, 1.25))));
             }
 
             var dtm = FenneMex.Dtm.Document.Load(path);

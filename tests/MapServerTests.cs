@@ -142,7 +142,11 @@ namespace Tests
                     WaitFor(() => Count(output, "Harbour: SUCCESS") == 1 && Count(output, "Started at port") == 1, 60, log);
                     Assert.True(File.Exists(Path.Combine(_Dir, "web", "Harbour", "Task_ALL.geojson")));
                     Assert.Equal(1, Count(output, "East.zip/East.dtm"));
-                    int pngCount = Directory.GetFiles(map, "*.png", SearchOption.AllDirectories).Length;
+                    var pngs = Directory.GetFiles(map, "*.png", SearchOption.AllDirectories);
+                    int pngCount = pngs.Length;
+                    // A tile holds the PNG alone: it ends with its IEND chunk.
+                    var png = File.ReadAllBytes(pngs[0]);
+                    Assert.Equal("IEND", Encoding.ASCII.GetString(png, png.Length - 8, 4));
 
                     using (var tcp = new TcpClient("127.0.0.1", port))
                     using (var udp = new UdpClient())

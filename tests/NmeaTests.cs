@@ -53,6 +53,8 @@ namespace Tests
             var gga = GGA.Parse(line);
             Assert.Equal(-59.25, gga.Latitude, 9);
             Assert.Equal(24.5, gga.Longitude, 9);
+            // Minutes that round to 60 carry into the degrees.
+            Assert.Contains(",5900,N,02500,E,", GGA.LineOf(DateTime.UtcNow, new Point(24.999999999, 58.9999999999)));
 
             var hdt = HDT.LineOf(123.45);
             Assert.True(NMEA.IsChecksumOk(hdt));

@@ -227,9 +227,8 @@ namespace FenneMex.DtmEx
             // offset -0.3.
             var gridCx = (coordinate / Grid) - 0.5;  // Point.X.. of the first cell in the grid
             int gridC = (int)Math.Round(gridCx);
-            // Integer division truncates toward zero, so negative cells map toward area 0, not to
-            // the area below.
-            int grid = (gridC / AreaSize) * AreaSize;
+            // Negative cells map to the area below them.
+            int grid = (int)Math.Floor((double)gridC / AreaSize) * AreaSize;
             int index = gridC - grid;
             return (grid, index, (gridCx - gridC) * Grid);
         }

@@ -1068,13 +1068,10 @@ namespace FenneMex.MapServer
 								using (MemoryStream ms = new MemoryStream ()) {
 									dtm_image.Save (ms, System.Drawing.Imaging.ImageFormat.Png);
 
-									// Avoid ToArray() as it allocates a new byte array every time, instead
-									// truncate the array in ms down to PNG size in Position bytes.
-									// Then the byte array can be reused to avoid excessive garbage.
+									// ToArray() gives the PNG's bytes alone: GetBuffer()'s array is
+									// longer than the PNG, and its spare bytes would be written too.
 									long pngSize = ms.Position;
-									ms.Seek (0, SeekOrigin.Begin);
-									ms.SetLength (pngSize);
-									byte[] pngBytes = ms.GetBuffer ();
+									byte[] pngBytes = ms.ToArray ();
 
 									Boolean fileExists = false;
 									var localFile = Path.Combine (MyWorkDirectory, unix_filepath);
@@ -1084,9 +1081,6 @@ namespace FenneMex.MapServer
 										// unless the export is forced.
 										if (!isForced && File.Exists (localFile)) {
 											byte[] fileBytes = File.ReadAllBytes (localFile);
-											// GetBuffer may be longer than the PNG, so lengths are
-											// compared against pngSize and only pngSize bytes are
-											// uploaded.
 											if (fileBytes.Length == pngSize) {
 												Boolean equal = true;
 												for (int k = 0; k < fileBytes.Length; ++k) {
@@ -1486,7 +1480,7 @@ namespace FenneMex.MapServer
 					// Band 4 is marked as alpha so that transparent areas stay transparent after
 					// tiling.
 					for (int i = 0; i < geotiffInfo.Files.Count; ++i) {
-						RunPython (tempdir, "gdal_edit.py", $"-colorinterp_4 alpha \"{geotiffInfo.Files[i]}\"");
+						RunPython (tempdir, "gdal_edit.py", $"-colorinterp_4 alpha \"{Path.GetFullPath (geotiffInfo.Files[i])}\"");
 					}
 
 					Server?.LogProjectActivity (this, "Merging all GeoTiffs", ProjectState.RUNNING);

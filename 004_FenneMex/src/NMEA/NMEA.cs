@@ -143,16 +143,16 @@ namespace FenneMex.NMEA
 
             // Minutes are formatted from the fraction after degrees, e.g. 45.35783 gives
             // "4521.4698".
-            var latdeg = (int)lat;
-            lat -= latdeg;
-            lat *= 60.0;
+            // Minutes are rounded to five decimals before the degrees are taken, so that minutes
+            // which round to 60 carry into the degrees.
+            lat = Math.Round(lat * 60.0, 5);
+            var latdeg = (int)(lat / 60);
+            lat -= latdeg * 60;
 
-            var londeg = (int)lon;
-            lon -= londeg;
-            lon *= 60.0;
+            lon = Math.Round(lon * 60.0, 5);
+            var londeg = (int)(lon / 60);
+            lon -= londeg * 60;
 
-            // Rounding to five minute decimals can yield "60" minutes rather than carrying into
-            // degrees.
             return FormattableString.Invariant( $"{latdeg:00}{lat:00.#####},{latch},{londeg:000}{lon:00.#####},{lonch}" );
         }
 
