@@ -25,13 +25,19 @@ namespace Tests
         public const string Password = "secret";
         public readonly string Root = Path.Combine(Path.GetTempPath(), "FenvaBexTests" + Guid.NewGuid().ToString("N"));
         public readonly int Port;
-        private readonly Process _Process;
+        private Process _Process;
 
         public FtpServerFixture()
         {
             Directory.CreateDirectory(Root);
+            Port = Start(0);
+        }
+
+        // Port 0 takes an ephemeral port; the port in use is returned.
+        public int Start(int port)
+        {
             var started = new TaskCompletionSource<int>();
-            _Process = new Process { StartInfo = new ProcessStartInfo("/usr/bin/python3", $"-m pyftpdlib -i 127.0.0.1 -p 0 -w -d \"{Root}\" -u {User} -P {Password}") { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true } };
+            _Process = new Process { StartInfo = new ProcessStartInfo("/usr/bin/python3", $"-m pyftpdlib -i 127.0.0.1 -p {port} -w -d \"{Root}\" -u {User} -P {Password}") { UseShellExecute = false, RedirectStandardError = true, RedirectStandardOutput = true } };
             _Process.ErrorDataReceived += (s, e) =>
             {
                 var m = Regex.Match(e.Data ?? "", @"starting FTP server on 127\.0\.0\.1:(\d+)");
@@ -41,7 +47,14 @@ namespace Tests
             _Process.BeginErrorReadLine();
             _Process.BeginOutputReadLine();
             if (!started.Task.Wait(TimeSpan.FromSeconds(30))) { Dispose(); throw new Exception("pyftpdlib did not start"); }
-            Port = started.Task.Result;
+            return started.Task.Result;
+        }
+
+        public void Stop()
+        {
+            if (!_Process.HasExited) { _Process.Kill(); }
+            _Process.WaitForExit();
+            _Process.Dispose();
         }
 
         public string Make(string relativePath, byte[] content, DateTime lastWriteUtc)
@@ -55,9 +68,7 @@ namespace Tests
 
         public void Dispose()
         {
-            if (!_Process.HasExited) { _Process.Kill(); }
-            _Process.WaitForExit();
-            _Process.Dispose();
+            Stop();
             Directory.Delete(Root, true);
         }
     }
@@ -135,6 +146,22 @@ namespace Tests
                 File.WriteAllBytes(Path.Combine(_Local, "resumed.bin"), resumed.Take(resumed.Length / 2).ToArray());
                 Assert.Equal(resumed.Length, await fep.DownloadFileAsync(client, _Local, "Inbox", "resumed.bin", resumed.Length, null, CancellationToken.None));
                 Assert.Equal(resumed, File.ReadAllBytes(Path.Combine(_Local, "resumed.bin")));
+
+                // The server stopped mid-transfer and started again a second later: the download
+                // resumes from the bytes on disk and ends complete.
+                var big = Bytes(30000000, 6);
+                _Server.Make(_Sub + "/Inbox/big.bin", big, Stamp);
+                Task restarted = null;
+                Assert.Equal(big.Length, await fep.DownloadFileAsync(client, _Local, "Inbox", "big.bin", big.Length, p =>
+                {
+                    if (restarted == null && p.TransferredBytes > 3000000)
+                    {
+                        _Server.Stop();
+                        restarted = Task.Delay(1000).ContinueWith(t => _Server.Start(_Server.Port));
+                    }
+                }, new CancellationTokenSource(TimeSpan.FromSeconds(60)).Token));
+                await restarted;
+                Assert.True(big.SequenceEqual(File.ReadAllBytes(Path.Combine(_Local, "big.bin"))));
 
                 File.WriteAllBytes(Path.Combine(_Local, "gone.bin"), new byte[5]);
                 Assert.Equal(-1, await fep.DownloadFileAsync(client, _Local, "Inbox", "gone.bin", 10, null, CancellationToken.None));

@@ -144,6 +144,10 @@ namespace FenvaBex
             try
             {
                 var result = await _FtpClient.DownloadAsync(outStream, remotePath, restartPosition, progress, token);
+                // FluentFTP 33 answers an IOException on a dropped connection with false as well;
+                // false is kept for a missing file only.
+                if (!result && await _FtpClient.FileExistsAsync(remotePath, token))
+                    throw new IOException(remotePath + ": download interrupted");
                 _SetIsOnline(true);
                 return result;
             }

@@ -182,11 +182,10 @@ namespace FenvaBex
 		public async Task<long> DownloadFileAsync(BelvoniaFtpClient mfc, string localDirectory, string remoteDirectory, string filename, long expectedLength, Action<FluentFTP.FtpProgress> progress, CancellationToken cancellationToken)
 		{
 			long so_far = 0;
+			var connect_timeout = mfc.ConnectTimeout;
 
 			do
 			{
-				var connect_timeout = mfc.ConnectTimeout;
-
 				bool remote_file_deleted = false;
 				var local_filepath = Path.Combine(localDirectory, filename);
 				var local_fileinfo = File.Exists(local_filepath) ? new System.IO.FileInfo(local_filepath) : null;
@@ -197,6 +196,7 @@ namespace FenvaBex
 				so_far = local_fileinfo == null ? 0 : local_fileinfo.Length;
 				try
 				{
+					await ReconnectIfNeeded(mfc, connect_timeout, cancellationToken);
 					using (var fout = new FileStream(local_filepath, so_far > 0 ? FileMode.Append : FileMode.Create))
 					{
 						try
@@ -253,7 +253,11 @@ namespace FenvaBex
 				// Loops until at least expectedLength bytes are on disk. A remote file that is
 				// shorter than expectedLength but still exists would keep this retrying.
 				if (so_far < expectedLength)
+				{
+					// The connection of a failed pass is dropped, so the next pass reconnects.
+					await mfc.AssignAsync(null, cancellationToken);
 					await Task.Delay(connect_timeout, cancellationToken);
+				}
 			}
 			while (so_far < expectedLength);
 
