@@ -27,7 +27,7 @@ namespace Tests
         readonly ConcurrentQueue<string> _Log = new ConcurrentQueue<string>();
         string Root => Path.Combine(_Dir, "frontend");
 
-        static string Repository(string relativePath)
+        internal static string Repository(string relativePath)
         {
             var dir = AppDomain.CurrentDomain.BaseDirectory;
             while (!Directory.Exists(Path.Combine(dir, "stubs")))

@@ -181,6 +181,43 @@ namespace Tests
         }
 
         [Fact]
+        public void Server_StopsAtTheEndOfInput_WhileTheFrontendRefusesThePassword()
+        {
+            var settingsPath = Path.Combine(_Dir, "settings.json");
+            var settings = JObject.Parse(File.ReadAllText(settingsPath));
+            settings["VesselPort"] = FreePort();
+            settings["WebUserPort"] = FreePort();
+            WriteZippedDtm(Path.Combine(_Dir, "source", "Harbour", "East.zip"), i => -20, (X0 + 256, Y0));
+            var output = new StringBuilder();
+            using (var frontend = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"\"{MapServerExportTests.Repository("stubs/FrontendUpload/upload.py")}\" --root \"{Path.Combine(_Dir, "frontend")}\" --user ship --password secret")
+                { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                settings["FrontendUploadUrl"] = $"http://127.0.0.1:{frontend.StandardOutput.ReadLine().Split(' ')[1]}/upload.php";
+                settings["FrontendUser"] = "ship";
+                settings["FrontendPassword"] = "wrong";
+                File.WriteAllText(settingsPath, settings.ToString());
+                using (var server = StartServer(settingsPath, output))
+                {
+                    try
+                    {
+                        Func<string> log = () => { lock (output) return output.ToString(); };
+                        WaitFor(() => Count(output, "Flushing the") > 0 && Count(output, "web server disconnected") > 0, 60, log);
+                        server.StandardInput.Close();
+                        Assert.True(server.WaitForExit(15000), log());
+                        Assert.Equal(0, server.ExitCode);
+                        server.WaitForExit(); // waits for the redirected output to be read to its end
+                        Assert.Equal(1, Count(output, "MapServer: Stopped"));
+                    }
+                    finally
+                    {
+                        if (!server.HasExited) server.Kill();
+                        frontend.Kill();
+                    }
+                }
+            }
+        }
+
+        [Fact]
         public void WrongSettingsPath_GivesClearError()
         {
             var output = new StringBuilder();

@@ -93,7 +93,8 @@ namespace MapServer
             var exportTask = Task.Run(() => ExportLoop(vm, TimeSpan.FromSeconds(settings.ExportIntervalSeconds), cancellationToken));
             try
             {
-                await Task.WhenAll(serverTask, exportTask, webUserTask);
+                // An export blocked on a front end that refuses the uploads is not waited for past cancellation.
+                await Task.WhenAll(serverTask, Task.WhenAny(exportTask, Task.Delay(Timeout.Infinite, cancellationToken)).Unwrap(), webUserTask);
             }
             catch (OperationCanceledException)
             {
