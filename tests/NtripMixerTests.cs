@@ -14,8 +14,9 @@ namespace Tests
 {
     /// <summary>
     /// The caster is rtklib's str2str (ntripc output, -b 1 relays what clients send back to its
-    /// input); its input is Source, a loopback listener of the test. The GNSS receiver is a socat
-    /// pty whose other side connects to Gnss, another loopback listener.
+    /// input; -s 0 keeps its input connected however long Source is silent, since Source accepts
+    /// one connection only); its input is Source, a loopback listener of the test. The GNSS
+    /// receiver is a socat pty whose other side connects to Gnss, another loopback listener.
     /// </summary>
     public class NtripMixerFixture : IDisposable
     {
@@ -60,7 +61,7 @@ namespace Tests
         public NtripMixerFixture()
         {
             System.IO.Directory.CreateDirectory(Directory);
-            _Caster = Run("str2str", $"-in tcpcli://127.0.0.1:{Source.Port} -out ntripc://user:pass@:{CasterPort}/MOUNT -b 1");
+            _Caster = Run("str2str", $"-in tcpcli://127.0.0.1:{Source.Port} -out ntripc://user:pass@:{CasterPort}/MOUNT -b 1 -s 0");
             _Socat = Run("socat", $"pty,raw,echo=0,link={PtyPath} tcp:127.0.0.1:{Gnss.Port}");
             Assert.True(Source.Client.Wait(20000) && Gnss.Client.Wait(20000));
             NtripMixerTests.WaitFor(() => { try { using (new TcpClient("127.0.0.1", CasterPort)) return true; } catch (SocketException) { return false; } });
