@@ -238,8 +238,9 @@ namespace Tests
                 Assert.InRange(offset.Value.TotalSeconds, -1, 3);
                 Assert.Equal(offset.Value, fep.UtcOffset);
             }
+            // Local clock an hour ahead of the server's: the server's time is an hour behind local UTC.
             fep.UtcOffset = TimeSpan.FromHours(1);
-            Assert.InRange((fep.DateTimeNowUtc() - DateTime.UtcNow).TotalMinutes, 59.9, 60.1);
+            Assert.InRange((fep.DateTimeNowUtc() - DateTime.UtcNow).TotalMinutes, -60.1, -59.9);
         }
 
         [Fact]

@@ -613,8 +613,8 @@ namespace FenvaBex
 		public DateTime DateTimeNowUtc()
 		{
 			var t = DateTime.Now;
-			// This is local UTC shifted by the stored offset.
-			return t.ToUniversalTime().Add(UtcOffset);
+			// This is local UTC less the stored offset (local minus server), i.e. the server's clock.
+			return t.ToUniversalTime().Subtract(UtcOffset);
 		}
 	}
 }
