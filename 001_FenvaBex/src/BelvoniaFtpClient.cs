@@ -50,14 +50,17 @@ namespace FenvaBex
             if (previousClient != null)
             {
                 // Failures while closing the old connection are swallowed so a dead previous link
-                // cannot abort the handover.
+                // cannot abort the handover; the old client is disposed either way.
                 try
                 {
                     await previousClient.DisconnectAsync(cancellationToken);
-                    previousClient.Dispose();
                 }
                 catch (Exception)
                 {
+                }
+                finally
+                {
+                    previousClient.Dispose();
                 }
             }
         }
