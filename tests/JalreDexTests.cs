@@ -222,5 +222,18 @@ namespace Tests
             }
             finally { Directory.Delete(dir, true); }
         }
+
+        [Fact]
+        public void NewAndLoadedConfigurationsHoldTheDeclaredPeriods()
+        {
+            // The window's fallback for an unreadable .ini, and a first run with no .ini.
+            var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".ini");
+            foreach (var config in new[] { new JalreDexConfiguration(), FenneMex.Json.U.LoadFileOrDefault<JalreDexConfiguration>(path) })
+            {
+                config.FixIfNeeded(null);
+                Assert.Equal((JalreDexConfiguration.DEFAULT_CHECK_PERIOD_SEC, JalreDexConfiguration.DEFAULT_DOWNLOAD_LAST_INTERVAL_HOURS, JalreDexConfiguration.DEFAULT_LOG_UPLOAD_PERIOD_MINUTES),
+                    (config.RemoteCheckPeriodSec, config.AutoDownloadLastIntervalHours, config.LogUploadPeriodMinutes));
+            }
+        }
     }
 }

@@ -42,7 +42,7 @@ namespace JalreDex
 
 		public const int DEFAULT_CHECK_PERIOD_SEC = 600;
 
-		private int _RemoteCheckPeriodSec = default;
+		private int _RemoteCheckPeriodSec = DEFAULT_CHECK_PERIOD_SEC;
 
 		private string _LocalDirectory = "";
 
@@ -85,7 +85,7 @@ namespace JalreDex
 
 		public const double DEFAULT_DOWNLOAD_LAST_INTERVAL_HOURS = 1.0;
 
-		private double _AutoDownloadLastIntervalHours;
+		private double _AutoDownloadLastIntervalHours = DEFAULT_DOWNLOAD_LAST_INTERVAL_HOURS;
 
 		private bool _EnableTugSpecialLast = default;
 
@@ -200,6 +200,7 @@ namespace JalreDex
 			}
 		}
 
+		[DefaultValue(DEFAULT_LOG_UPLOAD_PERIOD_MINUTES)]
 		public double LogUploadPeriodMinutes
 		{
 			get
