@@ -35,8 +35,9 @@ namespace NtripMixer
             NtripMixerConfiguration config = null;
             try
             {
-                // Any failure here, such as a missing file on first run or invalid JSON, leaves
-                // config null and falls back to defaults below.
+                // A missing file on first run leaves config null and falls back to defaults below;
+                // any other failure, such as invalid JSON, goes to the global handler before anything
+                // is bound, so the timer and the close do not overwrite the file with defaults.
                 config = JsonConvert.DeserializeObject<NtripMixerConfiguration>(
                     File.ReadAllText(App.ConfigurationFileName),
                     new JsonSerializerSettings
@@ -45,7 +46,7 @@ namespace NtripMixer
                         DefaultValueHandling = DefaultValueHandling.Populate
                     });
             }
-            catch (Exception)
+            catch (Exception ex) when (ex is FileNotFoundException || ex is DirectoryNotFoundException)
             {
             }
 
