@@ -332,6 +332,27 @@ namespace Tests
         }
 
         [Fact]
+        public void ProjectExporter_ScansOfAnUnchangedSourceCompareEqual()
+        {
+            var (vm, project, _) = LoadSample();
+            var source = project.SourceDirectory;
+            WriteZippedDtm(Path.Combine(source, "History_BOAT1", "ZIP", "BOAT1_2024_01_01__00_00.zip"), i => -10, (X0, Y0));
+            Directory.CreateDirectory(Path.Combine(source, "20240101_ortho"));
+            File.WriteAllText(Path.Combine(source, "20240101_ortho", "a.tif"), "");
+            Func<ProjectExporter> scan = () => ProjectExporter.ScanDirectory(vm, (prefix, message) => { }, source, false, new Dictionary<string, MapProject.ZipInfo>());
+            var first = scan();
+            Assert.True(first.IsEqualTo(scan()));
+            // A newer history zip, or a newer GeoTIFF folder, is a change.
+            WriteZippedDtm(Path.Combine(source, "History_BOAT1", "ZIP", "BOAT1_2024_01_01__00_01.zip"), i => -11, (X0, Y0));
+            Assert.False(first.IsEqualTo(scan()));
+            first = scan();
+            Directory.CreateDirectory(Path.Combine(source, "20240102_ortho"));
+            File.WriteAllText(Path.Combine(source, "20240102_ortho", "a.tif"), "");
+            Directory.SetLastWriteTime(Path.Combine(source, "20240102_ortho"), DateTime.Now.AddMinutes(1));
+            Assert.False(first.IsEqualTo(scan()));
+        }
+
+        [Fact]
         public void RockDetection_FindsRock_WritesRockFile_AndRefreshSnapsItBack()
         {
             var (_, project, _) = LoadSample();

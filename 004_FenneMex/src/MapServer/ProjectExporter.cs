@@ -369,8 +369,8 @@ namespace FenneMex.MapServer
 		}
 
 		/// <summary>
-		/// Collections go through FileInfo.IsEqualTo, while single files, ZipLastFile and
-		/// GeoTiffDirectory use the != operator.
+		/// Collections, ZipLastFile included, go through FileInfo.IsEqualTo, single files through
+		/// the != operator and GeoTiffDirectory through its Equals.
 		/// </summary>
 		public bool IsEqualTo(ProjectExporter projectExporter)
 		{
@@ -380,10 +380,10 @@ namespace FenneMex.MapServer
 			if (!FenneMex.U.FileInfo.IsEqualTo(DtmFiles, projectExporter.DtmFiles)) return false;
 			if (!FenneMex.U.FileInfo.IsEqualTo(CgpFiles, projectExporter.CgpFiles)) return false;
 			if (ColFile != projectExporter.ColFile) return false;
-			if (ZipLastFile != projectExporter.ZipLastFile) return false;
+			if (!FenneMex.U.FileInfo.IsEqualTo(ZipLastFile, projectExporter.ZipLastFile)) return false;
 
 			if (TaskWorkarea != projectExporter.TaskWorkarea) return false;
-			if (GeoTiffDirectory != projectExporter.GeoTiffDirectory) return false;
+			if (!Equals(GeoTiffDirectory, projectExporter.GeoTiffDirectory)) return false;
 
 			return true;
 		}
