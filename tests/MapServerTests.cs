@@ -370,6 +370,15 @@ namespace Tests
             read.Z = 0;
             settings.RefreshRocks(new List<RockFile> { read }, project.SourceDirectory);
             Assert.Equal(-8, read.Z);
+
+            // A rock 3 m from the west edge lands in the preview's first pixel column, 4 m a pixel.
+            WriteDtm(Path.Combine(project.SourceDirectory, "Edge.dtm"), 32, 0.5, i => Math.Abs(i % 32 - 6) <= 2 && Math.Abs(i / 32 - 16) <= 2 ? -8 : -10, (0, 0));
+            using (var bitmap = new System.Drawing.Bitmap(4, 4))
+            {
+                var edge = RockDetection.DetectRocks(FenneMex.Dtm.Document.AutoLoad(Path.Combine(project.SourceDirectory, "Edge.dtm")), settings.MinimumDiameter, settings.MinimumHeight, bitmap, 8, new List<List<System.Windows.Point>>());
+                Assert.Equal(-8.0, edge.Single().Z);
+                Assert.Equal(System.Drawing.Color.Black.ToArgb(), bitmap.GetPixel(0, 1).ToArgb());
+            }
         }
     }
 }

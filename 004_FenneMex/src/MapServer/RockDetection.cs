@@ -330,6 +330,10 @@ namespace FenneMex.MapServer
         {
             // Opaque black, used to mark each rock with a plus shape on the preview bitmap.
             var black = System.Drawing.Color.FromArgb(unchecked((int)0xFF000000));
+            void Mark(int x, int y)
+            {
+                if (x >= 0 && y >= 0 && x < bitmap.Width && y < bitmap.Height) bitmap.SetPixel(x, y, black);
+            }
             Matrix dtmMatrix = new Matrix(dtm);
             int ylen = dtmMatrix.GetLength(0);
             // Uses no exclude polygons and stamps the rocks with the current time.
@@ -341,14 +345,14 @@ namespace FenneMex.MapServer
                 {
                     // Bitmap rows run top-down while matrix rows are flipped, and each bitmap
                     // pixel covers bitmapFactor cells. The plus shape writes one pixel either
-                    // side, so a rock on the bitmap edge makes SetPixel throw.
+                    // side, and Mark leaves out those past the bitmap edge.
                     int y = (ylen - indices.Y - 1) / bitmapFactor;
                     int x = indices.X / bitmapFactor;
-                    bitmap.SetPixel(x, y, black);
-                    bitmap.SetPixel(x - 1, y, black);
-                    bitmap.SetPixel(x + 1, y, black);
-                    bitmap.SetPixel(x, y - 1, black);
-                    bitmap.SetPixel(x, y + 1, black);
+                    Mark(x, y);
+                    Mark(x - 1, y);
+                    Mark(x + 1, y);
+                    Mark(x, y - 1);
+                    Mark(x, y + 1);
                 }
             }
             return rockFiles;
