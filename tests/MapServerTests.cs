@@ -310,7 +310,9 @@ namespace Tests
             var output = Path.Combine(_Dir, "out");
             Directory.CreateDirectory(output);
             project.ExportVesselTrack("BOAT1", output);
-            Assert.Contains("WORK BEGIN DEPTH", File.ReadAllText(Path.Combine(output, "VesselTrack_BOAT1.txt")));
+            // The first point, logged at 08:00 UTC, is reported in local time.
+            var begin = new DateTime(2024, 1, 1, 8, 0, 0, DateTimeKind.Utc).ToLocalTime();
+            Assert.Contains(FormattableString.Invariant($"{begin:yyyy-MM-dd HH:mm} 372401.2 6591205.8 WORK BEGIN DEPTH"), File.ReadAllText(Path.Combine(output, "VesselTrack_BOAT1.txt")));
             project.ExportVesselTrackAsDxf("BOAT1", output, 1);
             Assert.NotEmpty(Directory.GetFiles(output, "BOAT1__2024_01_01__2024_01_01*.dxf"));
 

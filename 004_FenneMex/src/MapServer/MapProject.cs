@@ -466,7 +466,9 @@ namespace FenneMex.MapServer
 				// Tippecanoe writes uncompressed z/x/y directories up to zoom 20. These are
 				// clipped to the work area when one is set.
 				String argv = $"-e {tiles_dir.Replace('\\', '/')} {clip_clause} --coalesce-smallest-as-needed --detect-shared-borders --extend-zooms-if-still-dropping --no-tile-compression -z{MAX_LEVEL_OF_DETAIL}  {geojson_filepaths_joined}";
-				Process.Start (argv0, argv).WaitForExit ();
+				using (Process process = Process.Start (argv0, argv)) {
+					process.WaitForExit ();
+				}
 
 				CopyXyzTilesOver (exporter, cs, tiles_dir, BASE_VECTORMAP_DIRECTORY, FILE_EXTENSION_VECTORTILE, nameof (ToVectorMap), stats);
 			} finally {
@@ -973,8 +975,9 @@ namespace FenneMex.MapServer
 				dtm_ex = null;
 				tiles_written_x2y.Clear ();
 
-				// Up to three tiles render at once. tile_count, dtm_ex and the png tracker are
-				// shared without a lock, while tiles_written_x2y is updated only inside its lock.
+				// Up to three tiles render at once. dtm_ex is shared without a lock, tile_count is
+				// counted with Interlocked, the png tracker locks itself and tiles_written_x2y is
+				// updated only inside its lock.
 				Parallel.ForEach (
 					dtm_tile_yx_range,
 					new ParallelOptions {
@@ -1062,8 +1065,8 @@ namespace FenneMex.MapServer
 								Directory.CreateDirectory (Path.Combine (my_map_directory, unix_directory));
 								Directory.CreateDirectory (Path.Combine (MyWorkDirectory, unix_directory));
 								if (isOk) {
-									tile_count++;
-									Server?.LogProjectActivity (this, $"Write {tile_count}: {unix_filepath}", ProjectState.RUNNING);
+									int written = Interlocked.Increment (ref tile_count);
+									Server?.LogProjectActivity (this, $"Write {written}: {unix_filepath}", ProjectState.RUNNING);
 								}
 								using (MemoryStream ms = new MemoryStream ()) {
 									dtm_image.Save (ms, System.Drawing.Imaging.ImageFormat.Png);
@@ -1780,9 +1783,6 @@ namespace FenneMex.MapServer
 		static string PrefixOf (VesselTrackPoint pt)
 		{
 			var timestamp = pt.TimestampUtc;
-			// The timestamp is shifted one hour before conversion to local time, so every report
-			// line carries that offset.
-			timestamp = timestamp.AddHours (1);
 			DateTime ltime = timestamp.ToLocalTime ();
 			String prefix = Invariant ($"{ltime.Year:d4}-{ltime.Month:d2}-{ltime.Day:d2} {ltime.Hour:d2}:{ltime.Minute:d2} {pt.Location.X:F1} {pt.Location.Y:F1}");
 			return prefix;
