@@ -310,7 +310,9 @@ namespace Tests
             var output = Path.Combine(_Dir, "out");
             Directory.CreateDirectory(output);
             project.ExportVesselTrack("BOAT1", output);
-            Assert.Contains("WORK BEGIN DEPTH", File.ReadAllText(Path.Combine(output, "VesselTrack_BOAT1.txt")));
+            // The first point, logged at 08:00 UTC, is reported in local time.
+            var begin = new DateTime(2024, 1, 1, 8, 0, 0, DateTimeKind.Utc).ToLocalTime();
+            Assert.Contains(FormattableString.Invariant($"{begin:yyyy-MM-dd HH:mm} 372401.2 6591205.8 WORK BEGIN DEPTH"), File.ReadAllText(Path.Combine(output, "VesselTrack_BOAT1.txt")));
             project.ExportVesselTrackAsDxf("BOAT1", output, 1);
             Assert.NotEmpty(Directory.GetFiles(output, "BOAT1__2024_01_01__2024_01_01*.dxf"));
 
@@ -332,6 +334,27 @@ namespace Tests
         }
 
         [Fact]
+        public void ProjectExporter_ScansOfAnUnchangedSourceCompareEqual()
+        {
+            var (vm, project, _) = LoadSample();
+            var source = project.SourceDirectory;
+            WriteZippedDtm(Path.Combine(source, "History_BOAT1", "ZIP", "BOAT1_2024_01_01__00_00.zip"), i => -10, (X0, Y0));
+            Directory.CreateDirectory(Path.Combine(source, "20240101_ortho"));
+            File.WriteAllText(Path.Combine(source, "20240101_ortho", "a.tif"), "");
+            Func<ProjectExporter> scan = () => ProjectExporter.ScanDirectory(vm, (prefix, message) => { }, source, false, new Dictionary<string, MapProject.ZipInfo>());
+            var first = scan();
+            Assert.True(first.IsEqualTo(scan()));
+            // A newer history zip, or a newer GeoTIFF folder, is a change.
+            WriteZippedDtm(Path.Combine(source, "History_BOAT1", "ZIP", "BOAT1_2024_01_01__00_01.zip"), i => -11, (X0, Y0));
+            Assert.False(first.IsEqualTo(scan()));
+            first = scan();
+            Directory.CreateDirectory(Path.Combine(source, "20240102_ortho"));
+            File.WriteAllText(Path.Combine(source, "20240102_ortho", "a.tif"), "");
+            Directory.SetLastWriteTime(Path.Combine(source, "20240102_ortho"), DateTime.Now.AddMinutes(1));
+            Assert.False(first.IsEqualTo(scan()));
+        }
+
+        [Fact]
         public void RockDetection_FindsRock_WritesRockFile_AndRefreshSnapsItBack()
         {
             var (_, project, _) = LoadSample();
@@ -349,6 +372,15 @@ namespace Tests
             read.Z = 0;
             settings.RefreshRocks(new List<RockFile> { read }, project.SourceDirectory);
             Assert.Equal(-8, read.Z);
+
+            // A rock 3 m from the west edge lands in the preview's first pixel column, 4 m a pixel.
+            WriteDtm(Path.Combine(project.SourceDirectory, "Edge.dtm"), 32, 0.5, i => Math.Abs(i % 32 - 6) <= 2 && Math.Abs(i / 32 - 16) <= 2 ? -8 : -10, (0, 0));
+            using (var bitmap = new System.Drawing.Bitmap(4, 4))
+            {
+                var edge = RockDetection.DetectRocks(FenneMex.Dtm.Document.AutoLoad(Path.Combine(project.SourceDirectory, "Edge.dtm")), settings.MinimumDiameter, settings.MinimumHeight, bitmap, 8, new List<List<System.Windows.Point>>());
+                Assert.Equal(-8.0, edge.Single().Z);
+                Assert.Equal(System.Drawing.Color.Black.ToArgb(), bitmap.GetPixel(0, 1).ToArgb());
+            }
         }
     }
 }
