@@ -144,6 +144,13 @@ namespace Tests
             doc.Merge(other);
             Assert.Equal(-50, doc.Areas[1].VAL[0]);
             Assert.Equal(-1 - 16 - 0.01, doc.Areas[1].VAL[1], 9);
+            // An added area without VDSd leaves it out of the stored file, which DtmEx reads back.
+            var noSdv = Document.Load(WriteDtm(Tmp("nosdv.dtm"), 0.5, 16, Depth, (48, 0)));
+            noSdv.Areas[0].SDV = null;
+            doc.Merge(noSdv);
+            doc.Store(Tmp("merged.dtm"));
+            using (var ex = new FenneMex.DtmEx.Document(Tmp("merged.dtm"), FenneMex.DtmEx.DocumentMode.READONLY))
+                Assert.Equal(Depth(48, 0, 1), ex.GetDepthAt(new Point(24.75, 0.25)));
 
             // Coarsening keeps the shallowest of the 2 x 2 cells that fall into one new cell.
             var coarse = Document.Load(TwoAreas("c.dtm")).Rescale(1.0, 16);
@@ -157,6 +164,20 @@ namespace Tests
             var fine = coarse.Rescale(0.5, 16);
             Assert.Equal(2, fine.Areas.Count);
             Assert.Equal(-1.0, fine.Areas[0].VAL[17], 9);
+            // A coarser document without NUM and SDV merges into a finer one.
+            coarse.Areas[0].NUM = null;
+            coarse.Areas[0].SDV = null;
+            var merged = Document.Load(TwoAreas("f.dtm"));
+            merged.Merge(coarse);
+            Assert.Equal(-1.0, merged.Areas[0].VAL[17], 9);
+            // Another area width keeps the cells where the document's width puts them.
+            var wide = Document.Load(TwoAreas("w.dtm")).Rescale(1.0, 32);
+            wide.Store(Tmp("wide.dtm"));
+            Assert.Equal(coarse.ExportDepthMatrix(), Document.Load(Tmp("wide.dtm")).ExportDepthMatrix());
+            // An area west of the origin goes into the coarse area below zero.
+            var westCoarse = Document.Load(WriteDtm(Tmp("west.dtm"), 0.5, 16, Depth, (-16, 0), (0, 0))).Rescale(1.0, 16);
+            Assert.Equal(new[] { -16, 0 }, westCoarse.Areas.Select(a => a.Xgrid));
+            Assert.Equal(Depth(-16, 0, 0), westCoarse.Areas[0].VAL[8], 9);
             Assert.Throws<ApplicationException>(() => coarse.Rescale(0.3, 16));
         }
 

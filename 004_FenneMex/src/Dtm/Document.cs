@@ -241,9 +241,12 @@ namespace FenneMex.Dtm
 				writer.WriteAsciiZ(FileMagic);
 
 				// I don't like this code very much, but it doesn't happen very often.
-				UpdateAreaInfos(Areas, _Settings);
+				// The offsets follow the elements written, which after a Merge can be fewer than the
+				// settings list.
+				var sections = SectionsFromAreas();
+				UpdateAreaInfos(Areas, new DocumentSettings(AreaWidth, Grid, sections[0].ChildByName(SECTIONNAME_sdib).SectionNames.Select(s => (SectionName)UInt32OfString4(s)).ToArray()));
 
-				foreach (var section in SectionsFromAreas())
+				foreach (var section in sections)
 				{
 					writer.WriteSection(section);
 				}
@@ -610,13 +613,16 @@ namespace FenneMex.Dtm
 					var grid_x1 = (old_area.Xgrid / old_areaWidth);
 					// Old areas that fall into the same coarse block share one key, so several old
 					// areas feed a single new area.
-					var new_key = new System.Drawing.Point(old_areaWidth * (grid_x1 / new_grid_ratio), old_areaWidth * (grid_y1 / new_grid_ratio));
-					var new_y0_minus_old_y0 = old_areaWidth * (grid_y1 % new_grid_ratio);
-					var new_x0_minus_old_x0 = old_areaWidth * (grid_x1 % new_grid_ratio);
+					// Areas below zero fall into the block below them.
+					var new_key = new System.Drawing.Point(old_areaWidth * (int)Math.Floor((double)grid_x1 / new_grid_ratio), old_areaWidth * (int)Math.Floor((double)grid_y1 / new_grid_ratio));
+					var new_y0_minus_old_y0 = old_area.Ygrid - new_key.Y * new_grid_ratio;
+					var new_x0_minus_old_x0 = old_area.Xgrid - new_key.X * new_grid_ratio;
 					Area new_area;
 					if (!new_areas.TryGetValue(new_key, out new_area))
 					{
-						new_area = new Area(new_key, old_area.Info.TimestampUnix, newAreaWidth, newGrid);
+						// New areas keep this document's area width, as the keys above and the
+						// refining below do.
+						new_area = new Area(new_key, old_area.Info.TimestampUnix, old_areaWidth, newGrid);
 						new_areas.Add(new_key, new_area);
 					}
 					var old_point = 0;
@@ -636,7 +642,7 @@ namespace FenneMex.Dtm
 							{
 								var c_halved = (new_x0_minus_old_x0 + c) / new_grid_ratio;
 
-								var new_index = r_halved * newAreaWidth + c_halved;
+								var new_index = r_halved * old_areaWidth + c_halved;
 
 								var new_v = new_area.VAL[new_index];
 								if (double.IsNaN(new_v))
@@ -717,8 +723,10 @@ namespace FenneMex.Dtm
 												a.Info.TimestampUnix, old_areaWidth, newGrid);
 										}
 										new_area.VAL[n] = v;
-										new_area.SDV[n] = a.SDV[i_old];
-										new_area.NUM[n] = a.NUM[i_old];
+										if (a.SDV != null)
+											new_area.SDV[n] = a.SDV[i_old];
+										if (a.NUM != null)
+											new_area.NUM[n] = a.NUM[i_old];
 									}
 									n++;
 								}
@@ -968,7 +976,7 @@ namespace FenneMex.Dtm
 				break;
 			}
 			if (bitmap == null)
-				throw argumentException;
+				throw argumentException ?? new ArgumentException(Invariant($"DTM bounds {rc.Width} x {rc.Height} are too small for a bitmap."));
 			var BOX_HEIGHT = rc1.Height;
 			var BOX_WIDTH = rc1.Width;
 			bool invert = (options & ExportOption.FLIP_Y) != 0;
