@@ -162,7 +162,7 @@ namespace FenneMex.Dtm
                     for (int i = 0; i < SpecialInfos.Count; i++)
                     {
                         AreaInfo ai = SpecialInfos[i];
-                        tw.WriteLine(FormattableString.Invariant($"{tabs}{i}: {{x:{ai.Ygrid} y:{ai.Xgrid} a:{ai.Area - last} u1:0x{ai.Unknown1:X} ts:0x{ai.TimestampUnix} u3:0x{ai.Unknown3:X} z-max:{ai.ZMin} z-min:{ai.ZMax}}}"));
+                        tw.WriteLine(FormattableString.Invariant($"{tabs}{i}: {{x:{ai.Xgrid} y:{ai.Ygrid} a:{ai.Area - last} u1:0x{ai.Unknown1:X} ts:0x{ai.TimestampUnix:X} u3:0x{ai.Unknown3:X} z-max:{ai.ZMax} z-min:{ai.ZMin}}}"));
                         last = ai.Area;
                     }
                     break;
@@ -421,7 +421,7 @@ namespace FenneMex.Dtm
                 {
                     Type = TypeSection.SECTION_NAMES,
                     Name = name,
-                    Length = values.Sum(s => s.Length),
+                    Length = values.Count * NAME_LENGTH,
                 },
                 SectionNames = values
             };

@@ -83,6 +83,11 @@ namespace FenneMex.Dtm
                     }
                 }
             }
+            if (infoSection == null)
+            {
+                _File.Dispose();
+                throw new ApplicationException($"No settings section (rtta) in the DTM file {filename}");
+            }
             Grid = infoSection.ChildByName("zisc").Floats[0];
             AreaSize = infoSection.ChildByName("zisa").Int32s[0];
 

@@ -88,7 +88,7 @@ namespace FenneMex.Dtm
             switch (header.Type)
             {
                 case TypeSection.CONTAINER:
-                    if (r.IsLoaded == false)
+                    if (shouldLoad)
                     {
                         r.Children = new List<Section>();
 

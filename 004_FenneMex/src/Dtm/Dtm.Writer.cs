@@ -30,7 +30,7 @@ namespace FenneMex.Dtm
 
             for (int i = s.Length; i < n; i++)
                 buffer[i] = 0;
-            _stream.Write(buffer, 0, k);
+            _stream.Write(buffer, 0, n);
         }
 
         public void WriteUInt32(UInt32 x)
