@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using FenneMex.Dtm;
 using FenneMex.DtmEx;
 using FenneMex.Foreshore;
@@ -33,6 +34,7 @@ namespace Tests
                 {
                     bytes[5 * i] = (byte)t.Depth;
                     bytes[5 * i + 1] = (byte)(t.Depth >> 8);
+                    bytes[5 * i + 2] = 9;
                 }
                 File.WriteAllBytes(Project.GetTileFilePath(Path.Combine(dir, "SeabedData"), t.Offset), bytes);
             }
@@ -57,6 +59,8 @@ namespace Tests
                 Assert.Equal(-12.34, doc.GetDepthAt(new WPoint(2005, 1005)), 9);
                 Assert.Equal(-5.0, doc.GetDepthAt(new WPoint(2030, 1020)), 9);
                 Assert.True(double.IsNaN(doc.GetDepthAt(new WPoint(2060, 1005))));
+                // Each area's range lies between the two tile depths.
+                Assert.All(doc.Areas, a => Assert.True(a.ZMin >= -12.35 && a.ZMax <= -4.99, a.ZMin + " " + a.ZMax));
                 Assert.Equal(6, Project.ApplyPatch(null, patched, doc, (f, e) => throw e));
             }
             Project back = Project.Load(null, patched);
@@ -77,6 +81,8 @@ namespace Tests
             // Far outside the matrix: it grows.
             project[10, 10000] = -9;
             project.Flush();
+            // The loaded tile keeps its other pixel bytes; a new tile gets zeros, not the loaded tile's.
+            Assert.Equal(new byte[] { 9, 0 }, new[] { new Point(0, 0), new Point(25, 0) }.Select(o => File.ReadAllBytes(Project.GetTileFilePath(Path.Combine(dir, "SeabedData"), o))[2]));
             project = Project.Load(null, dir);
             Assert.Equal(4, project.Tiles.Count);
             Assert.Equal(new Rectangle(-25, -25, 1025, 25), project.GetOffsetBounds());
@@ -110,8 +116,9 @@ namespace Tests
             tile[3, 4] = Tile.MetersToDepth(double.NaN);
             using (Bitmap bmp = tile.ToDrawingBitmap(ColorTable.CreateDefault()))
             {
-                Assert.Equal(0, bmp.GetPixel(3, 4).A);
-                Assert.Equal(ColorTable.CreateDefault().ColorOfZ(-12.34).ToArgb(), bmp.GetPixel(4, 3).ToArgb());
+                // Row 3, column 4 is pixel (4, 3).
+                Assert.Equal(0, bmp.GetPixel(4, 3).A);
+                Assert.Equal(ColorTable.CreateDefault().ColorOfZ(-12.34).ToArgb(), bmp.GetPixel(3, 4).ToArgb());
             }
             Assert.Equal(new short[] { 32767, -32768, -123 }, new[] { Tile.MetersToDepth(400), Tile.MetersToDepth(-400), Tile.MetersToDepth(-1.234) });
 

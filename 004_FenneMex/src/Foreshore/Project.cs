@@ -313,9 +313,9 @@ namespace FenneMex.Foreshore
 			for(int iArea=0; iArea<sortedList.Count; iArea++)
 			{
 				AreaBuffer area = sortedList[iArea];
-				// Depth[0] can be NaN. The NaN checks below replace it with the first known value.
-				double aMin = area.Depth[0];
-				double aMax = area.Depth[0];
+				// Min and max start as NaN. The NaN checks below replace them with the first known mean.
+				double aMin = double.NaN;
+				double aMax = double.NaN;
 				for (int index = 0; index < area.Depth.Length; index++)
 				{
 					double was = area.Depth[index];
@@ -558,13 +558,17 @@ namespace FenneMex.Foreshore
 					}
 					using (FileStream stream = File.Open(GetTileFilePath(Settings.SeabedPath, tile.Offset), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read | FileShare.Write | FileShare.Delete))
 					{
-						// If the file is shorter than a full tile, the buffer keeps bytes 3 to 5
-						// from an earlier tile or zeros.
+						// If the file is shorter than a full tile, bytes 3 to 5 of each pixel are
+						// zeros, not those of an earlier tile.
 						if (stream.Length >= buffer.Length)
 						{
 							// Initialize bytes of each pixel with the current file values to preseve settings of unchanged bytes.
 							stream.Read(buffer, 0, buffer.Length);
 							stream.Seek(0, SeekOrigin.Begin);
+						}
+						else
+						{
+							Array.Clear(buffer, 0, buffer.Length);
 						}
 						// Overwrite first two bytes of each pixel
 						short[] depths = tile.Depth;

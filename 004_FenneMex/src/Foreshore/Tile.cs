@@ -112,8 +112,7 @@ namespace FenneMex.Foreshore
         }
 
         /// <summary>
-        /// Depth is stored with x as the row and y as the column, the transpose of the y*WIDTH+x
-        /// order ToDrawingBitmap uses.
+        /// Depth is stored row by row, y*WIDTH+x, the order ToDrawingBitmap uses.
         /// </summary>
         public Int16 this[Int32 y, Int32 x]
         {
@@ -123,7 +122,7 @@ namespace FenneMex.Foreshore
                     throw new ArgumentOutOfRangeException(nameof(y), y, Invariant($"Argument {nameof(y)} value {y} is out of the range [0 ... {WIDTH})"));
                 if (x < 0 || x >= WIDTH)
                     throw new ArgumentOutOfRangeException(nameof(x), x, Invariant($"Argument {nameof(x)} value {x} is out of the range [0 ... {WIDTH})"));
-                return Depth[x * WIDTH + y];
+                return Depth[y * WIDTH + x];
             }
             set
             {
@@ -131,7 +130,7 @@ namespace FenneMex.Foreshore
                     throw new ArgumentOutOfRangeException(nameof(y), y, Invariant($"Argument {nameof(y)} value {y} is out of the range [0 ... {WIDTH})"));
                 if (x < 0 || x >= WIDTH)
                     throw new ArgumentOutOfRangeException(nameof(x), x, Invariant($"Argument {nameof(x)} value {x} is out of the range [0 ... {WIDTH})"));
-                Int32 i = x * WIDTH + y;
+                Int32 i = y * WIDTH + x;
                 // Writing the value already held leaves IsDirty unchanged, so only real edits mark
                 // the tile.
                 if (Depth[i] == value)
@@ -149,7 +148,7 @@ namespace FenneMex.Foreshore
                 for (Int32 y = 0; y < WIDTH; ++y)
                     for (Int32 x = 0; x < WIDTH; ++x)
                     {
-                        // Reads row-major as y*WIDTH+x, unlike the indexer; pixel (x, y) takes
+                        // Reads row-major as y*WIDTH+x, like the indexer; pixel (x, y) takes
                         // Depth[y*250+x].
                         Int32 i = y * WIDTH + x;
                         Int16 w = Depth[i];
