@@ -28,6 +28,16 @@ namespace Tests
         }
 
         [Fact]
+        public void EachNameLeadsBackToItsTransformAndUtmToLatLonInverts()
+        {
+            foreach (var name in new[] { "EST97", "BGS2005", "LKS94", "EPSG:3785" })
+                Assert.Same(TransformFactory.Create(name), TransformFactory.Create(TransformFactory.Create(name).Name));
+            var back = UTM.UTMToLatLon(TransformFactory.Create("UTM35V").GpsToLocal(new Point(24.75, 59.44)), 35);
+            Assert.Equal(24.75, back.X, 3);
+            Assert.Equal(59.44, back.Y, 3);
+        }
+
+        [Fact]
         public void UnknownSystemsAreRefused()
         {
             Assert.Throws<ApplicationException>(() => TransformFactory.Create("WGS72"));

@@ -20,7 +20,7 @@ namespace FenneMex.GeoTransform
 
         #region ITransform
 
-        public string Name { get { return EST97.MapServerName; } }
+        public string Name { get { return "LKS94"; } }
 
         public Ellipsoid Ellipsoid { get { return Ellipsoid.Grs1980; } }
 

@@ -267,8 +267,8 @@ namespace FenneMex.GeoTransform
             var a10 = (((2 * Math.Pow(n, 2))) - ((1 * Math.Pow(n, 3))));
             var a11 = ((3 * Math.Pow(n, 3)));
 
-            var xi = (Northing / 100.0 - B) / (UTMScaleFactor * rectToSphrMeters);
-            var eta = (Easting / 100.0 - FE) / (UTMScaleFactor * rectToSphrMeters);
+            var xi = (Northing - B) / (UTMScaleFactor * rectToSphrMeters);
+            var eta = (Easting - FE) / (UTMScaleFactor * rectToSphrMeters);
 
             var xip = xi - (h1 * Math.Sin(2 * xi) * Math.Cosh(2 * eta) + h2 * Math.Sin(4 * xi) * Math.Cosh(4 * eta) + h3 * Math.Sin(6 * xi) * Math.Cosh(6 * eta) + h4 * Math.Sin(8 * xi) * Math.Cosh(8 * eta) + h5 * Math.Sin(10 * xi) * Math.Cosh(10 * eta) + h6 * Math.Sin(12 * xi) * Math.Cosh(12 * eta) + h7 * Math.Sin(14 * xi) * Math.Cosh(14 * eta) + h8 * Math.Sin(16 * xi) * Math.Cosh(16 * eta) + h9 * Math.Sin(18 * xi) * Math.Cosh(18 * eta) + h10 * Math.Sin(20 * xi) * Math.Cosh(20 * eta));
             var etap = eta - (h1 * Math.Cos(2 * xi) * Math.Sinh(2 * eta) + h2 * Math.Cos(4 * xi) * Math.Sinh(4 * eta) + h3 * Math.Cos(6 * xi) * Math.Sinh(6 * eta));

@@ -27,7 +27,7 @@ namespace FenneMex.GeoTransform
 
         #region ITransform Members
 
-        public string Name => "EST97";
+        public string Name => "WebMercator";
 
         public Ellipsoid Ellipsoid => Ellipsoid.Wgs84;
 
