@@ -139,11 +139,11 @@ namespace Tests
             var image = groups[0].Descendants(ns + "image").Single();
             Assert.StartsWith("data:image/png;base64,", (string)image.Attribute(XName.Get("href", "http://www.w3.org/1999/xlink")));
             Assert.Equal("4.00", (string)image.Attribute("width"));
-            // Lines and polylines get a group each for layer Walls: red, lineweight 50, no fill.
+            // Lines and polylines get a group each for layer Walls: red, lineweight 50 (0.50 mm), no fill.
             foreach (var g in groups.Skip(1).Take(2))
             {
                 Assert.Equal("#FF0000", (string)g.Attribute("stroke"));
-                Assert.Equal("50.0", (string)g.Attribute("stroke-width"));
+                Assert.Equal("0.50", (string)g.Attribute("stroke-width"));
                 Assert.Equal("none", (string)g.Attribute("fill"));
             }
             var line = groups[1].Element(ns + "path");

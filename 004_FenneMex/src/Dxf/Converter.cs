@@ -71,9 +71,9 @@ namespace FenneMex.Dxf
                 i <= 0)
                 return false;
 
-            // The lineweight integer is written unscaled, so 25 becomes "25.0".
-            Double v = 1.0 * i;
-            element.AddAttribute("stroke-width", v.ToString("F1", CultureInfo.InvariantCulture));
+            // The lineweight is in hundredths of a millimetre, so 25 becomes "0.25".
+            Double v = 0.01 * i;
+            element.AddAttribute("stroke-width", v.ToString("F2", CultureInfo.InvariantCulture));
             return true;
         }
 
@@ -441,13 +441,15 @@ namespace FenneMex.Dxf
                 else if (File.Exists(image_file))
                 {
                     Log("Image", "Reading " + image_file);
-                    var oldimg = System.Drawing.Image.FromFile(image_file);
-                    // Flips the raster vertically to suit the y-up DXF coordinates.
-                    oldimg.RotateFlip(RotateFlipType.Rotate180FlipX);
-                    var imgdata = (Bitmap)oldimg;
+                    using (var oldimg = System.Drawing.Image.FromFile(image_file))
+                    {
+                        // Flips the raster vertically to suit the y-up DXF coordinates.
+                        oldimg.RotateFlip(RotateFlipType.Rotate180FlipX);
+                        var imgdata = (Bitmap)oldimg;
 
-                    svg.CreateGroup()
-                    .CreateImage(img.ToRect(), imgdata, System.Drawing.Imaging.ImageFormat.Png);
+                        svg.CreateGroup()
+                        .CreateImage(img.ToRect(), imgdata, System.Drawing.Imaging.ImageFormat.Png);
+                    }
                 }
                 else
                     Log("Image", "File not found: " + img.Definition.File);
