@@ -78,6 +78,9 @@ namespace Tests
             Assert.Equal(2, gwc.number_elements);
             // Last beam's last sample sits right before the checksum.
             Assert.Equal(20, BitConverter.ToInt16(rf2._Buffer, rf2._Offset + (int)rf2.size - 6));
+
+            // A record over 600000 bytes is refused with nulls.
+            Assert.Null(formatter.AddSideScanData(SonarTime.fromUtc(Time), 8, new[] { new short[100000] }, 0).rf);
         }
 
         [Fact]

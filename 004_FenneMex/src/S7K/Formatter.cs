@@ -79,8 +79,8 @@ namespace FenneMex.S7K
             var actualDataSize = RecordFrame.SIZE + dataSize + 4; // Databytes + Checksum
 
             var sizeCheckMark = NetworkFrame.SIZE + actualDataSize;
-            // On refusal all three values are null or zero; the Add methods below would then fail
-            // on nf.Buffer.
+            // On refusal all three values are null or zero; the Add methods below then return
+            // nulls too, as AddRecordFrame does.
             if (sizeCheckMark > 600000)
             {
                 return (null, null, 0);
@@ -148,6 +148,7 @@ namespace FenneMex.S7K
         public (NetworkFrame nf, RecordFrame rf, SonarSettings ss) AddSonarSettings(SonarTime timeStamp, uint pingNumber, double pingPeriodSeconds, double sampleRate, double range_m, double power_dB, double gain_dB, double soundVelocityMS, double pulseWidthS)
         {
             var (nf, rf, dataOffset) = AddRecord(timeStamp, enumerator: 0, SonarSettings.RECORD_TYPE, SonarSettings.SIZE);
+            if (nf == null) return (null, null, null);
             var d = new SonarSettings(nf.Buffer, dataOffset);
             d.sonar_serial_number = this.sonar_serial_number;
             d.ping_number = pingNumber;
@@ -208,6 +209,7 @@ namespace FenneMex.S7K
             
             // nuber_detection_points ==3*data_results.Count
             var (nf, rf, dataOffset) = AddRecord(timeStamp, enumerator: 0, RawDetectionData.RECORD_TYPE, 99 + (int)data_field_size * 3 * data_results.Count);
+            if (nf == null) return (null, null, null);
             var d = new RawDetectionData(nf.Buffer, dataOffset)
             {
                 sonar_serial_number = sonar_serial_number, // has to be the same as othwer messages!
@@ -274,6 +276,7 @@ namespace FenneMex.S7K
             int totalSampleSize = 3 * (int)samples_per_side * reordSampleSize;
             int dataSize = SideScanData.SIZE + totalSampleSize;
             var (nf, rf, dataOffset) = AddRecord(timeStamp, enumerator: 0, SideScanData.RECORD_TYPE, dataSize);
+            if (nf == null) return (null, null, null);
             var d = new SideScanData(nf.Buffer, dataOffset);
             d.sonar_serial_number = sonar_serial_number;
             d.ping_number = ping_number;
@@ -326,6 +329,7 @@ namespace FenneMex.S7K
             // Header, then all descriptors together, then each beam's two-byte samples in order.
             var dataSize = GenericWaterColumnData.HEADER_SIZE + number_elements * (GenericWaterColumnData.Descriptor.SIZE + totalSamples * 2);
             var (nf, rf, dataOffset) = AddRecord(timeStamp, enumerator: 0, GenericWaterColumnData.RECORD_TYPE, dataSize);
+            if (nf == null) return (null, null, null);
             var d = new GenericWaterColumnData(nf.Buffer, dataOffset);
             unsafe
             {
