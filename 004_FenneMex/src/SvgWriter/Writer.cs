@@ -72,14 +72,14 @@ namespace FenneMex.SvgWriter
                 }
                 Write(0, this);
                 _OutputStream.Flush();
-                if ((_Options & Options.TAKE_STREAM_OWNERSHIP) != 0)
-                    _OutputStream.Dispose();
             }
             finally
             {
                 // Set even if writing throws, so a second Dispose never writes a partial document
-                // again.
+                // again; an owned stream is disposed either way.
                 _IsDisposed = true;
+                if ((_Options & Options.TAKE_STREAM_OWNERSHIP) != 0)
+                    _OutputStream.Dispose();
             }
             GC.SuppressFinalize(this);
         }

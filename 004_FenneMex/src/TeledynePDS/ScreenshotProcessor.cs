@@ -50,7 +50,7 @@ namespace FenneMex.TeledynePDS
             // color.
             int max_y = ScanVertical(bitmap, pix, start_x, y, 1);
             int min_y = ScanVertical(bitmap, pix, start_x, y, -1);
-            int length = max_y - min_y;
+            int length = max_y - min_y + 1;
             if (length < TRIANGLE_MIN_LENGTH || length > TRIANGLE_MAX_LENGTH) return null;
 
             int max_y0 = max_y;

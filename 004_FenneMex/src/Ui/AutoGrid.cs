@@ -70,10 +70,11 @@ namespace FenneMex.Ui
                     if (rowSpan != null)
                     {
                         int rs = (int)rowSpan;
-                        // Only cells below the first row of the span are reserved; column spans
-                        // are handled by the advance below.
+                        // Cells below the first row of the span are reserved across the column
+                        // span; the first row is handled by the advance below.
                         for (int i = 1; i < rs; ++i)
-                            occupied.Add(new KeyValuePair<int, int>(row + i, col));
+                            for (int j = 0; j < Grid.GetColumnSpan(c); ++j)
+                                occupied.Add(new KeyValuePair<int, int>(row + i, col + j));
                     }
 
                     // proceed to next position
@@ -81,9 +82,9 @@ namespace FenneMex.Ui
                     _IncrementPosition(ref row, ref col, colSpan == null || (int)colSpan <= 0 ? 1 : (int)colSpan);
                 }
                 // After placement a partly filled last row counts as used; a filled row leaves row
-                // pointing at an empty next row.
+                // pointing at a next row, which counts only when a row span reaches it.
                 maxCol = Columns - 1;
-                maxRow = row;
+                maxRow = col == 0 && row > 0 && !occupied.Any(o => o.Key == row) ? row - 1 : row;
             }
 
             // add col defs
