@@ -30,6 +30,10 @@ namespace Tests
             Assert.Equal(54.7, vtg.TrackDeg);
             Assert.Null(vtg.TrackMagneticDeg);
             Assert.Equal(5.5, vtg.SpeedKnots);
+            // A GPS unit that is not moving leaves the track empty.
+            vtg = VTG.Parse("$GPVTG,,T,,M,0.0,N,0.0,K,A*23");
+            Assert.Null(vtg.TrackDeg);
+            Assert.Equal(0.0, vtg.SpeedKnots);
 
             var hdt = HDT.Parse("$ECHDT,45.3,T*23");
             Assert.Equal(45.3, hdt.Heading);
@@ -58,7 +62,7 @@ namespace Tests
 
             var hdt = HDT.LineOf(123.45);
             Assert.True(NMEA.IsChecksumOk(hdt));
-            Assert.Equal(HeadingType.Magnetic, HDT.Parse(hdt).Type);
+            Assert.Equal(HeadingType.True, HDT.Parse(hdt).Type);
 
             var builder = new Builder();
             builder.Start();
@@ -101,6 +105,23 @@ namespace Tests
                     }
                 }
                 Assert.Equal(new[] { "$GPHDT,1.0,T*00", "$GPHDT,2.0,T*00", "$GPHDT,3.0,T*00" }, received.Result);
+            }
+            // A datagram is kept while the next one arrives.
+            using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20)))
+            using (var lines = UdpReceiver.ReceiveNmeaStream(port, null, cts.Token).GetEnumerator())
+            using (var sender = new UdpClient())
+            {
+                Action<string> send = text => sender.Send(Encoding.ASCII.GetBytes(text), text.Length, new IPEndPoint(IPAddress.Loopback, port));
+                var first = Task.Run(() => lines.MoveNext());
+                // Repeated until the receiver has bound its socket.
+                while (!first.Wait(300))
+                    send("$GPHDT,1.0,T*00\r\n$GPHDT,2.0,T*00\r\n");
+                // The consumer pauses after the first line while the next datagram arrives.
+                send("$GPHDT,8.0,T*00\r\n$GPHDT,9.0,T*00\r\n");
+                Thread.Sleep(300);
+                Assert.Equal("$GPHDT,1.0,T*00", lines.Current);
+                Assert.True(lines.MoveNext());
+                Assert.Equal("$GPHDT,2.0,T*00", lines.Current);
             }
         }
     }

@@ -48,9 +48,9 @@ namespace FenneMex.NMEA
 
         public static string LineOf(double headingDeg)
         {
-            // Writes the heading with one decimal and type "M", so a line built here parses back
-            // as Magnetic, not True.
-            return NMEA.AppendChecksum(FormattableString.Invariant($"$EC{SENTENCE},{headingDeg:F1},M"));
+            // Writes the heading with one decimal and type "T", so a line built here parses back
+            // as True.
+            return NMEA.AppendChecksum(FormattableString.Invariant($"$EC{SENTENCE},{headingDeg:F1},T"));
         }
 
         private HDT(string[] fields)

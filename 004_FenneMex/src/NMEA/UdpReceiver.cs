@@ -37,7 +37,7 @@ namespace FenneMex.NMEA
                     {
                         // Binding failure retries every 60 seconds until success; cancellation
                         // during the wait throws.
-                        udpClient.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.ReuseAddress, true);
+                        udpClient.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
                         udpClient.Bind(localEP);
                         break;
                     }
@@ -57,11 +57,12 @@ namespace FenneMex.NMEA
                     var task_index = Task.WhenAny(task_cancel, task_receive).ConfigureAwait(false).GetAwaiter().GetResult();
                     if (task_index == task_cancel) { break; }
                     var ret = task_receive.Result;
+                    var received = buffer;
                     ep = new IPEndPoint(IPAddress.Any, 0);
-                    // The next receive is started before this datagram is processed; the shared
-                    // buffer may be overwritten while yield suspends, which is safe only while the
-                    // consumer's pause leaves the old contents unread.
-                    task_receive = udpClient.ReceiveFromAsync(as_buffer, SocketFlags.None, ep);
+                    // The next receive is started before this datagram is processed, into a new
+                    // buffer, so a datagram arriving while yield suspends cannot overwrite this one.
+                    buffer = new byte[buffer_size];
+                    task_receive = udpClient.ReceiveFromAsync(new ArraySegment<byte>(buffer), SocketFlags.None, ep);
                     if (ret.ReceivedBytes > 0)
                     {
                         // https://gpsd.gitlab.io/gpsd/NMEA.html#_general_structure
@@ -84,7 +85,7 @@ namespace FenneMex.NMEA
 
                         for (int i = 0; i < ret.ReceivedBytes; i++)
                         {
-                            var by = buffer[i];
+                            var by = received[i];
                             // CR, LF or '$' ends the current sentence; '$' also starts the next
                             // one.
                             if (by == 0x0D || by == 0x0A || by == 0x24)

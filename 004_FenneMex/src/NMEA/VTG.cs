@@ -36,9 +36,9 @@ namespace FenneMex.NMEA
 
         private VTG(string[] fields)
         {
-            // Unlike the other two fields, track uses the non-Try parser, so an empty or bad track
-            // field is not turned into null here.
-            TrackDeg = U.InvariantCultureUtils.ParseFloat(fields[1]);
+            // Like the other two fields, an empty or bad track field (a GPS unit not moving) is
+            // turned into null here.
+            TrackDeg = U.InvariantCultureUtils.TryParseFloat(fields[1]);
             // Fields 3 and 5 are read as magnetic track and speed in knots; fields 2, 4 and beyond
             // are skipped.
             TrackMagneticDeg = U.InvariantCultureUtils.TryParseFloat(fields[3]);
