@@ -270,6 +270,44 @@ namespace Tests
             var line = messages[4].VesselLogLine.Line.Split(',');
             Assert.Equal(new[] { "59.44", "24.75", "", "5.5", "", "Dredging", "", "123.4" }, line.Skip(1));
             Assert.Equal(4, File.ReadAllLines(Directory.GetFiles(Path.Combine(_Dir, "work", "Vessels", "BOAT1", "Log")).Single()).Length);
+            // A vessel that is not moving sends VTG with an empty track.
+            server.OnLineReceived(connection, Nmea("BOAT1", "GPVTG,,T,,M,0.0,N,0.0,K,A"));
+            Assert.True(server.VesselsBroadcastQueue.TryReceive(null, out var stopped));
+            Assert.Equal(0.0, ((VesselPosition)stopped.VesselPosition).SpeedKnots);
+        }
+
+        [Fact]
+        public void VesselServer_TakesTheLastLineOfADatagramWithoutLineEnd()
+        {
+            var (vm, _, _) = LoadSample();
+            var server = new VesselServer { VM = vm };
+            int port = FreePort();
+            using (var cts = new CancellationTokenSource())
+            using (var udp = new UdpClient())
+            {
+                server.Start(port, cts.Token);
+                var datagram = Encoding.ASCII.GetBytes("$" + Nmea("BOAT1", "GPHDT,123.4,T"));
+                ToWebUser message = null;
+                // Repeated until the server has bound its socket.
+                WaitFor(() => udp.Send(datagram, datagram.Length, "127.0.0.1", port) > 0 && server.VesselsBroadcastQueue.TryReceive(null, out message), 20, () => "No heading");
+                Assert.Equal(123.4, message.VesselPartHeading.Heading);
+                cts.Cancel();
+            }
+        }
+
+        [Fact]
+        public void VesselTrackPoints_SkipADamagedLogFile_AndGiveSpeedInKnots()
+        {
+            var dir = Path.Combine(_Dir, "track");
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "20240101.txt.gz"), "not gzip data");
+            File.WriteAllLines(Path.Combine(dir, "20240102.txt"), new[] { "1704153600000,59.44,24.75", "1704153660000,59.441,24.75" });
+            var log = new List<string>();
+            var points = VesselTrackPoint.ScanDirectory(dir, FenneMex.GeoTransform.TransformFactory.Create("UTM35V"), (tag, text) => log.Add(text)).ToList();
+            Assert.Equal(2, points.Count);
+            Assert.Contains(log, l => l.StartsWith("Cannot read"));
+            // 0.001 degrees of latitude (about 111 m) in a minute is 3.6 knots.
+            Assert.Equal(3.6, points[1].SpeedKnotsOf(points[0]), 1);
         }
 
         [Fact]

@@ -233,11 +233,11 @@ namespace FenneMex.MapServer
                             i0 = i + 1;
                         }
                     }
-                    // Handles a trailing line with no terminator. Its last byte is dropped: with
-                    // 30 bytes received and i0 = 20, bytes 20..28 are decoded.
-                    if (i0 + 1 < result.ReceivedBytes)
+                    // Handles a trailing line with no terminator: with 30 bytes received and
+                    // i0 = 20, bytes 20..29 are decoded.
+                    if (i0 < result.ReceivedBytes)
                     {
-                        var s = Encoding.ASCII.GetString(buffer, i0, result.ReceivedBytes - 1 - i0);
+                        var s = Encoding.ASCII.GetString(buffer, i0, result.ReceivedBytes - i0);
                         var msg1 = new NmeaMessageReceived(utc_now, s, result.RemoteEndPoint);
                         nmeaQueue.Post(msg1);
                     }
@@ -261,7 +261,7 @@ namespace FenneMex.MapServer
             using (var socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
             {
                 // ReuseAddress is set before Bind so the UDP socket can share the port.
-                socket.SetSocketOption(SocketOptionLevel.IP, SocketOptionName.ReuseAddress, true);
+                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
 
                 socket.Bind(new IPEndPoint(IPAddress.Any, listenPort));
 
@@ -501,8 +501,9 @@ namespace FenneMex.MapServer
                     SpeedKnots = vtg.SpeedKnots,
                     TrackDeg = vtg.TrackDeg,
                 };
-                // Track uses TrackDeg.Value, so a VTG without a track value throws here.
-                target_vessel.UpdateLastTrack(vpmsg.TrackDeg.Value, utc_now);
+                // A VTG without a track value (vessel not moving) leaves the last track as it is.
+                if (vpmsg.TrackDeg.HasValue)
+                    target_vessel.UpdateLastTrack(vpmsg.TrackDeg.Value, utc_now);
 
                 mm(new ToWebUser { VesselPosition = vpmsg });
             }

@@ -69,14 +69,15 @@ namespace FenneMex.MapServer
         }
 
         /// <summary>
-        /// Divides distance by the absolute time difference. Equal timestamps give infinity or NaN.
+        /// Divides distance in local metres by the absolute time difference and turns m/s into
+        /// knots (1852 m an hour). Equal timestamps give infinity or NaN.
         /// </summary>
         public double SpeedKnotsOf(VesselTrackPoint p2)
         {
-            var delta_km = Location.DistanceOf(p2.Location);
+            var delta_m = Location.DistanceOf(p2.Location);
             var delta_time = Math.Abs(p2.TimestampUtc.Subtract(TimestampUtc).TotalSeconds);
 
-            return (delta_km / delta_time) * 1.0;
+            return (delta_m / delta_time) * 3600.0 / 1852.0;
         }
 
         private const string LOG_TRACKFILE = "TrackFile";
@@ -133,11 +134,23 @@ namespace FenneMex.MapServer
                 if (fin != null)
                 {
                     using (fin)
+                    using (var points = ReadStream(fin, transform).GetEnumerator())
                     {
-                        foreach (var p in ReadStream(fin, transform))
+                        // A read error (e.g. a truncated .txt.gz) is logged and ends this file only.
+                        while (true)
                         {
+                            try
+                            {
+                                if (!points.MoveNext())
+                                    break;
+                            }
+                            catch (Exception ex)
+                            {
+                                Log(LOG_TRACKFILE, $"Cannot read {fi.FullName} because: {Utils.InnermostMessage(ex)}");
+                                break;
+                            }
                             ++point_count;
-                            yield return p;
+                            yield return points.Current;
                         }
                     }
                     // Logged only after the file has been fully enumerated. A caller that stops
