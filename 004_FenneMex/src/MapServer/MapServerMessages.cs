@@ -74,7 +74,7 @@ namespace FenneMex.MapServer {
 		} //method
 
 		public String ToGeoJson(Func<Point, Point> coordinateConverter) {
-			var featC = new GeoJSON.Net.Feature.FeatureCollection(new List<GeoJSON.Net.Feature.Feature> { ToGeoJsonFeature(coordinateConverter) });
+			var featC = new GeoJSON.Net.Feature.FeatureCollection(new List<GeoJSON.Net.Feature.Feature> { ToGeoJsonFeature(coordinateConverter) }.Where(f => f != null).ToList());
 			var res = JsonConvert.SerializeObject(featC, Formatting.Indented);
 			return res;
 		} //method

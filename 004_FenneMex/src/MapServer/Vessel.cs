@@ -245,8 +245,9 @@ namespace FenneMex.MapServer
 
 
     /// <summary>
-    /// Stores the newest position. Points are only added to the track before the window end; the
-    /// first update after it triggers export and trimming, and that update's point is not recorded.
+    /// Stores the newest position. Points are only added to the track before the window end, and
+    /// as at startup only when AppendPointIfNeeded takes them; the first update after it triggers
+    /// export and trimming, and that update's point is not recorded.
     /// </summary>
     internal void UpdateLastLocation(System.Windows.Point longlat, System.DateTime utcNow)
     {
@@ -267,7 +268,7 @@ namespace FenneMex.MapServer
       else
       {
         var lp = new LogPoint(FenneMex.U.Time.ToJavascript(utcNow), longlat.Y, longlat.X);
-        _LogPoints.Add(lp);
+        AppendPointIfNeeded(_LogPoints, lp);
       }
     }
 
