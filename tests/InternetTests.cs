@@ -35,6 +35,11 @@ namespace Tests
             public override void OnLineReceived(GenericConnection connection, string line) => Lines.Add(line);
         }
 
+        class FailingServer : GenericServer<GenericConnection>
+        {
+            public override void OnConnected(GenericConnection connection) => throw new Exception("setup failed");
+        }
+
         [Fact]
         public async Task GenericServerSplitsLinesOfTwoClientsAndBroadcasts()
         {
@@ -67,6 +72,24 @@ namespace Tests
         }
 
         [Fact]
+        public async Task GenericServerClosesAClientWhoseSetupFails()
+        {
+            var server = new FailingServer();
+            var port = FreeTcpPort();
+            var running = server.Start(port);
+            using (var client = new TcpClient())
+            {
+                await client.ConnectAsync(IPAddress.Loopback, port);
+                var read = client.GetStream().ReadAsync(new byte[1], 0, 1);
+                Assert.Same(read, await Task.WhenAny(read, Task.Delay(5000)));
+                Assert.Equal(0, read.Result);
+                Assert.Equal(0, server.ConnectionCount);
+            }
+            server.Stop();
+            await Task.WhenAny(running, Task.Delay(5000));
+        }
+
+        [Fact]
         public async Task SocketExReadsLinesAndTimesOut()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -92,6 +115,14 @@ namespace Tests
                     await Assert.ThrowsAsync<TimeoutException>(() => socket.ReadLineAsync(100, TimeSpan.FromMilliseconds(200)));
                     using (var cts = new CancellationTokenSource(200))
                         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => socket.ReadLineAsync(100, TimeSpan.FromSeconds(30), cts.Token));
+                    // Bytes arriving after a timed-out or cancelled read go to the next read.
+                    await peer.GetStream().WriteAsync(Encoding.ASCII.GetBytes("late\r\n"), 0, 6);
+                    Assert.Equal("late", await socket.ReadLineAsync(100, TimeSpan.FromSeconds(5)));
+
+                    // A line longer than the 256-byte first buffer and maxLineLength comes in parts.
+                    var longLine = new string('x', 300);
+                    await peer.GetStream().WriteAsync(Encoding.ASCII.GetBytes(longLine + "\r\n"), 0, 302);
+                    Assert.Equal(longLine, await socket.ReadLineAsync(100, TimeSpan.FromSeconds(5)) + await socket.ReadLineAsync(100, TimeSpan.FromSeconds(5)));
                 }
             }
             listener.Stop();
@@ -136,6 +167,27 @@ namespace Tests
             }
             first.Stop();
             second.Stop();
+        }
+
+        [Fact]
+        public async Task VesselServerConnectionConnectsOnceARefusingServerListens()
+        {
+            var port = FreeTcpPort();
+            var connection = new VesselServerConnection { ServerAddress = "127.0.0.1:" + port };
+            using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60)))
+            {
+                var running = connection.Start(cts.Token);
+                for (var i = 0; i < 100 && !connection.LogMessage.StartsWith("Cannot connect"); i++) { await Task.Delay(50); }
+                var listener = new TcpListener(IPAddress.Loopback, port);
+                listener.Start();
+                // The retry, 10 s after the refusal, connects.
+                var accept = listener.AcceptTcpClientAsync();
+                Assert.Same(accept, await Task.WhenAny(accept, Task.Delay(TimeSpan.FromSeconds(15))));
+                accept.Result.Dispose();
+                listener.Stop();
+                cts.Cancel();
+                await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running);
+            }
         }
     }
 }

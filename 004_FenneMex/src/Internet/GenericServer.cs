@@ -170,7 +170,7 @@ namespace FenneMex.Internet
         {
             Socket socket = connection.Socket;
             // Taken before the loop so the name can still be logged after the socket is closed.
-            string client_name = connection.Socket.RemoteEndPoint.ToString();
+            string client_name = connection.RemoteEndPoint;
             try
             {
                 byte[] read_buffer = new byte[16384];
@@ -203,7 +203,7 @@ namespace FenneMex.Internet
                             if (read_count <= 0)
                                 break;
 
-                            _RealBytesRead += read_count;
+                            Interlocked.Add(ref _RealBytesRead, read_count);
 
                             // A failing handler is logged and does not drop the connection.
                             try
@@ -298,7 +298,8 @@ namespace FenneMex.Internet
             {
                 // Runs on every exit path: end of stream, error or cancellation, so the connection
                 // is always removed, counted and closed.
-                Connections.Remove(connection);
+                lock (Connections)
+                    Connections.Remove(connection);
                 ConnectionCount = Connections.Count;
                 connection.Socket.Close();
                 var d = Dispatcher;
@@ -337,9 +338,9 @@ namespace FenneMex.Internet
                             // below.
                             if (task_accept.IsFaulted)
                             {
-                                if (task_accept.Exception == null)
+                                if (task_accept.Exception != null)
                                 {
-                                    Log("");
+                                    Log(Utils.InnermostMessage(task_accept.Exception));
                                 }
                             }
                             else
@@ -350,13 +351,14 @@ namespace FenneMex.Internet
                                     Socket = task_accept.Result,
                                     WriteQueue = new BufferBlock<byte[]>()
                                 };
-                                // If setup fails, the accepted socket is left as is and the loop
-                                // continues accepting.
+                                // If setup fails, the accepted socket is removed and closed and the
+                                // loop continues accepting.
                                 try
                                 {
                                     connection.RemoteEndPoint = connection.Socket.RemoteEndPoint.ToString();
                                     Log(string.Format("Connection from {0}", connection.Socket.RemoteEndPoint));
-                                    Connections.Add(connection);
+                                    lock (Connections)
+                                        Connections.Add(connection);
                                     ConnectionCount = Connections.Count;
                                     var d = Dispatcher;
                                     if (d != null)
@@ -370,6 +372,10 @@ namespace FenneMex.Internet
                                 }
                                 catch (Exception ex)
                                 {
+                                    lock (Connections)
+                                        Connections.Remove(connection);
+                                    ConnectionCount = Connections.Count;
+                                    connection.Socket.Close();
                                     Log(Utils.InnermostMessage(ex));
                                     Console.WriteLine($"GenericServer: {Utils.InnermostMessage(ex)}");
                                     Exception exInner = Utils.InnermostException(ex);
@@ -434,6 +440,7 @@ namespace FenneMex.Internet
             }
             catch (Exception ex)
             {
+                _ServerSocket?.Close();
                 Log("Not started: " + ex.Message);
                 throw;
             }
@@ -457,8 +464,9 @@ namespace FenneMex.Internet
         /// </summary>
         public void Broadcast(byte[] bytes)
         {
-            foreach (var connection in Connections)
-                connection.WriteQueue.Post(bytes);
+            lock (Connections)
+                foreach (var connection in Connections)
+                    connection.WriteQueue.Post(bytes);
         }
     }
 }

@@ -16,6 +16,9 @@ namespace FenneMex.Internet
 
     private byte[] _ReadBuffer;
     private int _ReadBufferSize;
+    // A receive into _ReadBuffer that a timed-out or cancelled ReadLineAsync left running; the next
+    // read takes its bytes.
+    private Task<int> _PendingRead;
 
     public Socket Socket => _Socket;
 
@@ -37,6 +40,11 @@ namespace FenneMex.Internet
       var was_connected = IsConnected;
       try
       {
+        if (_PendingRead != null)
+        {
+          _ReadBufferSize += await AsyncEx.ExecuteWithCancel("Socket.Receive", _PendingRead, timeout, cancellationToken);
+          _PendingRead = null;
+        }
         // Bytes that ReadLineAsync buffered past the end of a line are handed out first, so
         // switching from line reads to raw reads loses no data.
         if (_ReadBufferSize > 0)
@@ -87,14 +95,15 @@ namespace FenneMex.Internet
         // A single delay covers the whole line, not each receive, so the timeout bounds the total
         // wait.
         var task_delay = Task.Delay(timeout, cancellationToken);
-        Task<int> task_read = null;
+        Task<int> task_read = _PendingRead;
+        _PendingRead = null;
         while (indx < 0)
         {
           if (_ReadBufferSize == _ReadBuffer.Length)
           {
-            // When the buffer is full at maxLineLength with no CR or LF, that many bytes are
-            // returned as the line. The rest of the line comes back from later calls.
-            if (_ReadBufferSize == maxLineLength)
+            // When the buffer is full at or past maxLineLength with no CR or LF, the buffered
+            // bytes are returned as the line. The rest of the line comes back from later calls.
+            if (_ReadBufferSize >= maxLineLength)
             {
               var overlong = Encoding.ASCII.GetString(_ReadBuffer, 0, _ReadBufferSize);
               _ReadBufferSize = 0;
@@ -128,6 +137,7 @@ namespace FenneMex.Internet
           }
           else
           {
+            _PendingRead = task_read;
             throw AsyncEx.ExceptionOfTimeoutOrCancellation("ReadLineAsync", task_read, task_delay, t, cancellationToken);
           }
         }

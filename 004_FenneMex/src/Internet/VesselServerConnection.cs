@@ -34,10 +34,11 @@ namespace FenneMex.Internet {
 				using (_ClientSocket = new SocketEx(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp)) {
 					IsConnected = false;
 					// Connect
-					String host;
-					Int32 port;
+					String host = null;
+					Int32 port = 0;
 					// A blank address, or one not in host:port form, is re-read every second. A
-					// failed DNS lookup or connect waits 10 s before retrying.
+					// failed DNS lookup or connect waits 10 s, then retries on a new socket, since a
+					// socket whose connect failed cannot connect again.
 					for (; ; ) {
 						var serverAddress = ServerAddress?.Trim();
 						try {
@@ -56,10 +57,11 @@ namespace FenneMex.Internet {
 						} catch (Exception ex) {
 							_Log("InfoServer", $"Cannot connect because {ex.Message}");
 							await Task.Delay(waitToReconnect, cancellationToken);
-							continue;
+							break;
 						}
 						await Task.Delay(TimeSpan.FromSeconds(1.0), cancellationToken);
 					}
+					if (!_ClientSocket.IsConnected) continue;
 					IsConnected = true;
 					_Log("InfoServer", FormattableString.Invariant($"Connected to {host}:{port}"));
 
