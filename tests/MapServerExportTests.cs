@@ -173,5 +173,61 @@ namespace Tests
                 Assert.Contains(_Log, l => l.Contains("Failed to fetch server settings") && l.Contains("401"));
             }
         }
+
+        [Fact]
+        public async Task UploaderCompletesEveryRequestWhenTheFrontendFails()
+        {
+            async Task Ends(Task task, int seconds) => Assert.Same(task, await Task.WhenAny(task, Task.Delay(TimeSpan.FromSeconds(seconds))));
+            // A plain file server as the front end: GETs get the settings file, POSTs are refused (501).
+            var settings = Path.Combine(_Dir, "upload.php");
+            File.WriteAllText(settings, "{\"post_max_size\": 5000}");
+            using (var files = Process.Start(new ProcessStartInfo("/usr/bin/python3", $"-u -m http.server 0 --bind 127.0.0.1 --directory \"{_Dir}\"") { UseShellExecute = false, RedirectStandardOutput = true }))
+            try
+            {
+                var started = new TaskCompletionSource<WebServerUploader.WebServerConfiguration>();
+                using (var uploader = new WebServerUploader($"http://127.0.0.1:{files.StandardOutput.ReadLine().Split(' ')[5]}/upload.php", (prefix, message) => _Log.Enqueue(message), null, started))
+                {
+                    await started.Task;
+                    // Two appends to one file, the second from a stream that cannot be read.
+                    var appends = Task.WhenAll(uploader.AppendFileAsync("a.txt", new MemoryStream(new byte[10])),
+                        uploader.AppendFileAsync("a.txt", new FileStream(Path.Combine(_Dir, "w.txt"), FileMode.Create, FileAccess.Write)));
+                    await Ends(appends, 10);
+                    Assert.Equal(TaskStatus.Canceled, appends.Status);
+
+                    File.Delete(settings);
+                    var purge = uploader.FlushAndPurgeTestDirectoryAsync();
+                    await Ends(purge, 10);
+                    Assert.Equal(TaskStatus.Faulted, purge.Status);
+                    File.WriteAllText(settings, "{\"post_max_size\": 5000}");
+
+                    // Larger than post_max_size, after a batch that the front end refuses.
+                    uploader.PostAppendFileRequestText("a.txt", "x");
+                    var big = uploader.OverwriteFileAsync("b.txt", new MemoryStream(new byte[10000]));
+                    await Ends(big, 10);
+                    Assert.Equal(TaskStatus.Faulted, big.Status);
+
+                    // The refused batch ends the session; the next session, 20 s later, takes the flush.
+                    var refused = uploader.AppendFileAsync("a.txt", new MemoryStream(new byte[10]));
+                    await Ends(refused, 10);
+                    var flush = uploader.FlushAsync();
+                    await Ends(flush, 40);
+                    Assert.Equal(TaskStatus.RanToCompletion, flush.Status);
+                }
+            }
+            finally
+            {
+                files.Kill();
+            }
+        }
+
+        [Fact]
+        public async Task LocalUploaderFailsARequestWhenNotRunning()
+        {
+            var uploader = new LocalFileUploader((prefix, message) => _Log.Enqueue(message));
+            var request = new TaskCompletionSource<bool>();
+            uploader.Upload(Path.Combine(_Dir, "a.txt"), new MemoryStream(new byte[1]), request);
+            Assert.Same(request.Task, await Task.WhenAny(request.Task, Task.Delay(5000)));
+            Assert.Equal(TaskStatus.Faulted, request.Task.Status);
+        }
     }
 }

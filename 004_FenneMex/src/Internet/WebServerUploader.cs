@@ -109,6 +109,9 @@ namespace FenneMex.Internet {
         }
 
         BufferBlock<FileProcessingMessage> _ProcessingRequests = new BufferBlock<FileProcessingMessage>();
+        // A receive still pending when a session ends by an exception; the next session takes its
+        // message.
+        Task<FileProcessingMessage> _PendingReceive;
         CancellationTokenSource _CTS = new CancellationTokenSource();
         Task _Task;
         readonly Action<string, string> Log;
@@ -167,7 +170,7 @@ namespace FenneMex.Internet {
                 if (msg.Content.Position != streamOffset) {
                     msg.Content.Seek(streamOffset, SeekOrigin.Begin);
                 }
-                msg.Content.Read(_ChunkBuffer, 0, streamLength);
+                for (int read = 0, n; read < streamLength && (n = msg.Content.Read(_ChunkBuffer, read, streamLength - read)) > 0; read += n) { }
 
                 // The buffer is reused, so this send has to finish before the next chunk is read
                 // into it. The chunk loop awaits each call in turn.
@@ -333,16 +336,16 @@ namespace FenneMex.Internet {
                     // need exception if not cancelled on purpose
                     LogException("WebServerUploader", "FlushQueueIfAnyAsync", exc);
                 }
-                // An HttpRequestException cancels every caller in the batch and is rethrown, which
-                // ends this connection so RunAsync reconnects. Other exceptions are logged and not
-                // rethrown.
-                if (cancellationToken.IsCancellationRequested || httpReqExc!=null) {
-                    // ensure that all TaskCompletionSources complete
-                    foreach (var req in batch) {
-                        foreach (var m in req.Messages) {
-                            m.CompletionSource?.TrySetCanceled(cancellationToken);
-                        }
+                // Any exception cancels every caller in the batch. An HttpRequestException is also
+                // rethrown, which ends this connection so RunAsync reconnects. Other exceptions are
+                // logged and not rethrown.
+                // ensure that all TaskCompletionSources complete
+                foreach (var req in batch) {
+                    foreach (var m in req.Messages) {
+                        m.CompletionSource?.TrySetCanceled(cancellationToken);
                     }
+                }
+                if (cancellationToken.IsCancellationRequested || httpReqExc!=null) {
                     throw;
                 }
             } finally {
@@ -354,7 +357,7 @@ namespace FenneMex.Internet {
 
         async Task RunOneConnectionUnsafe(HttpClient httpClient, List<AggregateProcessingRequest> batch, int sessionCount, CancellationToken cancellationToken) {
             Task taskTimeout = null;
-            Task<FileProcessingMessage> taskReceive = null;
+            Task<FileProcessingMessage> taskReceive = _PendingReceive;
 
             // Initialize the upload by quering some settings from the server
             if (_Authentication != null) {
@@ -411,7 +414,7 @@ namespace FenneMex.Internet {
 
                 // Get the next element
                 if (taskReceive == null) {
-                    taskReceive = _ProcessingRequests.ReceiveAsync(cancellationToken);
+                    taskReceive = _PendingReceive = _ProcessingRequests.ReceiveAsync(cancellationToken);
                 }
 
                 Task first_completed;
@@ -423,7 +426,7 @@ namespace FenneMex.Internet {
                 }
                 if (first_completed == taskReceive) {
                     var fpm = taskReceive.Result;
-                    taskReceive = null; // below we should either call flush, or push into the queue
+                    taskReceive = _PendingReceive = null; // below we should either call flush, or push into the queue
 
                     if (fpm.Operation == FileOperation.FlushQueue || fpm.Operation==FileOperation.FlushQueueAndPurgeTestDirectory) {
                         // explicit flush requested by the calller, flush immediately
@@ -439,8 +442,14 @@ namespace FenneMex.Internet {
                         if (fpm.Operation == FileOperation.FlushQueue) {
                             fpm.CompletionSource?.SetResult(RESPONSE_OK);
                         } else {
-                            var response = (await httpClient.GetStringAsync(
-                                $"{_UploadUrl}?{PURGE_TEST_DIRECTTORY_PARAMETER}=1")).Trim();
+                            string response;
+                            try {
+                                response = (await httpClient.GetStringAsync(
+                                    $"{_UploadUrl}?{PURGE_TEST_DIRECTTORY_PARAMETER}=1")).Trim();
+                            } catch (Exception exc) {
+                                fpm.CompletionSource?.SetException(exc);
+                                continue;
+                            }
                             if (response == RESPONSE_OK) {
                                 fpm.CompletionSource?.SetResult(response);
                             } else {
@@ -455,11 +464,12 @@ namespace FenneMex.Internet {
                     long incomingCount = fpm.Content == null ? OVERHEAD_PER_FILE : fpm.Content.Length;
                     long total_batch_memory_forecast = batch.Sum(x => x.TotalSize) + incomingCount;
                     // If this message would push the batch to post_max_size, the batch goes first.
-                    // The message is then sent on its own, never batched.
-                    if (total_batch_memory_forecast >= serverSettings.post_max_size) {
-                        await FlushQueueIfAnyAsync(batch, httpClient, cancellationToken);
+                    // The message is then sent on its own, never batched. A delete sends no
+                    // content, so it always joins the batch.
+                    if (fpm.Content != null && total_batch_memory_forecast >= serverSettings.post_max_size) {
                         string resp = null;
                         try {
+                            await FlushQueueIfAnyAsync(batch, httpClient, cancellationToken);
                             // The message fits in one request once its overhead is added.
                             // Otherwise it is chunked below.
                             if (incomingCount + OVERHEAD_PER_FILE < serverSettings.post_max_size) {
@@ -520,6 +530,7 @@ namespace FenneMex.Internet {
                         addTo = AggregateProcessingRequest.CreateAndAdd(batch, fpm);
                     } else {
                         addTo.Messages.Add(fpm);
+                        addTo.TotalSize += incomingCount;
                     }
                     // max_file_uploads caps the number of file entries per POST. The default is
                     // 20.

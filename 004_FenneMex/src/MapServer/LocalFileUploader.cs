@@ -31,7 +31,7 @@ namespace FenneMex.MapServer
                     if (_Queue.TryTake(out FileItem itm, -1, cancellationToken))
                     {
                         // A null item, as queued by Stop, ends the loop; items already queued
-                        // behind it stay unwritten.
+                        // behind it stay unwritten and fail below.
                         if (itm == null || string.IsNullOrWhiteSpace(itm.DestinationFilePath) || itm.SourceData == null)
                         {
                             Log.Invoke("LocalFileUploader", "Stopping after request.");
@@ -71,16 +71,20 @@ namespace FenneMex.MapServer
             finally
             {
                 IsRunning = false;
+                // Requests left in the queue fail, so no caller waits for them.
+                while (_Queue.TryTake(out FileItem left))
+                    left?.TaskCompletion?.TrySetException(new InvalidOperationException("LocalFileUploader stopped"));
             }
         }
 
         public void Upload(string destinationFilepath, MemoryStream sourceData, TaskCompletionSource<bool> taskCompletion = null)
         {
             // Requests that arrive before Run starts or after it ends are logged and dropped, and
-            // their TaskCompletion is never completed.
+            // their TaskCompletion fails.
             if (!IsRunning)
             {
                 Log?.Invoke("LocalFileUploader", FormattableString.Invariant($"Problem: got a request to write a file when not running: {destinationFilepath} of length {sourceData.Length} bytes."));
+                taskCompletion?.TrySetException(new InvalidOperationException("LocalFileUploader not running"));
                 return;
             }
             _Queue.Add(new FileItem() { DestinationFilePath = destinationFilepath, SourceData = sourceData, TaskCompletion=taskCompletion });
