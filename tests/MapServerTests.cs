@@ -339,12 +339,12 @@ namespace Tests
             project.ExportDepthsGeojson(Path.Combine(_Dir, "depths.geojson"), 15);
             Assert.Contains("\"Point\"", File.ReadAllText(Path.Combine(_Dir, "depths.geojson")));
 
-            // The vessel's CSV log: moving, then stopped for a while.
+            // The vessel's CSV log: moving at about 1.8 knots (working), then stopped for a while.
             var logDirectory = Vessel.GetVesselLogDirectory(project, "BOAT1");
             Directory.CreateDirectory(logDirectory);
             var start = FenneMex.U.Time.ToJavascript(new DateTime(2024, 1, 1, 8, 0, 0, DateTimeKind.Utc));
             File.WriteAllLines(Path.Combine(logDirectory, "20240101.txt"), new[] { "TimestampJS,Latitude,Longitude" }
-                .Concat(Enumerable.Range(0, 40).Select(i => FormattableString.Invariant($"{start + i * 60000},{59.44 + Math.Min(i, 20) * 0.001},24.75"))));
+                .Concat(Enumerable.Range(0, 40).Select(i => FormattableString.Invariant($"{start + i * 60000},{59.44 + Math.Min(i, 20) * 0.0005},24.75"))));
             var output = Path.Combine(_Dir, "out");
             Directory.CreateDirectory(output);
             project.ExportVesselTrack("BOAT1", output);

@@ -144,7 +144,7 @@ namespace JalreDex
 			while (true)
 			{
 				// A fresh socket for each connection; it is disposed after the 10 second pause
-				// that follows a disconnect.
+				// that follows a disconnect or a failed connect.
 				using (_ClientSocket = new SocketEx(System.Net.Sockets.AddressFamily.InterNetwork, System.Net.Sockets.SocketType.Stream, System.Net.Sockets.ProtocolType.Tcp))
 				{
 					IsClientConnected = false;
@@ -175,12 +175,15 @@ namespace JalreDex
 						{
 							_Log(nameof(InfoServer), FormattableString.Invariant($"Cannot connect because {ex.Message}"));
 							await Task.Delay(sleepBetweenReconnects, cancellationToken).ConfigureAwait(false);
-							continue;
+							break;
 						}
 						// Reached when MapServer is empty, has no host before ':' or has an
 						// unparsable port; retries every second, reading it again.
 						await Task.Delay(TimeSpan.FromSeconds(1), cancellationToken).ConfigureAwait(false);
 					}
+					// A socket whose connect failed cannot connect again: the next pass takes a new one.
+					if (!_ClientSocket.IsConnected)
+						continue;
 					IsClientConnected = true;
 					_Log(nameof(InfoServer), FormattableString.Invariant($"Connected to {host}:{port}"));
 
@@ -235,8 +238,9 @@ namespace JalreDex
 				return;
 			byte[] fullLine = BytesOfMessage(message);
 			_LastMessage = message;
-			foreach (var connection in this.Connections)
-				connection.WriteQueue.Post(fullLine);
+			lock (this.Connections)
+				foreach (var connection in this.Connections)
+					connection.WriteQueue.Post(fullLine);
 		}
 
 		void ProcessLineReceived(string Line)

@@ -557,14 +557,15 @@ namespace FenneMex.MapServer
         public override void OnTimer()
         {
             var utc_now = DateTime.UtcNow;
-            foreach (var c in this.Connections)
-            {
-                var msg = c.FetchMessageIfAny(utc_now);
-                if (msg != null)
+            lock (this.Connections)
+                foreach (var c in this.Connections)
                 {
-                    VesselsBroadcastQueue.Post(new ToWebUser { VesselLogLine = msg });
+                    var msg = c.FetchMessageIfAny(utc_now);
+                    if (msg != null)
+                    {
+                        VesselsBroadcastQueue.Post(new ToWebUser { VesselLogLine = msg });
+                    }
                 }
-            }
         }
 
         /// <summary>
