@@ -132,7 +132,7 @@ namespace FenneMex.Dtm
 			result.AreaWidth = zRtta.ChildByName(SECTIONNAME_zisa).Int32s[0];
 			// Each four-character section name is packed into a little-endian UInt32 from its
 			// ASCII bytes so it can be cast to SectionName.
-			var section_names = zRtta.ChildByName(SECTIONNAME_sdib).SectionNames.Select(s => (SectionName)UInt32OfString4(s)).ToArray();
+			var section_names = SectionNamesOf(zRtta);
 			result._Settings = new DocumentSettings(result.AreaWidth, result.Grid, section_names);
 			foreach (var section in result.Sections)
 			{
@@ -155,6 +155,8 @@ namespace FenneMex.Dtm
 		}
 
 		static UInt32 UInt32OfString4(string s4) => BitConverter.ToUInt32(Encoding.ASCII.GetBytes(s4), 0);
+
+		static SectionName[] SectionNamesOf(Section rtta) => rtta.ChildByName(SECTIONNAME_sdib).SectionNames.Select(s => (SectionName)UInt32OfString4(s)).ToArray();
 
 		/// <summary>
 		/// Open a DTM file from the specified path. See <see cref="Load(Stream)"/>
@@ -244,7 +246,7 @@ namespace FenneMex.Dtm
 				// The offsets follow the elements written, which after a Merge can be fewer than the
 				// settings list.
 				var sections = SectionsFromAreas();
-				UpdateAreaInfos(Areas, new DocumentSettings(AreaWidth, Grid, sections[0].ChildByName(SECTIONNAME_sdib).SectionNames.Select(s => (SectionName)UInt32OfString4(s)).ToArray()));
+				UpdateAreaInfos(Areas, new DocumentSettings(AreaWidth, Grid, SectionNamesOf(sections[0])));
 
 				foreach (var section in sections)
 				{
