@@ -1,17 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using System.Diagnostics.CodeAnalysis;
-using System.Drawing;
-using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.NetworkInformation;
-using System.Runtime;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Forms;
 
 using FluentFTP;
 
@@ -179,10 +173,10 @@ namespace FenvaBex
 		/// Downloads with resume, retrying after every failure except cancellation until
 		/// expectedLength bytes are local. Each retry waits the client's connect timeout.
 		/// </summary>
-		public async Task<long> DownloadFileAsync(BelvoniaFtpClient mfc, string localDirectory, string remoteDirectory, string filename, long expectedLength, Action<FluentFTP.FtpProgress> progress, CancellationToken cancellationToken)
+		public async Task<long> DownloadFileAsync(BelvoniaFtpClient ftp_client, string localDirectory, string remoteDirectory, string filename, long expectedLength, Action<FluentFTP.FtpProgress> progress, CancellationToken cancellationToken)
 		{
 			long so_far = 0;
-			var connect_timeout = mfc.ConnectTimeout;
+			var connect_timeout = ftp_client.ConnectTimeout;
 
 			do
 			{
@@ -196,7 +190,7 @@ namespace FenvaBex
 				so_far = local_fileinfo == null ? 0 : local_fileinfo.Length;
 				try
 				{
-					await ReconnectIfNeeded(mfc, connect_timeout, cancellationToken);
+					await ReconnectIfNeeded(ftp_client, connect_timeout, cancellationToken);
 					using (var fout = new FileStream(local_filepath, so_far > 0 ? FileMode.Append : FileMode.Create))
 					{
 						try
@@ -207,10 +201,7 @@ namespace FenvaBex
 							fout.SetLength(so_far);
 							fout.Seek(so_far, SeekOrigin.Begin);
 
-							bool file_existed = false;
-							{
-								file_existed = await mfc.DownloadAsync(fout, remote_filepath, so_far, progress == null ? null : new ProgressAction<FtpProgress>(progress), cancellationToken);
-							}
+							bool file_existed = await ftp_client.DownloadAsync(fout, remote_filepath, so_far, progress == null ? null : new ProgressAction<FtpProgress>(progress), cancellationToken);
 
 							remote_file_deleted = !file_existed;
 						}
@@ -224,25 +215,25 @@ namespace FenvaBex
 				}
 				catch (FtpException ftp_ex)
 				{
-					Logger.Log("From Server", $"{remote_filepath}: Timeout, resume in {connect_timeout.TotalSeconds} seconds because of FtpException: {ftp_ex.InnermostMessage()}");
+					Logger.Log(Logger.LOG_FROM_SERVER, $"{remote_filepath}: Timeout, resume in {connect_timeout.TotalSeconds} seconds because of FtpException: {ftp_ex.InnermostMessage()}");
 				}
 				catch (TimeoutException timeout_ex)
 				{
-					Logger.Log("From Server", $"{remote_filepath}: Timeout, resume in {connect_timeout.TotalSeconds} seconds because of TimeoutException: {timeout_ex.InnermostMessage()}");
+					Logger.Log(Logger.LOG_FROM_SERVER, $"{remote_filepath}: Timeout, resume in {connect_timeout.TotalSeconds} seconds because of TimeoutException: {timeout_ex.InnermostMessage()}");
 				}
 				catch (OperationCanceledException)
 				{
-					Logger.Log("From Server", remote_filepath + ": Download cancelled, will not resume.");
+					Logger.Log(Logger.LOG_FROM_SERVER, remote_filepath + ": Download cancelled, will not resume.");
 					throw;
 				}
 				catch (Exception ex)
 				{
-					Logger.Log("From Server", $"{remote_filepath}: Timeout, resume in {connect_timeout.TotalSeconds} seconds because of Exception: {ex.InnermostMessage()}");
+					Logger.Log(Logger.LOG_FROM_SERVER, $"{remote_filepath}: Timeout, resume in {connect_timeout.TotalSeconds} seconds because of Exception: {ex.InnermostMessage()}");
 				}
 
 				if (remote_file_deleted)
 				{
-					Logger.Log("From Server", remote_filepath + ": Remote file deleted, giving up.");
+					Logger.Log(Logger.LOG_FROM_SERVER, remote_filepath + ": Remote file deleted, giving up.");
 					if (File.Exists(local_filepath))
 						File.Delete(local_filepath);
 					// -1 tells the caller that the remote file vanished. The partial local copy
@@ -255,7 +246,7 @@ namespace FenvaBex
 				if (so_far < expectedLength)
 				{
 					// The connection of a failed pass is dropped, so the next pass reconnects.
-					await mfc.AssignAsync(null, cancellationToken);
+					await ftp_client.AssignAsync(null, cancellationToken);
 					await Task.Delay(connect_timeout, cancellationToken);
 				}
 			}
@@ -277,17 +268,17 @@ namespace FenvaBex
 
 				var download_path = Directory + "/" + remote_file.Name;
 
-				Logger.Log("From Server", $"{remote_file.Name}, {remote_file.Length} bytes.");
+				Logger.Log(Logger.LOG_FROM_SERVER, $"{remote_file.Name}, {remote_file.Length} bytes.");
 				if (file.LocalFileInfo == null)
 				{
-					Logger.Log("From Server", remote_file.Name + ":  local write time: missing; size: missing");
+					Logger.Log(Logger.LOG_FROM_SERVER, remote_file.Name + ":  local write time: missing; size: missing");
 				}
 				else
 				{
-					Logger.Log("From Server", $"{remote_file.Name}:  local write time: {file.LocalFileInfo.LastWriteTime:u}={file.LocalFileInfo.LastWriteTime.Ticks}; size:{file.LocalFileInfo.Length}");
+					Logger.Log(Logger.LOG_FROM_SERVER, $"{remote_file.Name}:  local write time: {file.LocalFileInfo.LastWriteTime:u}={file.LocalFileInfo.LastWriteTime.Ticks}; size:{file.LocalFileInfo.Length}");
 				}
 
-				Logger.Log("From Server", $"{remote_file.Name}: remote write time: {file.RemoteFileInfo.LastWriteTime:u}={file.RemoteFileInfo.LastWriteTime.Ticks}; size:{file.RemoteFileInfo.Length}");
+				Logger.Log(Logger.LOG_FROM_SERVER, $"{remote_file.Name}: remote write time: {file.RemoteFileInfo.LastWriteTime:u}={file.RemoteFileInfo.LastWriteTime.Ticks}; size:{file.RemoteFileInfo.Length}");
 				DateTime dl_begin = DateTime.Now;
 				var dl_state = new TransferState() { Time = dl_begin, SoFar = 0, ShowTime = dl_begin, ShowSoFar = 0 };
 
@@ -311,15 +302,12 @@ namespace FenvaBex
 										fout.SetLength(dl_state.SoFar);
 										fout.Seek(dl_state.SoFar, SeekOrigin.Begin);
 
-										bool file_existed = false;
+										bool file_existed = await ftp_client.DownloadAsync(fout, download_path, dl_state.SoFar, new ProgressAction<FtpProgress>((FtpProgress progress) =>
 										{
-											file_existed = await ftp_client.DownloadAsync(fout, download_path, dl_state.SoFar, new ProgressAction<FtpProgress>((FtpProgress progress) =>
-											{
-												file.StatusMessage = $"{progress.Progress:0.##}%";
-												file.SpeedMbyteSec = progress.TransferSpeed / (1024.0 * 1024.0);
-											}),
-											cancellationToken);
-										}
+											file.StatusMessage = $"{progress.Progress:0.##}%";
+											file.SpeedMbyteSec = progress.TransferSpeed / (1024.0 * 1024.0);
+										}),
+										cancellationToken);
 
 										remote_file_deleted = !file_existed;
 									}
@@ -337,15 +325,15 @@ namespace FenvaBex
 					}
 					catch (FtpException ftp_ex)
 					{
-						Logger.Log("From Server", $"{remote_file.Name}: Timeout, resume in {timeout.TotalSeconds} seconds because of FtpException: {ftp_ex.InnermostMessage()}");
+						Logger.Log(Logger.LOG_FROM_SERVER, $"{remote_file.Name}: Timeout, resume in {timeout.TotalSeconds} seconds because of FtpException: {ftp_ex.InnermostMessage()}");
 					}
 					catch (TimeoutException timeout_ex)
 					{
-						Logger.Log("From Server", $"{remote_file.Name}: Timeout, resume in {timeout.TotalSeconds} seconds because of TimeoutException: {timeout_ex.InnermostMessage()}");
+						Logger.Log(Logger.LOG_FROM_SERVER, $"{remote_file.Name}: Timeout, resume in {timeout.TotalSeconds} seconds because of TimeoutException: {timeout_ex.InnermostMessage()}");
 					}
 					catch (OperationCanceledException)
 					{
-						Logger.Log("From Server", remote_file.Name + ": Download cancelled, will not resume.");
+						Logger.Log(Logger.LOG_FROM_SERVER, remote_file.Name + ": Download cancelled, will not resume.");
 						// A cancelled download removes its temporary file, so a later run starts
 						// over from zero.
 						if (File.Exists(tmp_filename))
@@ -354,13 +342,13 @@ namespace FenvaBex
 					}
 					catch (Exception ex)
 					{
-						Logger.Log("From Server", $"{remote_file.Name}: Timeout, resume in {timeout.TotalSeconds} seconds because of Exception: {ex.InnermostMessage()}");
+						Logger.Log(Logger.LOG_FROM_SERVER, $"{remote_file.Name}: Timeout, resume in {timeout.TotalSeconds} seconds because of Exception: {ex.InnermostMessage()}");
 					}
 
 					if (remote_file_deleted)
 					{
 						file.Status = FileStatus.ERROR;
-						Logger.Log("From Server", remote_file.Name + ": Remote file deleted, giving up.");
+						Logger.Log(Logger.LOG_FROM_SERVER, remote_file.Name + ": Remote file deleted, giving up.");
 						if (File.Exists(tmp_filename))
 							File.Delete(tmp_filename);
 						return "Remote file deleted";
@@ -381,7 +369,7 @@ namespace FenvaBex
 				// 20 s gives 0.5 Mbyte/sec.
 				var dl_speed = remote_file.Length / (1024.0 * 1024.0) / dl_seconds;
 				file.SpeedMbyteSec = dl_speed;
-				Logger.Log("From Server", $"{remote_file.Name}: downloaded {remote_file.Length} bytes at {dl_speed:F3} Mbyte/sec");
+				Logger.Log(Logger.LOG_FROM_SERVER, $"{remote_file.Name}: downloaded {remote_file.Length} bytes at {dl_speed:F3} Mbyte/sec");
 				File.SetLastWriteTime(tmp_filename, remote_file.LastWriteTime); // won't be identical: sub-second information is truncated
 
 				file.AddUpcaseToSet(updatedFilesSet);
@@ -414,13 +402,10 @@ namespace FenvaBex
 		{ 
 			string local_filename = Path.GetFileName(localFilePath);
 			var local_fileinfo = new System.IO.FileInfo(localFilePath);
-			var existingInLocalDirectory = new List<string>();
-			existingInLocalDirectory.Add(localFilePath);
 			// A remote directory starting with "/" is taken as absolute. Otherwise it is relative
 			// to Directory.
 			string remote_directory_path = remoteDirectory.StartsWith("/") ? remoteDirectory : Directory + "/" + remoteDirectory;
 			string remote_filepath = remote_directory_path + "/" + local_filename;
-			DateTime dl_begin = DateTime.Now;
 
 			int round_count = 0;
 			while (true)
@@ -437,7 +422,7 @@ namespace FenvaBex
 
 					if (round_count > 0)
 					{
-						Logger.Log("To Server", local_filename + ": Resumed.");
+						Logger.Log(Logger.LOG_TO_SERVER, local_filename + ": Resumed.");
 					}
 
 					var reliable_upload = await ftp_client.UploadFileAsync(
@@ -459,20 +444,20 @@ namespace FenvaBex
 					}
 					// else continue main while loop:
 
-					Logger.Log("To Server", local_filename + ": Upload failed for unknown reason");
+					Logger.Log(Logger.LOG_TO_SERVER, local_filename + ": Upload failed for unknown reason");
 					was_exception = false;
 				}
 				catch (FtpException ftp_ex)
 				{
-					Logger.Log("To Server", $"{local_filename}: Timeout, resume in {timeout.TotalSeconds} seconds because of FtpException: {ftp_ex.InnermostMessage()}");
+					Logger.Log(Logger.LOG_TO_SERVER, $"{local_filename}: Timeout, resume in {timeout.TotalSeconds} seconds because of FtpException: {ftp_ex.InnermostMessage()}");
 				}
 				catch(TimeoutException timeout_ex)
 				{
-					Logger.Log("To Server", $"{local_filename}: Timeout, resume in {timeout.TotalSeconds} seconds because of TimeoutException: {timeout_ex.InnermostMessage()}");
+					Logger.Log(Logger.LOG_TO_SERVER, $"{local_filename}: Timeout, resume in {timeout.TotalSeconds} seconds because of TimeoutException: {timeout_ex.InnermostMessage()}");
 				}
 				catch (Exception ex)
 				{
-					Logger.Log("To Server", $"{local_filename}: Timeout, resume in {timeout.TotalSeconds} seconds because of Exception: {ex.InnermostMessage()}");
+					Logger.Log(Logger.LOG_TO_SERVER, $"{local_filename}: Timeout, resume in {timeout.TotalSeconds} seconds because of Exception: {ex.InnermostMessage()}");
 				}
 
 				// After an exception the connection is dropped, so the next pass reconnects. A
@@ -483,7 +468,7 @@ namespace FenvaBex
 				// Has the local file gone?
 				if (!File.Exists(localFilePath))
 				{
-					Logger.Log("From Server", localFilePath + ": Local file deleted, giving up.");
+					Logger.Log(Logger.LOG_FROM_SERVER, localFilePath + ": Local file deleted, giving up.");
 					return 0;
 				}
 
@@ -499,12 +484,9 @@ namespace FenvaBex
 		/// </summary>
 		public async Task MoveFileAsync(BelvoniaFtpClient ftp_client, string filename, string destinationFilename, DateTime destinationLastWriteTime, TimeSpan timeout, CancellationToken cancellationToken)
 		{ 
-			DateTime dl_begin = DateTime.Now;
-
 			string path = Directory + "/" + filename;
 			string destination_path = Directory + "/" + destinationFilename;
 
-			int round_count = 0;
 			while (true)
 			{
 				// Always reconnect, as it seems we are getting unresponsive on move sometimes
@@ -527,20 +509,20 @@ namespace FenvaBex
 						break;
 					}
 
-					Logger.Log("To Server", path + ": Rename to " + destination_path + " failed for unknown reason");
+					Logger.Log(Logger.LOG_TO_SERVER, path + ": Rename to " + destination_path + " failed for unknown reason");
 					was_exception = false;
 				}
 				catch (FtpException ftp_ex)
 				{
-					Logger.Log("To Server", $"{path}: Timeout, resume in {timeout.TotalSeconds} seconds because of FtpException: {ftp_ex.InnermostMessage()}");
+					Logger.Log(Logger.LOG_TO_SERVER, $"{path}: Timeout, resume in {timeout.TotalSeconds} seconds because of FtpException: {ftp_ex.InnermostMessage()}");
 				}
 				catch (TimeoutException timeout_ex)
 				{
-					Logger.Log("To Server", $"{path}: Timeout, resume in {timeout.TotalSeconds} seconds because of TimeoutException: {timeout_ex.InnermostMessage()}");
+					Logger.Log(Logger.LOG_TO_SERVER, $"{path}: Timeout, resume in {timeout.TotalSeconds} seconds because of TimeoutException: {timeout_ex.InnermostMessage()}");
 				}
 				catch (Exception ex)
 				{
-					Logger.Log("To Server", $"{filename}: Timeout, resume in {timeout.TotalSeconds} seconds because of Exception: {ex.InnermostMessage()}");
+					Logger.Log(Logger.LOG_TO_SERVER, $"{filename}: Timeout, resume in {timeout.TotalSeconds} seconds because of Exception: {ex.InnermostMessage()}");
 				}
 
 				if (was_exception)
@@ -548,7 +530,6 @@ namespace FenvaBex
 
 				// Retry the move after a short wait
 				await Task.Delay(timeout, cancellationToken);
-				round_count++;
 			}
 		}
 
@@ -576,7 +557,7 @@ namespace FenvaBex
 		public async Task<TimeSpan?> UpdateUtcOffset(BelvoniaFtpClient ftp_client, CancellationToken cancellationToken)
 		{
 			var directory = Invariant($"{Directory}/{HistoryDirectory}");
-			var filepath = Invariant($"{Directory}/{HistoryDirectory}/{"timestamp.txt"}");
+			var filepath = Invariant($"{Directory}/{HistoryDirectory}/timestamp.txt");
 
 			var existing_directory_items = await ftp_client.GetListingAsync(directory, cancellationToken);
 			// Any old probe file is deleted first so that the new upload gets a fresh modification
