@@ -157,11 +157,11 @@ namespace JalreDex
 						{
 							if (!string.IsNullOrWhiteSpace(mapServer))
 							{
-								var length = mapServer.IndexOf(':');
-								if (length > 0)
+								var colonIndex = mapServer.IndexOf(':');
+								if (colonIndex > 0)
 								{
-									host = mapServer.Substring(0, length);
-									if (FenneMex.U.InvariantCultureUtils.TryParseInt(mapServer.Substring(length + 1), out port))
+									host = mapServer.Substring(0, colonIndex);
+									if (FenneMex.U.InvariantCultureUtils.TryParseInt(mapServer.Substring(colonIndex + 1), out port))
 									{
 										var address = await Dns.GetOneHostAddress(host, confirmationTimeout, cancellationToken).ConfigureAwait(false);
 										var ep = new System.Net.IPEndPoint(address, port);
