@@ -108,7 +108,7 @@ namespace NtripMixer
 		/// DefaultValue only describes the value to designers and serializers. It does not set the
 		/// field, so MapServerAddress starts null here unless assigned.
 		/// </summary>
-		[DefaultValue("203.0.113.10:9000")]
+		[DefaultValue(FenneMex.Internet.VesselServerConnection.DEFAULT_MAPSERVER)]
 		public string MapServerAddress
 		{
 			get { return _MapServerAddress; }

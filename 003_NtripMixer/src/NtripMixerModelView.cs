@@ -243,7 +243,7 @@ namespace NtripMixer
 					GpsLongitude = gga.Longitude;
 					SendToNtrip(line);
 				}
-				catch (Exception ex)
+				catch (Exception)
 				{
 					Log("GGA without position: " + line);
 				}

@@ -165,7 +165,7 @@ namespace NtripMixer
             string strm = MV.SelectedNtripSource;
             if (string.IsNullOrEmpty(strm))
             {
-                MessageBox.Show("Select NTRIP stream first!", "Error - Ntrip Mixer");
+                MessageBox.Show("Select NTRIP stream first!", App.TitleError);
                 return;
             }
 
