@@ -267,14 +267,14 @@ namespace FenneMex.Dxf
             // Splits the sweep into segments of at most 20 degrees; a full circle gives 18
             // segments and 19 points, the last equal to the first.
             Int32 max_step = (Int32)Math.Ceiling(delta / 20.0);
-            Double step = delta / (max_step * 1.0);
+            Double step = delta / max_step;
 
             for (Int32 i = 0; i <= max_step; ++i)
             {
                 Double rad = (i * step + startAngleDeg) * (Math.PI / 180.0);
                 Point xy = new Point(pos.X + radius * Math.Cos(rad), pos.Y + radius * Math.Sin(rad));
                 Point physical = coordinateConverter(xy);
-                yield return new Position((Double)physical.Y, (Double)physical.X);
+                yield return new Position(physical.Y, physical.X);
             }
 
         }
@@ -336,8 +336,8 @@ namespace FenneMex.Dxf
                 Point start = coordinateConverter(line.StartPoint.ToPoint());
                 Point end = coordinateConverter(line.EndPoint.ToPoint());
 
-                Position from = new Position((Double)start.Y, (Double)start.X);
-                Position to = new Position((Double)end.Y, (Double)end.X);
+                Position from = new Position(start.Y, start.X);
+                Position to = new Position(end.Y, end.X);
                 var lineProperty = propertiesFactory.Create(line.Layer.Name);
                 SetStrokeIfPossible(lineProperty, line.Color);
                 SetStrokeWidth(lineProperty, line.Thickness);
@@ -356,12 +356,12 @@ namespace FenneMex.Dxf
                 var prop = propertiesFactory.Create(polyline.Layer.Name);
                 SetStrokeIfPossible(prop, polyline.Color);
                 SetStrokeWidth(prop, polyline.Thickness);
-                var polylineProperty = new Feature(
+                var f = new Feature(
                     new LineString(polyline.Vertexes.Select(v => ToPosition(v.Position, coordinateConverter))),
                     prop,
                     featureId.ToString(CultureInfo.InvariantCulture)
                         );
-                features.Add(polylineProperty);
+                features.Add(f);
                 featureId += 1;
             }
 
@@ -434,7 +434,6 @@ namespace FenneMex.Dxf
                     var dtm = FenneMex.Dtm.Document.Load(dtm_file);
                     if (colorTable != null)
                         dtm.ColorTable = colorTable;
-                    var bounds = dtm.GetBounds();
                     var g = svg.CreateGroup();
                     dtm.ExportSvg(g, Dtm.Document.ExportOption.NONE);
                 }

@@ -17,8 +17,7 @@ namespace FenneMex.Dxf
                 element.AddAttribute("stroke", Invariant($"#{c.R:X2}{c.G:X2}{c.B:X2}"));
             else
             {
-                var ss = backgroundBlack ? "white" : "black";
-                element.AddAttribute("stroke", ss);
+                element.AddAttribute("stroke", backgroundBlack ? "white" : "black");
             }
         }
     }
