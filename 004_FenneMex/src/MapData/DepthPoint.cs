@@ -58,7 +58,7 @@ namespace FenneMex.MapData
             // 標準タイルのピクセル座標
             var m0 = TileSystem.TileXYToPixelXY(tileXY);
 
-            var o2t = new Dictionary<string, List<DepthPoint>>();
+            var layerName2Points = new Dictionary<string, List<DepthPoint>>();
             foreach (var layer in m.Layers)
             {
                 // Local coordinates are scaled to a 256-pixel tile. Example: with extent 4096 the
@@ -66,11 +66,11 @@ namespace FenneMex.MapData
                 var extent = layer.Extent; // 256～4096
                 var extentRatio = 256.0 / extent;
                 // 初回だけ追加
-                List<DepthPoint> a;
-                if (!o2t.TryGetValue(layer.Name, out a))
+                List<DepthPoint> points;
+                if (!layerName2Points.TryGetValue(layer.Name, out points))
                 {
-                    a = new List<DepthPoint>();
-                    o2t.Add(layer.Name, a);
+                    points = new List<DepthPoint>();
+                    layerName2Points.Add(layer.Name, points);
                 }
 
                 foreach (var f in layer.Features)
@@ -102,13 +102,13 @@ namespace FenneMex.MapData
                             }
                         }
                         // extentとタイルサイズの違いで、どうしても隙間が生じる
-                        var pxy = TileSystem.PixelToMeters(new Point(m0.X + x * extentRatio, m0.Y + y * extentRatio), zoom);
+                        var metersXY = TileSystem.PixelToMeters(new Point(m0.X + x * extentRatio, m0.Y + y * extentRatio), zoom);
                         // Source is not read back, so reloaded points always have a null Source.
-                        a.Add(Create(pxy, depth, null));
+                        points.Add(Create(metersXY, depth, null));
                     }
                 }
             }
-            return o2t;
+            return layerName2Points;
         }
 
 
@@ -133,9 +133,9 @@ namespace FenneMex.MapData
 
                 foreach (var point in points)
                 {
-                    var x = MVT.MetersToTileAndCoordinates(point.Point, zoom);
-                    var tileXY = x.Item1;
-                    var localXY = x.Item2;
+                    var tileAndLocalXY = MVT.MetersToTileAndCoordinates(point.Point, zoom);
+                    var tileXY = tileAndLocalXY.Item1;
+                    var localXY = tileAndLocalXY.Item2;
 
                     // タイルごとの4096x4096タイル座標系MVT格納タイル
                     Tile tile = null;

@@ -71,9 +71,9 @@ namespace FenneMex.MapData
                     decompressStream = new GZipStream(stream, CompressionMode.Decompress);
                 }
                 // Disposing the decompressor also closes the underlying stream.
-                using (var zlibStream = decompressStream)
+                using (decompressStream)
                 {
-                    tile = Tile.Parser.ParseFrom(zlibStream);
+                    tile = Tile.Parser.ParseFrom(decompressStream);
                 }
             }
             else
@@ -221,7 +221,7 @@ namespace FenneMex.MapData
             var tileXY = new System.Drawing.Point((int)(m.X / 256.0), (int)(m.Y / 256.0));
             // Scales to the 4096 grid. Example: pixel X 300 falls in tile 1 at local 16 * 44 =
             // 704. The rounding can produce 4096 at a tile edge.
-            var localXY = new System.Drawing.Point((int)Math.Round(16 * (m.X - 256 * tileXY.X)), (int)Math.Round(16 * (m.Y - 256 * tileXY.Y)));
+            var localXY = new System.Drawing.Point((int)Math.Round(TILE2EXTENT * (m.X - 256 * tileXY.X)), (int)Math.Round(TILE2EXTENT * (m.Y - 256 * tileXY.Y)));
             return (tileXY, localXY);
         }
 
@@ -250,7 +250,7 @@ namespace FenneMex.MapData
             var ee = string.IsNullOrWhiteSpace(extraExtension) ? "" : extraExtension.Trim();
             // The path layout is mapPath/zoom/x/y{ext}.pbf, and the optional extension is trimmed
             // and placed before .pbf.
-            return System.IO.Path.Combine(mapPath, zoom.ToString(CultureInfo.InvariantCulture), ((int)tileXY.X).ToString(CultureInfo.InvariantCulture), FormattableString.Invariant($"{((int)tileXY.Y)}{ee}.pbf"));
+            return System.IO.Path.Combine(mapPath, zoom.ToString(CultureInfo.InvariantCulture), tileXY.X.ToString(CultureInfo.InvariantCulture), FormattableString.Invariant($"{tileXY.Y}{ee}.pbf"));
         }
 
         /// <summary>標準タイル座標ファイルモデルでのタイルファイルパスを取得する</summary>
@@ -258,7 +258,7 @@ namespace FenneMex.MapData
         {
             var ee = string.IsNullOrWhiteSpace(extraExtension) ? "" : extraExtension.Trim();
             // This is the same layout relative to the map root, for use as a key or a URL part.
-            return System.IO.Path.Combine(zoom.ToString(CultureInfo.InvariantCulture), ((int)tileXY.X).ToString(CultureInfo.InvariantCulture), FormattableString.Invariant($"{((int)tileXY.Y)}{ee}.pbf"));
+            return System.IO.Path.Combine(zoom.ToString(CultureInfo.InvariantCulture), tileXY.X.ToString(CultureInfo.InvariantCulture), FormattableString.Invariant($"{tileXY.Y}{ee}.pbf"));
         }
     }
 }

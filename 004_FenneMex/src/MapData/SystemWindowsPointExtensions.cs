@@ -21,13 +21,13 @@ namespace FenneMex.MapData
             // Truncates toward zero, so a negative a can leave a remainder whose sign differs from
             // b; the check below shifts it into the range 0 to b. Example: Modulo(-190, 360) gives
             // -190, then 170.
-            int num = (int)a / b;
-            double num2 = a - (double)num * (double)b;
-            if (num2 * b < 0.0)
+            int quotient = (int)a / b;
+            double remainder = a - (double)quotient * b;
+            if (remainder * b < 0.0)
             {
-                return num2 + (double)b;
+                return remainder + b;
             }
-            return num2;
+            return remainder;
         }
 
         private static string PadNumber(double x, int decimalDigits, int fractionDigits)
@@ -53,37 +53,37 @@ namespace FenneMex.MapData
         {
             // Wraps any longitude or latitude into the range -180 to 180 before splitting, so 190
             // prints as 170 degrees west.
-            double num = Modulo(degrees + 180.0, 360) - 180.0;
-            double num2 = Math.Abs(3600.0 * num);
-            double num3 = Math.Pow(10.0, fractionDigits);
-            int num4 = (int)Math.Floor(num2 / 3600.0);
-            int num5 = (int)Math.Floor((num2 - (double)num4 * 3600.0) / 60.0);
-            double num6 = num2 - (double)num4 * 3600.0 - (double)num5 * 60.0;
+            double wrapped = Modulo(degrees + 180.0, 360) - 180.0;
+            double totalSeconds = Math.Abs(3600.0 * wrapped);
+            double scale = Math.Pow(10.0, fractionDigits);
+            int wholeDegrees = (int)Math.Floor(totalSeconds / 3600.0);
+            int minutes = (int)Math.Floor((totalSeconds - wholeDegrees * 3600.0) / 60.0);
+            double seconds = totalSeconds - wholeDegrees * 3600.0 - minutes * 60.0;
             // Seconds round up to the chosen number of digits, which can give exactly 60; the
             // carries below move that into minutes and then into degrees. Example: 59.996 seconds
             // with 2 digits becomes 60.00, so the output shows 0 seconds and one more minute.
-            num6 = Math.Ceiling(num6 * num3) / num3;
-            if (num6 >= 60.0)
+            seconds = Math.Ceiling(seconds * scale) / scale;
+            if (seconds >= 60.0)
             {
-                num6 = 0.0;
-                num5++;
+                seconds = 0.0;
+                minutes++;
             }
-            if (num5 >= 60)
+            if (minutes >= 60)
             {
-                num5 = 0;
-                num4++;
+                minutes = 0;
+                wholeDegrees++;
             }
-            sb.Append(num4.ToString(CultureInfo.InvariantCulture));
+            sb.Append(wholeDegrees.ToString(CultureInfo.InvariantCulture));
             sb.Append("°");
-            sb.Append(num5.ToString("D02", CultureInfo.InvariantCulture));
+            sb.Append(minutes.ToString("D02", CultureInfo.InvariantCulture));
             sb.Append("′");
-            sb.Append(PadNumber(num6, 2, fractionDigits));
+            sb.Append(PadNumber(seconds, 2, fractionDigits));
             sb.Append('″');
             // Exactly zero gets no hemisphere letter; hemispheres holds the positive letter first
             // and the negative letter second.
-            if (num != 0.0)
+            if (wrapped != 0.0)
             {
-                sb.Append(hemispheres[(num < 0.0) ? 1 : 0]);
+                sb.Append(hemispheres[(wrapped < 0.0) ? 1 : 0]);
             }
         }
 
