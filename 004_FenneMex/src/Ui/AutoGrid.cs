@@ -23,13 +23,13 @@ namespace FenneMex.Ui
         /// Advances by inc columns; any overflow past Columns wraps to column 0 of the next row,
         /// discarding the remainder.
         /// </summary>
-        private void _IncrementPosition(ref int row, ref int count, int inc)
+        private void _IncrementPosition(ref int row, ref int col, int inc)
         {
-            count += inc;
-            if (count >= Columns)
+            col += inc;
+            if (col >= Columns)
             {
                 ++row;
-                count = 0;
+                col = 0;
             }
         }
 

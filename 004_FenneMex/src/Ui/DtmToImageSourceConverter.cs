@@ -19,7 +19,7 @@ namespace FenneMex.Ui
         {
             // Each input is tried against four types in turn; the first match decides which
             // renderer draws it.
-            var dtmArea2 = values[0] as DtmEx.Area;
+            var dtmExArea = values[0] as DtmEx.Area;
             var colorTable = values[1] as ColorTable ?? ColorTable.CreateDefault();
 
             var dtmDocument = values[0] as DocumentLive;
@@ -31,15 +31,15 @@ namespace FenneMex.Ui
                 return Area.ToWriteableBitmap(ref _PixelBuffer, new[] { dtmArea }, dtmArea.Width, colorTable);
 
 
-            var dtmDocument2 = values[0] as DtmEx.Document;
+            var dtmExDocument = values[0] as DtmEx.Document;
             // The matrix buffer is created lazily and then reused across conversions, like the
             // pixel buffer.
             if (_MatrixBuffer == null)
                 _MatrixBuffer = new DtmEx.MatrixBuffer();
-            if (dtmDocument2 != null)
-                return DtmEx.Area.ToWriteableBitmap(ref _PixelBuffer, _MatrixBuffer, dtmDocument2.Areas, AreaOverviewSize, colorTable);
-            if (dtmArea2 != null)
-                return DtmEx.Area.ToWriteableBitmap(ref _PixelBuffer, _MatrixBuffer, new[] { dtmArea2 }, dtmArea2.Width, colorTable);
+            if (dtmExDocument != null)
+                return DtmEx.Area.ToWriteableBitmap(ref _PixelBuffer, _MatrixBuffer, dtmExDocument.Areas, AreaOverviewSize, colorTable);
+            if (dtmExArea != null)
+                return DtmEx.Area.ToWriteableBitmap(ref _PixelBuffer, _MatrixBuffer, new[] { dtmExArea }, dtmExArea.Width, colorTable);
 
             // Any other input, including null, yields no image.
             return null;

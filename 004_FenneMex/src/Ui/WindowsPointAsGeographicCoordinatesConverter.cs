@@ -27,11 +27,11 @@ namespace FenneMex.Ui
             if (string.IsNullOrWhiteSpace(text)) return new System.Windows.Point();
             var toks = text.Split(SPACES, StringSplitOptions.RemoveEmptyEntries);
             if (toks == null || toks.Length < 2) throw new ApplicationException("Not enough numbers");
-            var x0 = double.Parse(toks[0], culture);
-            var y0 = double.Parse(toks[1], culture);
+            var latitude = double.Parse(toks[0], culture);
+            var longitude = double.Parse(toks[1], culture);
             // The first number is taken as Y and the second as X, the reverse of Point's
             // constructor order.
-            return new Point(y0, x0);
+            return new Point(longitude, latitude);
         }
     }
 }
