@@ -34,14 +34,14 @@ namespace FenneMex.TeledynePDS
         /// </summary>
         private static int ScanVertical(Bitmap bitmap, Color pix, int x, int y, int inc)
         {
-            int Height = bitmap.Height;
-            int Y0 = y;
-            for (int y0 = y + inc; 0 <= y0 && y0 < Height; y0 += inc)
+            int height = bitmap.Height;
+            int lastY = y;
+            for (int y0 = y + inc; 0 <= y0 && y0 < height; y0 += inc)
             {
                 if (bitmap.GetPixel(x, y0) != pix) break;
-                Y0 = y0;
+                lastY = y0;
             }
-            return Y0;
+            return lastY;
         }
 
         private static TriangleStats CheckTriangle(Bitmap bitmap, Color pix, int y, int start_x, int end_x)
@@ -74,9 +74,9 @@ namespace FenneMex.TeledynePDS
             }
 
             // check tilt
-            int size_x = min_y0 - min_y;
-            int size_y = max_y - max_y0;
-            if (Math.Abs(size_x - size_y) > 1) return null;
+            int top_shrink = min_y0 - min_y;
+            int bottom_shrink = max_y - max_y0;
+            if (Math.Abs(top_shrink - bottom_shrink) > 1) return null;
 
             // too many steady size numbers
             if (3 * same_size_count > end_x - start_x) return null;
@@ -92,7 +92,6 @@ namespace FenneMex.TeledynePDS
             int width = bitmap.Width;
             int height = bitmap.Height;
             TriangleStats best = null;
-            int matchCount = 0;
             // The first and last rows are skipped, and so is a run that reaches the right edge,
             // because runs are checked only when the color changes.
             for (int y = 1; y + 1 < height; ++y)
@@ -112,7 +111,6 @@ namespace FenneMex.TeledynePDS
                             // A later candidate replaces the best only when it is at least as high
                             // and at least as long.
                             if (best == null || stats.Height >= best.Height && stats.Length >= best.Length) best = stats;
-                            ++matchCount;
                         }
                     }
                     start = x;
