@@ -23,14 +23,13 @@ namespace FenneMex.NMEA
             if (string.IsNullOrWhiteSpace(s))
                 return null;
 
-            char[] dd = new char[] { ',', '*' };
-            string[] ss = s.Split(dd);
+            string[] fields = s.Split(NMEA.Separators);
 
-            GLL gll = new GLL(ss);
+            GLL gll = new GLL(fields);
             // Unlike the other sentences, GLL fields start with latitude at index 1 because there
             // is no time before it.
-            gll.Latitude = NMEA.ParseCoordinate(ss[1], ss[2]);
-            gll.Longitude = NMEA.ParseCoordinate(ss[3], ss[4]);
+            gll.Latitude = NMEA.ParseCoordinate(fields[1], fields[2]);
+            gll.Longitude = NMEA.ParseCoordinate(fields[3], fields[4]);
 
             return gll;
         }

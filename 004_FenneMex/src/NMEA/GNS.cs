@@ -30,8 +30,7 @@ namespace FenneMex.NMEA
 
             // Splitting on '*' as well as ',' keeps the checksum out of the last data field; the
             // leading "$..GNS" tag lands in fields[0].
-            char[] dd = new char[] { ',', '*' };
-            return new GNS(s.Split(dd));
+            return new GNS(s.Split(NMEA.Separators));
         }
 
         public static GNS Create(string[] fields)

@@ -74,13 +74,13 @@ namespace FenneMex.NMEA
             var hrs = ParseInt(time.Substring(0, 2));
             var min = ParseInt(time.Substring(2, 2));
             var sec = ParseInt(time.Substring(4, 2));
-            double msec = 0;
+            double fraction = 0;
             if (time.Length > 6)
             {
                 // The remainder includes the dot, so ".250" adds 0.25 seconds.
-                msec = ParseDouble(time.Substring(6));
+                fraction = ParseDouble(time.Substring(6));
             }
-            return TimeSpan.FromSeconds((hrs * 3600) + (min * 60) + (sec) + msec);
+            return TimeSpan.FromSeconds((hrs * 3600) + (min * 60) + (sec) + fraction);
         }
 
         public static double ParseCoordinate(string stringDegrees, string quadrant)
@@ -89,13 +89,13 @@ namespace FenneMex.NMEA
             double numMinutes;
             double decimalDegrees;
 
-            double di = Double.Parse(stringDegrees, CultureInfo.InvariantCulture);
+            double degreesAndMinutes = Double.Parse(stringDegrees, CultureInfo.InvariantCulture);
             // Input is dddmm.mmmm: 4521.47 gives 45 degrees and 21.47 minutes, i.e. 45.35783.
-            numDegrees = (int)di / 100;
+            numDegrees = (int)degreesAndMinutes / 100;
 
             // The integer cast truncates, so a value above Int32.MaxValue does not parse
             // correctly.
-            numMinutes = ((int)di % 100) + (di - (int)di);
+            numMinutes = ((int)degreesAndMinutes % 100) + (degreesAndMinutes - (int)degreesAndMinutes);
             decimalDegrees = numDegrees + (numMinutes * (1d / 60d));
             // Any hemisphere other than "S" or "W", including an empty field, stays positive.
             if (quadrant == "S" || quadrant == "W")
@@ -117,9 +117,9 @@ namespace FenneMex.NMEA
         public static double ParseCoordinateFixLeft(string stringDegrees, string quadrant, int nleft)
         {
             // The first nleft characters are whole degrees; the rest, dot included, are minutes.
-            int digitsandminleft = ParseInt(stringDegrees.Substring(0, nleft));
+            int degrees = ParseInt(stringDegrees.Substring(0, nleft));
             var min = ParseDouble(stringDegrees.Substring(nleft));
-            double res = digitsandminleft + (min * (1d / 60d));
+            double res = degrees + (min * (1d / 60d));
             if (quadrant == "S" || quadrant == "W")
             {
                 return -res;

@@ -54,8 +54,8 @@ namespace FenneMex.NMEA
                 var task_receive = udpClient.ReceiveFromAsync(as_buffer, SocketFlags.None, ep);
                 while (!cancellationToken.IsCancellationRequested)
                 {
-                    var task_index = Task.WhenAny(task_cancel, task_receive).ConfigureAwait(false).GetAwaiter().GetResult();
-                    if (task_index == task_cancel) { break; }
+                    var first_completed = Task.WhenAny(task_cancel, task_receive).ConfigureAwait(false).GetAwaiter().GetResult();
+                    if (first_completed == task_cancel) { break; }
                     var ret = task_receive.Result;
                     var received = buffer;
                     ep = new IPEndPoint(IPAddress.Any, 0);
