@@ -40,14 +40,14 @@ namespace FenneMex.S7K
         public (NetworkFrame nf, RecordFrame rf) AddRecordFrame(RecordFrame rf)
         {
             UInt32 actualDataSize = rf.size;
-            var sizeCheckMark = (uint)(NetworkFrame.SIZE + actualDataSize);
+            var packetSize = (uint)(NetworkFrame.SIZE + actualDataSize);
             // Frames over 600000 bytes are refused with nulls, so callers must handle a null
             // result.
-            if (sizeCheckMark > 600000)
+            if (packetSize > 600000)
             {
                 return (null, null);
             }
-            var buffer = new byte[sizeCheckMark];
+            var buffer = new byte[packetSize];
             var nf = new NetworkFrame(buffer)
             {
                 version = 5,
@@ -55,7 +55,7 @@ namespace FenneMex.S7K
                 total_packets = 1,
                 total_records = 1,
                 transmission_id = m_nextTransmissionId,
-                packet_size = sizeCheckMark,
+                packet_size = packetSize,
                 total_size = actualDataSize,
                 sequence_number = 0,
                 destination_device_id = 0,
@@ -78,14 +78,14 @@ namespace FenneMex.S7K
             // Record size counts its own header, the body and the trailing checksum.
             var actualDataSize = RecordFrame.SIZE + dataSize + 4; // Databytes + Checksum
 
-            var sizeCheckMark = NetworkFrame.SIZE + actualDataSize;
+            var packetSize = NetworkFrame.SIZE + actualDataSize;
             // On refusal all three values are null or zero; the Add methods below then return
             // nulls too, as AddRecordFrame does.
-            if (sizeCheckMark > 600000)
+            if (packetSize > 600000)
             {
                 return (null, null, 0);
             }
-            var buffer = new byte[sizeCheckMark];
+            var buffer = new byte[packetSize];
             var nf = new NetworkFrame(buffer)
             {
                 version = 5,
@@ -93,7 +93,7 @@ namespace FenneMex.S7K
                 total_packets = 1,
                 total_records = 1,
                 transmission_id = m_nextTransmissionId,
-                packet_size = (uint)sizeCheckMark,
+                packet_size = (uint)packetSize,
                 total_size = (uint)actualDataSize,
                 sequence_number = 0,
                 destination_device_id = 0,
@@ -205,10 +205,10 @@ namespace FenneMex.S7K
             // Points per metre; for example 1000 samples over 10 to 20 m gives 100, so the offset
             // is 1000 points.
             double scale = number_of_detection_points_per_beam / (range_end - range_begin);
-            int detection_point_offset_m = (int)(range_begin * scale);
+            int detection_point_offset = (int)(range_begin * scale);
             
             // nuber_detection_points ==3*data_results.Count
-            var (nf, rf, dataOffset) = AddRecord(timeStamp, enumerator: 0, RawDetectionData.RECORD_TYPE, 99 + (int)data_field_size * 3 * data_results.Count);
+            var (nf, rf, dataOffset) = AddRecord(timeStamp, enumerator: 0, RawDetectionData.RECORD_TYPE, RawDetectionData.SIZE + (int)data_field_size * 3 * data_results.Count);
             if (nf == null) return (null, null, null);
             var d = new RawDetectionData(nf.Buffer, dataOffset)
             {
@@ -216,7 +216,7 @@ namespace FenneMex.S7K
                 ping_number = ping_number,       // same for all related messages
                 multi_ping = 0,
                 number_detection_points = (UInt32)(3 * data_results.Count),
-                data_field_size = (UInt32)data_field_size,
+                data_field_size = data_field_size,
                 detection_algorithm = 3,
                 flags = 1,
                 sampling_rate = (float)sampling_rate,
@@ -233,7 +233,7 @@ namespace FenneMex.S7K
                     {
                         // Entries are written through a pointer, so the record must be exactly as
                         // large as requested.
-                        RawDetectionData.DataV2* e = (RawDetectionData.DataV2*)(nf_buf_ptr + dataOffset + 99);
+                        RawDetectionData.DataV2* e = (RawDetectionData.DataV2*)(nf_buf_ptr + dataOffset + RawDetectionData.SIZE);
                         for (int beam = 0; beam < 3; beam++)
                         {
                             for (int dr_index = 0; dr_index < data_results.Count; dr_index++)
@@ -243,7 +243,7 @@ namespace FenneMex.S7K
                                 var val = Math.Abs(data_factor * data[detection_point_raw]);
                                 RawDetectionData.DataV2* e_i = (e + beam * data_results.Count + dr_index);
                                 e_i->v1.beam_descriptor = (UInt16)beam;
-                                e_i->v1.detection_point = detection_point_raw + detection_point_offset_m;
+                                e_i->v1.detection_point = detection_point_raw + detection_point_offset;
                                 e_i->v1.rx_angle = angle_radians_of_beam_index(beam);
                                 e_i->v1.flags = 1;
                                 e_i->v1.quality = 3;
@@ -271,9 +271,9 @@ namespace FenneMex.S7K
             // All sides are sized from the first array; shorter later arrays leave zeros and
             // longer ones overrun into the next slot.
             var samples_per_side = (UInt32)samples[0].Length;
-            int reordSampleSize = 2;
+            int sampleSize = 2;
             // Always three sample blocks, two bytes each.
-            int totalSampleSize = 3 * (int)samples_per_side * reordSampleSize;
+            int totalSampleSize = 3 * (int)samples_per_side * sampleSize;
             int dataSize = SideScanData.SIZE + totalSampleSize;
             var (nf, rf, dataOffset) = AddRecord(timeStamp, enumerator: 0, SideScanData.RECORD_TYPE, dataSize);
             if (nf == null) return (null, null, null);
@@ -297,7 +297,7 @@ namespace FenneMex.S7K
                 {
                     // Samples start 64 bytes into the body, which is where the fixed side-scan
                     // header ends.
-                    const int dataOffset_PingInfo = 64;
+                    const int dataOffset_PingInfo = SideScanData.SIZE;
                     var ptr = (Int16*)(nf_buf_ptr + dataOffset + dataOffset_PingInfo);
                     for (int i = 0; i < samples.Length; i++)
                     {
@@ -327,7 +327,7 @@ namespace FenneMex.S7K
             var totalSamples = firstSample + number_of_detection_points_per_beam;
 
             // Header, then all descriptors together, then each beam's two-byte samples in order.
-            var dataSize = GenericWaterColumnData.HEADER_SIZE + number_elements * (GenericWaterColumnData.Descriptor.SIZE + totalSamples * 2);
+            var dataSize = GenericWaterColumnData.HEADER_SIZE + number_elements * (GenericWaterColumnData.Descriptor.SIZE + totalSamples * elementSize);
             var (nf, rf, dataOffset) = AddRecord(timeStamp, enumerator: 0, GenericWaterColumnData.RECORD_TYPE, dataSize);
             if (nf == null) return (null, null, null);
             var d = new GenericWaterColumnData(nf.Buffer, dataOffset);
@@ -359,11 +359,11 @@ namespace FenneMex.S7K
                         descriptor->first_sample_number = (uint)firstSample;
                         descriptor->last_sample_number = (uint)(firstSample + number_of_detection_points_per_beam - 1);
 
-                        var dataPtrPtr = dataPtr + firstSample;
+                        var samplePtr = dataPtr + firstSample;
                         for (int i = 0; i < number_of_detection_points_per_beam; i++)
                         {
-                            *dataPtrPtr = (Int16)Math.Abs(data[i] * data_factor);
-                            dataPtrPtr++;
+                            *samplePtr = (Int16)Math.Abs(data[i] * data_factor);
+                            samplePtr++;
                         }
                     }
                 }

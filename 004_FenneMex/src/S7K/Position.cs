@@ -70,7 +70,7 @@ namespace FenneMex.S7K
 
         public static Position FromRecordFrame(RecordFrame rf)
         {
-            return new Position(rf._Buffer, rf._Offset + SIZE);
+            return new Position(rf._Buffer, rf._Offset + RecordFrame.SIZE);
         }
     }
 }

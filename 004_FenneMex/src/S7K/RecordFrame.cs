@@ -122,7 +122,7 @@ namespace FenneMex.S7K
             BitConverterEx.FromUInt32(_Buffer, end, checksum);
         }
 
-        private static bool ReadF(Stream stream, byte[] buffer, int offset, int count)
+        private static bool ReadFully(Stream stream, byte[] buffer, int offset, int count)
         {
             int totalrecvd = 0, recvd;
             while (totalrecvd < count)
@@ -144,12 +144,9 @@ namespace FenneMex.S7K
         {
             byte[] buf_header = new byte[12];
 
-            while (ReadF(stream, buf_header, 0, buf_header.Length))
+            while (ReadFully(stream, buf_header, 0, buf_header.Length))
             {
                 // Determine the size of the record
-                UInt16 version = BitConverter.ToUInt16(buf_header, 0);
-                UInt16 offset = BitConverter.ToUInt16(buf_header, 2);
-                UInt32 start = BitConverter.ToUInt32(buf_header, 4);
                 UInt32 size = BitConverter.ToUInt32(buf_header, 8);
 
                 // The record has to hold at least the frame header and fit in a single buffer
@@ -165,7 +162,7 @@ namespace FenneMex.S7K
                 // Read bytes according to the size
                 byte[] buffer = new byte[size];
                 System.Array.Copy(buf_header, buffer, buf_header.Length);
-                if (!ReadF(stream, buffer, buf_header.Length, (int)size - buf_header.Length))
+                if (!ReadFully(stream, buffer, buf_header.Length, (int)size - buf_header.Length))
                 {
                     throw new ApplicationException("Unexpected end of input stream");
                 }

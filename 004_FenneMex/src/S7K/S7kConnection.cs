@@ -18,9 +18,9 @@ namespace FenneMex.S7K
             var record = new RecordFrame(recordFrame, 0);
             record.time_stamp = SonarTime.UtcNow;
             record.device_identifier = s7k_writer.device_identifier;
-            (var fixup, var s7krecord) = s7k_writer.AddRecordFrame(record);
+            (var networkFrame, var s7krecord) = s7k_writer.AddRecordFrame(record);
             s7krecord.RecalculateChecksum();
-            WriteQueue.Post(fixup.Buffer);
+            WriteQueue.Post(networkFrame.Buffer);
         }
     }
 }

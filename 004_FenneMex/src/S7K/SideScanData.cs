@@ -82,7 +82,7 @@ namespace FenneMex.S7K
 
         public static SideScanData FromRecordFrame(RecordFrame rf)
         {
-            return new SideScanData(rf._Buffer, rf._Offset + SIZE);
+            return new SideScanData(rf._Buffer, rf._Offset + RecordFrame.SIZE);
         }
     }
 }

@@ -72,19 +72,18 @@ namespace FenneMex.S7K
             // 1-based, so day 1 adds nothing.
             int sec = (int)this.seconds;
             var dt_year = new DateTime(this.year, 1, 1, this.hours, this.minutes, sec, DateTimeKind.Utc);
-            var later = seconds - sec;
+            var fraction = seconds - sec;
             // 621355968000000000 is the tick count of the Unix epoch and 0.0000001 turns ticks
             // into seconds; the result is Unix seconds with the fraction kept.
-            var ts = (dt_year.Ticks - 621355968000000000) * 0.0000001 + later + (day - 1) * 86400;
-            return ts;
+            return (dt_year.Ticks - 621355968000000000) * 0.0000001 + fraction + (day - 1) * 86400;
 
         }
         public DateTime toDatetimeUtc()
         {
             int sec = (int)this.seconds;
             var dt_year = new DateTime(this.year, 1, 1, this.hours, this.minutes, sec, DateTimeKind.Utc);
-            var later = seconds - sec;
-            return dt_year.AddSeconds(later + (day - 1) * 86400.0);
+            var fraction = seconds - sec;
+            return dt_year.AddSeconds(fraction + (day - 1) * 86400.0);
         }
     }
 
