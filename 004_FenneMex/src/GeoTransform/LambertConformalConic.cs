@@ -66,7 +66,7 @@ namespace FenneMex.GeoTransform
         /// First eccentricity, the square root of ESQ. The t formulas scale sin by it and raise a
         /// ratio to it.
         /// </summary>
-        static readonly double e = Math.Sqrt((2.0 * 1.0 / 298.257223563 - 1.0 / 298.257223563 / 298.257223563));
+        static readonly double e = Math.Sqrt(ESQ);
 
         public LambertConformalConic(
             double standardParallel1Deg,
@@ -95,8 +95,8 @@ namespace FenneMex.GeoTransform
             TmpToLocal_t2 = Math.Sqrt((1.0 - Sin_B2) / (1.0 + Sin_B2) * Math.Pow((1.0 + e * Sin_B2) / (1.0 - e * Sin_B2), e));
             TmpToLocal_t0 = Math.Sqrt((1.0 - Sin_B0) / (1.0 + Sin_B0) * Math.Pow((1.0 + e * Sin_B0) / (1.0 - e * Sin_B0), e));
 
-            TmpToLocal_m1 = Math.Cos(B1) / Math.Sqrt(1.0 - (2.0 * 1.0 / 298.257223563 - 1.0 / 298.257223563 / 298.257223563) * Sin_B1 * Sin_B1);
-            TmpToLocal_m2 = Math.Cos(B2) / Math.Sqrt(1.0 - (2.0 * 1.0 / 298.257223563 - 1.0 / 298.257223563 / 298.257223563) * Sin_B2 * Sin_B2);
+            TmpToLocal_m1 = Math.Cos(B1) / Math.Sqrt(1.0 - ESQ * Sin_B1 * Sin_B1);
+            TmpToLocal_m2 = Math.Cos(B2) / Math.Sqrt(1.0 - ESQ * Sin_B2 * Sin_B2);
 
             // Cone constant. Swapping the parallels flips the sign of both differences, so n and
             // FF come out the same either way. Equal parallels make both differences zero, which
@@ -113,8 +113,8 @@ namespace FenneMex.GeoTransform
             TmpToGps_t1 = Math.Sqrt((1.0 - Math.Sin(B1)) / (1.0 + Math.Sin(B1)) * Math.Pow((1.0 + e * Math.Sin(B1)) / (1.0 - e * Math.Sin(B1)), e));
             TmpToGps_t2 = Math.Sqrt((1.0 - Math.Sin(B2)) / (1.0 + Math.Sin(B2)) * Math.Pow((1.0 + e * Math.Sin(B2)) / (1.0 - e * Math.Sin(B2)), e));
 
-            TmpToGps_m1 = Math.Cos(B1) / Math.Sqrt(1.0 - (2.0 * 1.0 / 298.257223563 - 1.0 / 298.257223563 / 298.257223563) * Math.Sin(B1) * Math.Sin(B1));
-            TmpToGps_m2 = Math.Cos(B2) / Math.Sqrt(1.0 - (2.0 * 1.0 / 298.257223563 - 1.0 / 298.257223563 / 298.257223563) * Math.Sin(B2) * Math.Sin(B2));
+            TmpToGps_m1 = Math.Cos(B1) / Math.Sqrt(1.0 - ESQ * Math.Sin(B1) * Math.Sin(B1));
+            TmpToGps_m2 = Math.Cos(B2) / Math.Sqrt(1.0 - ESQ * Math.Sin(B2) * Math.Sin(B2));
             TmpToGps_n1 = (Math.Log(TmpToGps_m1) - Math.Log(TmpToGps_m2)) / (Math.Log(TmpToGps_t1) - Math.Log(TmpToGps_t2));
             TmpToGps_FF = TmpToGps_m1 / (TmpToGps_n1 * Math.Pow(TmpToGps_t1, TmpToGps_n1));
             TmpToGps_p0 = a * TmpToGps_FF * Math.Pow(TmpToGps_t0, TmpToGps_n1);
@@ -126,26 +126,24 @@ namespace FenneMex.GeoTransform
         /// </summary>
         public static LambertConformalConic CreateLEST97()
         {
-            LambertConformalConic lest97 = new LambertConformalConic(
+            return new LambertConformalConic(
                                 standardParallel1Deg: 59.333333333333336,
                                 standardParallel2Deg: 58,
                                 latitudeOfOriginDeg: 57.51755393,
                                 centralMeridianDeg: 24,
                                 falseEasting: 500000.0,
                                 falseNorthing: 6375000.0);
-            return lest97;
         }
 
         public static LambertConformalConic CreateBGS2005()
         {
-            LambertConformalConic bgs2005 = new LambertConformalConic(
+            return new LambertConformalConic(
                                 standardParallel1Deg: 42,
                                 standardParallel2Deg: 43.333333333333336,
                                 latitudeOfOriginDeg: 42.6678756833,
                                 centralMeridianDeg: 25.5,
                                 falseEasting: 500000.0,
                                 falseNorthing: 4725824.3591);
-            return bgs2005;
         }
 
         /// <summary>
@@ -154,19 +152,19 @@ namespace FenneMex.GeoTransform
         /// </summary>
         public Point GpsToLocal(Point lonlat)
         {
-            double L = lonlat.Y * deg2rad; // input latitude
-            double B = lonlat.X * deg2rad; // input longitude
-            double Sin_B = Math.Sin(L);
+            double B = lonlat.Y * deg2rad; // input latitude
+            double L = lonlat.X * deg2rad; // input longitude
+            double Sin_B = Math.Sin(B);
 
             double t = Math.Sqrt((1.0 - Sin_B) / (1.0 + Sin_B) * Math.Pow((1.0 + e * Sin_B) / (1.0 - e * Sin_B), e));
 
             // Cone angle: n times the longitude offset from the central meridian.
-            double n_diff_lat = TmpToLocal_n * (B - L0);
+            double n_diff_lon = TmpToLocal_n * (L - L0);
             double xGamma = a * TmpToLocal_FF * Math.Pow(t, TmpToLocal_n);
 
             // Here x is northing and y is easting, so the returned Point swaps them.
-            double x = TmpToLocal_p0 - xGamma * Math.Cos(n_diff_lat) + FN;
-            double y = xGamma * Math.Sin(n_diff_lat) + FE;
+            double x = TmpToLocal_p0 - xGamma * Math.Cos(n_diff_lon) + FN;
+            double y = xGamma * Math.Sin(n_diff_lon) + FE;
             return new Point(y, x);
         }
 

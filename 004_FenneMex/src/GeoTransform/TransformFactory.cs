@@ -60,7 +60,7 @@ namespace FenneMex.GeoTransform
             // exception.
             if (String.Equals(coordinateSystem, EST97.MapServerName, StringComparison.OrdinalIgnoreCase))
             {
-                return "EPSG:3301";
+                return EST97.EpsgName;
             }
 
             if (UTM.IsUTM(coordinateSystem))

@@ -161,13 +161,13 @@ namespace FenneMex.GeoTransform
             M = a * ((1 - eccSquared / 4 - 3 * eccSquared * eccSquared / 64 - 5 * eccSquared * eccSquared * eccSquared / 256) * Lat - (3 * eccSquared / 8 + 3 * eccSquared * eccSquared / 32 + 45 * eccSquared * eccSquared * eccSquared / 1024) * Math.Sin(2 * Lat) + (15 * eccSquared * eccSquared / 256 + 45 * eccSquared * eccSquared * eccSquared / 1024) * Math.Sin(4 * Lat) - (35 * eccSquared * eccSquared * eccSquared / 3072) * Math.Sin(6 * Lat));
 
             // The 500000 m false easting keeps eastings positive across the zone.
-            double x = (double)
+            double x =
             (k0 * N * (
                 A + (1 - T + C) * A * A * A / 6 + (5 - 18 * T + T * T + 72 * C - 58 * e_prime_sq) * A * A * A * A * A / 120
             ) + 500000.0)
             ;
 
-            double y = (double)(
+            double y = (
                 k0 * (
                     M + N * Math.Tan(Lat) * (A * A / 2 + (5 - T + 9 * C + 4 * C * C) * A * A * A * A / 24 + (61 - 58 * T + T * T + 600 * C - 330 * e_prime_sq) * A * A * A * A * A * A / 720)
                 ));
@@ -206,7 +206,7 @@ namespace FenneMex.GeoTransform
             /* Calculate the Footpoint Latitude */
             double M = y / k0 / (a * (1 - eccSquared / 4 - 3 * eccSquared * eccSquared / 64 - 5 * eccSquared * eccSquared * eccSquared / 256));
             // Footpoint latitude, as a series in e1 on the rectifying latitude M.
-            double mu = M + ((double)3 * e1 / 2 - (double)27 * e1 * e1 * e1 / 32) * Math.Sin((double)2 * M) + ((double)21 * e1 * e1 / 16 - (double)55 * e1 * e1 * e1 * e1 / 32) * Math.Sin((double)4 * M) + ((double)151 * e1 * e1 * e1 / 96) * Math.Sin((double)6 * M);
+            double mu = M + (3 * e1 / 2 - 27 * e1 * e1 * e1 / 32) * Math.Sin(2 * M) + (21 * e1 * e1 / 16 - 55 * e1 * e1 * e1 * e1 / 32) * Math.Sin(4 * M) + (151 * e1 * e1 * e1 / 96) * Math.Sin(6 * M);
             double N1 = a / Math.Sqrt(1 - eccSquared * Math.Sin(mu) * Math.Sin(mu));
             double T1 = Math.Tan(mu) * Math.Tan(mu);
             double C1 = eccPrimeSquared * Math.Cos(mu) * Math.Cos(mu);

@@ -44,7 +44,7 @@ namespace FenneMex.GeoTransform
             // Convert origin shift from [-20037508.34,20037508.34] to [-180,180] with the proportion 1 to sphere radius in meters
             var x = lonlat.X * OriginShift / 180;
             // Convert origin shift from [-20037508.34,20037508.34] to [-85.05112878,85.05112878] with the proportion 1 to SphereRadiusInMeters
-            var y = Math.Log(Math.Tan((90 + lonlat.Y) * Math.PI / 360)) / (Math.PI / 180) * OriginShift / 180;
+            var y = Math.Log(Math.Tan((90 + lonlat.Y) * Math.PI / 360)) / deg2rad * OriginShift / 180;
             return new Point(x, y);
         }
 
