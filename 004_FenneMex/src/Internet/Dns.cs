@@ -17,14 +17,14 @@ namespace FenneMex.Internet
             IPAddress address = null;
             if (IPAddress.TryParse(host, out address) && address != null)
                 return address;
-            var ipHostEntry = await AsyncEx.ExecuteWithCancel(@"Dns.GetHostAddressesAsync", System.Net.Dns.GetHostAddressesAsync(host), timeOut, cancellationToken);
-            foreach (var i2 in ipHostEntry)
+            var addresses = await AsyncEx.ExecuteWithCancel(@"Dns.GetHostAddressesAsync", System.Net.Dns.GetHostAddressesAsync(host), timeOut, cancellationToken);
+            foreach (var candidate in addresses)
             {
-                if (i2.AddressFamily == AddressFamily.InterNetwork)
-                    return i2;
+                if (candidate.AddressFamily == AddressFamily.InterNetwork)
+                    return candidate;
             }
             // Throws if the lookup returned no addresses.
-            return ipHostEntry[0];
+            return addresses[0];
         }
     }
 }

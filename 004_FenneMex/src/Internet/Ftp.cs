@@ -91,7 +91,7 @@ namespace FenneMex.Internet
             // Groups: 1 permissions, 2 link count, 3 owner, 4 group, 5 size, 6 date as "Mon day
             // year" or "Mon day hh:mm", 7 name, which may contain spaces.
             Regex re = new Regex(@"^([\w-]+)\s+(\d+)\s+(\w+)\s+(\w+)\s+(\d+)\s+(\w+\s+\d+\s+\d+|\w+\s+\d+\s+\d+:\d+)\s+(.+)$");
-            var inv = System.Globalization.CultureInfo.GetCultureInfo("en-us");
+            var enUs = System.Globalization.CultureInfo.GetCultureInfo("en-us");
             // Dates with a time carry no year, so ParseExact fills in the current year.
             var datetimeFormatMMdHHmm = new string[] { "MMM dd HH:mm", "MMM dd H:mm", "MMM d HH:mm", "MMM d H:mm" };
             var datetimeFormatMMddyyyy = new string[] { "MMM dd yyyy", "MMM d yyyy" };
@@ -116,14 +116,14 @@ namespace FenneMex.Internet
                             var m = re.Match(line);
                             var permissions = m.Groups[1].Value;
                             // Parsed only so a non-numeric link count rejects the line.
-                            int.Parse(m.Groups[2].Value, inv);
-                            var length = long.Parse(m.Groups[5].Value, inv);
+                            int.Parse(m.Groups[2].Value, enUs);
+                            var length = long.Parse(m.Groups[5].Value, enUs);
                             var datetimePart = Regex.Replace(m.Groups[6].Value, @"\s+", " ");
                             DateTime datetime;
                             if (datetimePart.IndexOf(':') >= 0)
-                                datetime = DateTime.ParseExact(datetimePart, datetimeFormatMMdHHmm, inv, System.Globalization.DateTimeStyles.None);
+                                datetime = DateTime.ParseExact(datetimePart, datetimeFormatMMdHHmm, enUs, System.Globalization.DateTimeStyles.None);
                             else
-                                datetime = DateTime.ParseExact(datetimePart, datetimeFormatMMddyyyy, inv, System.Globalization.DateTimeStyles.None);
+                                datetime = DateTime.ParseExact(datetimePart, datetimeFormatMMddyyyy, enUs, System.Globalization.DateTimeStyles.None);
                             var name = m.Groups[7].Value;
                             // Only a permissions string starting with "d" marks a directory; links
                             // count as files.

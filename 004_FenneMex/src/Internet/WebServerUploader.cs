@@ -97,8 +97,7 @@ namespace FenneMex.Internet {
             /// </summary>
             public static async Task<WebServerConfiguration> Fetch(HttpClient httpClient, string queryUrl, CancellationToken cancellationToken) {
                 string jsonString = await httpClient.GetStringAsync(queryUrl);
-                var config = JsonConvert.DeserializeObject<WebServerConfiguration>(jsonString, MyJsonSettings);
-                return config;
+                return JsonConvert.DeserializeObject<WebServerConfiguration>(jsonString, MyJsonSettings);
             }
 
             /// <summary>
@@ -212,8 +211,7 @@ namespace FenneMex.Internet {
                         // Only the reason for key "uf_0" is used. A reply without it falls through
                         // to the unrecognized-response result.
                         if (r.Length > fileUploadKey.Length && r.StartsWith(fileUploadKey) && r[fileUploadKey.Length] == ':') {
-                            string upload_reason = r.Substring(fileUploadKey.Length + 1).Trim();
-                            return upload_reason;
+                            return r.Substring(fileUploadKey.Length + 1).Trim();
                         }
                     }
                 }
@@ -235,7 +233,7 @@ namespace FenneMex.Internet {
                         string fileUploadKey = $"{UPFILE_PREFIX}{i}";
                         fileUploadKeys[i] = fileUploadKey;
                         var relativeFilepath = x.Filepath.Substring(x.Filepath.LastIndexOf('/') + 1);
-                        string gargs = null; // add file
+                        string prefix = null; // add file
                         switch (x.Operation) {
                             case FileOperation.FlushQueue:
                                 // no-op
@@ -249,7 +247,7 @@ namespace FenneMex.Internet {
                                 // merged message.
                                 var content = new StreamContent(x.Messages.Last().Content);
                                 form.Add(content, fileUploadKey, relativeFilepath);
-                                gargs = PREFIX_OVERWRITE;
+                                prefix = PREFIX_OVERWRITE;
                                 }
                             break;
                             case FileOperation.Append: {
@@ -265,13 +263,13 @@ namespace FenneMex.Internet {
                                     content = new StreamContent(stream);
                                 }
                                 form.Add(content, fileUploadKey, relativeFilepath);
-                                gargs = PREFIX_APPEND;
+                                prefix = PREFIX_APPEND;
                             }
                             break;
                             // A delete sends no form part, only the query parameter with the
                             // delete prefix.
                             case FileOperation.Delete:
-                                gargs = PREFIX_DELETE;
+                                prefix = PREFIX_DELETE;
                             break;
                             default:
                                 Log("WebServerUploader", $"Unknown operation {x.Operation} on a file {x.Filepath}");
@@ -280,12 +278,12 @@ namespace FenneMex.Internet {
 
                         // Entries with no prefix add no query parameter. Keys still use the batch
                         // index i, so a server reply "uf_i" maps straight back to batch[i].
-                        if (!string.IsNullOrWhiteSpace(gargs)) {
+                        if (!string.IsNullOrWhiteSpace(prefix)) {
                             if (first) { uploadUrl.Append('?'); } else { uploadUrl.Append('&'); }
                             first = false;
                             uploadUrl.Append(fileUploadKey);
                             uploadUrl.Append('=');
-                            uploadUrl.Append(Uri.EscapeDataString(gargs + x.Filepath));
+                            uploadUrl.Append(Uri.EscapeDataString(prefix + x.Filepath));
                         }
                     } // for i
                     string url = uploadUrl.ToString();
@@ -310,18 +308,18 @@ namespace FenneMex.Internet {
                                     Log("WebServerUploader", $"Invalid response received: {r}");
                                     continue;
                                 }
-                                AggregateProcessingRequest fpm = batch[idx];
+                                AggregateProcessingRequest request = batch[idx];
                                 string upload_reason = r.Substring(next_colon + 1).Trim();
                                 // An empty reason counts as success, the same as OK.
                                 if (string.IsNullOrEmpty(upload_reason) || string.Equals(upload_reason, RESPONSE_OK)) {
                                     // notify clients that their files have been successfuly uploaded
-                                    foreach (var m in fpm.Messages) {
+                                    foreach (var m in request.Messages) {
                                         m.CompletionSource?.TrySetResult(upload_reason);
                                     }
                                 } else {
                                     // notify cliends that their files have NOT been uploaded
-                                    foreach (var m in fpm.Messages) {
-                                        var msg = $"WebServerUploader: {fpm.Operation} on {fpm.Filepath} FAILED because: {upload_reason}";
+                                    foreach (var m in request.Messages) {
+                                        var msg = $"WebServerUploader: {request.Operation} on {request.Filepath} FAILED because: {upload_reason}";
                                         Log("WebServerUploader", msg);
                                         m.CompletionSource?.TrySetException(new ApplicationException(msg));
                                     }
@@ -520,9 +518,9 @@ namespace FenneMex.Internet {
                         // only when the operation matches. Append, Overwrite, Append on one file
                         // gives three entries, which keeps the server applying them in queue
                         // order.
-                        var aggregateRequests = batch.LastOrDefault(x => x.Filepath == fpm.Filepath);
-                        if (aggregateRequests != null && aggregateRequests.Operation == fpm.Operation) {
-                            addTo = aggregateRequests;
+                        var lastRequest = batch.LastOrDefault(x => x.Filepath == fpm.Filepath);
+                        if (lastRequest != null && lastRequest.Operation == fpm.Operation) {
+                            addTo = lastRequest;
                         }
                     }
                     if (addTo == null) {
