@@ -37,7 +37,7 @@ namespace FenneMex.MapServer
         /// </summary>
         static (Vessel, VesselPart) GetVesselAndPartIfMatches(Vessel v, string line, bool isSpecial)
         {
-            Vessel vm = null;
+            Vessel vessel = null;
             VesselPart vp = null;
 
             foreach (var part in v.Parts)
@@ -46,12 +46,12 @@ namespace FenneMex.MapServer
                     continue;
                 if (!line.StartsWith(part.HeadingSentence))
                     continue;
-                vm = v;
+                vessel = v;
                 vp = part;
                 break;
             }
-            if (vm != null)
-                return (vm, vp);
+            if (vessel != null)
+                return (vessel, vp);
 
             // On the special connection, any line not claimed by a part is taken for this vessel,
             // with no prefix check.
@@ -61,11 +61,11 @@ namespace FenneMex.MapServer
             // Guards the index below. A line no longer than the prefix has no character at
             // position Prefix.Length.
             if (line.Length <= v.Prefix.Length)
-                return (vm, vp);
+                return (vessel, vp);
             if (!line.StartsWith(v.Prefix))
-                return (vm, vp);
+                return (vessel, vp);
             if (line[v.Prefix.Length] != '$')
-                return (vm, vp);
+                return (vessel, vp);
 
             return (v, null);
         }
@@ -75,7 +75,7 @@ namespace FenneMex.MapServer
         /// This lets a prefixed line such as "ABC$GPGGA,...*hh" pass, and "$ABC$GPGGA,...*hh" as a
         /// datagram gives it. A '$' at index 0 only is already covered by the first check.
         /// </summary>
-        static bool IsChecksum2Ok(string s)
+        static bool IsChecksumOkIgnoringPrefix(string s)
         {
             if (NMEA.NMEA.IsChecksumOk(s))
                 return true;
@@ -362,7 +362,7 @@ namespace FenneMex.MapServer
 
             var utc_now = DateTime.UtcNow;
 
-            if (!IsChecksum2Ok(line))
+            if (!IsChecksumOkIgnoringPrefix(line))
             {
                 var vessel = connection.SourceVessel;
                 // The first vessel whose prefix yields a parsed status binds this connection to
@@ -376,11 +376,11 @@ namespace FenneMex.MapServer
                             continue;
                         if (!line.StartsWith(prefix))
                             continue;
-                        var msg3 = ParseVesselMessage(utc_now, v, line.Substring(prefix.Length));
-                        if (msg3 != null)
+                        var statusMessage = ParseVesselMessage(utc_now, v, line.Substring(prefix.Length));
+                        if (statusMessage != null)
                         {
                             connection.SourceVessel = v;
-                            mm(msg3);
+                            PostToWebUsers(statusMessage);
                             break;
                         }
                     }
@@ -390,8 +390,8 @@ namespace FenneMex.MapServer
                     var prefix = vessel.Prefix;
                     if (!string.IsNullOrWhiteSpace(prefix) && line.StartsWith(prefix))
                     {
-                        var msg3 = ParseVesselMessage(utc_now, vessel, line.Substring(prefix.Length));
-                        mm(msg3);
+                        var statusMessage = ParseVesselMessage(utc_now, vessel, line.Substring(prefix.Length));
+                        PostToWebUsers(statusMessage);
                     }
                 }
                 return;
@@ -408,7 +408,7 @@ namespace FenneMex.MapServer
                 }
             }
 
-            VesselPart part1 = null;
+            VesselPart part = null;
             Vessel target_vessel = null;
 
             // An unbound connection is bound to the first vessel that matches. A bound connection
@@ -417,7 +417,7 @@ namespace FenneMex.MapServer
             {
                 foreach (var v in VM.Vessels)
                 {
-                    (target_vessel, part1) = GetVesselAndPartIfMatches(v, line, false);
+                    (target_vessel, part) = GetVesselAndPartIfMatches(v, line, false);
 
                     if (target_vessel != null)
                     {
@@ -428,7 +428,7 @@ namespace FenneMex.MapServer
             }
             else
             {
-                (target_vessel, part1) = GetVesselAndPartIfMatches(connection.SourceVessel, line, this.SpecialConnection != null && object.ReferenceEquals(this.SpecialConnection, connection));
+                (target_vessel, part) = GetVesselAndPartIfMatches(connection.SourceVessel, line, this.SpecialConnection != null && object.ReferenceEquals(this.SpecialConnection, connection));
             }
 
             // Lines for no vessel, or for a vessel other than the connection's, are dropped.
@@ -462,13 +462,13 @@ namespace FenneMex.MapServer
 
             // Lets the connection attach a log line, then queues the message for web users. Null
             // messages are ignored.
-            void mm(ToWebUser msg)
+            void PostToWebUsers(ToWebUser msg)
             {
                 if (msg == null)
                     return;
-                var msg4 = connection.ProcessMessage(utc_now, msg);
-                if (msg4 != null)
-                    msg.VesselLogLine = msg4;
+                var logLine = connection.ProcessMessage(utc_now, msg);
+                if (logLine != null)
+                    msg.VesselLogLine = logLine;
                 this.VesselsBroadcastQueue.Post(msg);
             }
 
@@ -489,7 +489,7 @@ namespace FenneMex.MapServer
                 // Keeps the vessel's last location current for track storage.
                 target_vessel.UpdateLastLocation(motion.Location.Value, utc_now);
 
-                mm(new ToWebUser { VesselPosition = motion });
+                PostToWebUsers(new ToWebUser { VesselPosition = motion });
             }
             else if (nmea_type.EndsWith("VTG"))
             {
@@ -505,7 +505,7 @@ namespace FenneMex.MapServer
                 if (vpmsg.TrackDeg.HasValue)
                     target_vessel.UpdateLastTrack(vpmsg.TrackDeg.Value, utc_now);
 
-                mm(new ToWebUser { VesselPosition = vpmsg });
+                PostToWebUsers(new ToWebUser { VesselPosition = vpmsg });
             }
             else if (nmea_type.EndsWith("GNS"))
             {
@@ -521,22 +521,22 @@ namespace FenneMex.MapServer
 
                 target_vessel.UpdateLastLocation(motion.Location.Value, utc_now);
 
-                mm(new ToWebUser { VesselPosition = motion });
+                PostToWebUsers(new ToWebUser { VesselPosition = motion });
             }
             else
             {
                 // A part can also be found by its exact sentence type when the prefix match did
                 // not pick one. Sentences matching no part are ignored. Any other sentence type is
                 // parsed as HDT.
-                if (part1 == null)
-                    part1 = target_vessel.Parts.FirstOrDefault(p => p.HeadingSentence == nmea_type);
-                if (part1 == null)
+                if (part == null)
+                    part = target_vessel.Parts.FirstOrDefault(p => p.HeadingSentence == nmea_type);
+                if (part == null)
                     return;
 
                 var hdt = NMEA.HDT.Create(nmea_lines);
                 var head = new VesselPartHeading()
                 {
-                    Name = part1.Name,
+                    Name = part.Name,
                     VesselName = target_vessel.Name,
                     Heading = hdt.Heading,
                 };
@@ -545,7 +545,7 @@ namespace FenneMex.MapServer
                 {
                     target_vessel.UpdateLastTrack(head.Heading, utc_now);
                 }
-                mm(new ToWebUser { VesselPartHeading = head });
+                PostToWebUsers(new ToWebUser { VesselPartHeading = head });
             }
         }
 
@@ -584,13 +584,13 @@ namespace FenneMex.MapServer
 
             var task_cancel = Task.Delay(-1, cancellationToken);
 
-            Task task_this = null, task_udp = null;
+            Task task_tcp = null, task_udp = null;
             while (!cancellationToken.IsCancellationRequested)
             {
-                if (task_this == null)
+                if (task_tcp == null)
                 {
                     VM.Log("Vessel server", "TCP starting");
-                    task_this = base.Start(portNumber, cancellationToken);
+                    task_tcp = base.Start(portNumber, cancellationToken);
                 }
                 if (task_udp == null)
                 {
@@ -598,15 +598,15 @@ namespace FenneMex.MapServer
                     task_udp = UdpServer(portNumber, cancellationToken);
                 }
 
-                var stopped = await Task.WhenAny(task_this, task_udp, task_cancel);
+                var stopped = await Task.WhenAny(task_tcp, task_udp, task_cancel);
                 if (stopped == task_cancel)
                     break;
-                if (stopped == task_this)
+                if (stopped == task_tcp)
                 {
                     var reason = stopped.Exception == null ? "Unknown" :
                         Utils.InnermostMessage(stopped.Exception);
                     VM.Log("Vessel server", "TCP server stopped because: " + reason);
-                    task_this = null;
+                    task_tcp = null;
                 }
                 if (stopped == task_udp)
                 {
