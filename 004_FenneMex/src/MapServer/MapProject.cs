@@ -731,7 +731,7 @@ namespace FenneMex.MapServer
 						fullpath_dtms.Sort (FileName.CompareTimestamps);
 						bool isStarted = false;
 						foreach (String fullpath_dtm in fullpath_dtms) {
-							if (!isStarted && Path.GetFileName (fullpath_dtm).StartsWith ("FIRST_", StringComparison.InvariantCultureIgnoreCase)) {
+							if (!isStarted && Path.GetFileName (fullpath_dtm).StartsWith (PartialUpdateScan.PARTIAL_PREFIX_FIRST, StringComparison.InvariantCultureIgnoreCase)) {
 								isStarted = true;
 							}
 							if (isStarted) {
@@ -1827,7 +1827,7 @@ namespace FenneMex.MapServer
 
 			const double MAX_SPEED_KNOTS = 0.2;
 
-			string partialZipRootDirectory = Path.Combine (Path.Combine (SourceDirectory, MapProject.DIRECTORYPREFIX_HISTORY + vesselName), "PartialZip");
+			string partialZipRootDirectory = Path.Combine (Path.Combine (SourceDirectory, MapProject.DIRECTORYPREFIX_HISTORY + vesselName), PartialUpdateScan.PARTIALZIP_DIRECTORY);
 			List<string> periodDirectories = null;
 			if (Directory.Exists (partialZipRootDirectory)) {
 				periodDirectories = Directory.EnumerateDirectories (partialZipRootDirectory).ToList ();
@@ -1838,7 +1838,7 @@ namespace FenneMex.MapServer
 			foreach (string periodDirectory in periodDirectories) {
 				foreach (var filepath in Directory.EnumerateFiles (periodDirectory, "*.zip")) {
 					string filename = Path.GetFileNameWithoutExtension (filepath);
-					if (!filename.Contains (vesselName) || filename.StartsWith ("FIRST_", StringComparison.InvariantCultureIgnoreCase)
+					if (!filename.Contains (vesselName) || filename.StartsWith (PartialUpdateScan.PARTIAL_PREFIX_FIRST, StringComparison.InvariantCultureIgnoreCase)
 						|| FileName.ExtractTimestamp (filename).Length == filename.Length) {
 						continue;
 					}

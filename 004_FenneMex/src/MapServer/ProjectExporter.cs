@@ -188,11 +188,11 @@ namespace FenneMex.MapServer
 				{
 					result.TaskWorkarea = new FileInfo(fp);
 				}
-				else if (string.Equals(fn, "History.txt", StringComparison.CurrentCultureIgnoreCase))
+				else if (string.Equals(fn, FILENAME_HISTORY, StringComparison.CurrentCultureIgnoreCase))
 				{
 					result.HistoryFile = new FileInfo(fp);
 				}
-				else if (string.Equals(fn, "Tasks.txt", StringComparison.CurrentCultureIgnoreCase))
+				else if (string.Equals(fn, FILENAME_TASKS, StringComparison.CurrentCultureIgnoreCase))
 				{
 					result.TasksFile = new FileInfo(fp);
 				}

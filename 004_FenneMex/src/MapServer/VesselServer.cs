@@ -441,7 +441,7 @@ namespace FenneMex.MapServer
                 // example 20240105.txt. Logging failures are ignored so they never stop position
                 // handling.
                 var t = DateTime.Now;
-                var logdir = Path.Combine(target_vessel.MyWorkDirectory, "Log");
+                var logdir = Path.Combine(target_vessel.MyWorkDirectory, Vessel.LOG_DIRECTORY);
                 Directory.CreateDirectory(logdir);
                 File.AppendAllText(Path.Combine(logdir, FormattableString.Invariant($"{t.Year:D4}{t.Month:D2}{t.Day:D2}.txt")), line + "\r\n");
             }

@@ -171,7 +171,7 @@ namespace FenneMex.MapServer
             int minimumTimeBetweenPointsMs)
         {
             // One millisecond is 10000 ticks.
-            var min_delta_ticks = 10000L * minimumTimeBetweenPointsMs;
+            var min_delta_ticks = TimeSpan.TicksPerMillisecond * minimumTimeBetweenPointsMs;
             var point_count = 0;
             // Starting at 0 ticks lets the first point through.
             var last_ts = 0L;
