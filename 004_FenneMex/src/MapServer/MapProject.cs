@@ -317,8 +317,8 @@ namespace FenneMex.MapServer
 		private static void CopyToFileFromBeginning (MemoryStream ms, String filepath)
 		{
 			ms.Seek (0, SeekOrigin.Begin);
-			using (var source = File.Open (filepath, FileMode.Create, FileAccess.Write, FileShare.None)) {
-				ms.CopyTo (source);
+			using (var file = File.Open (filepath, FileMode.Create, FileAccess.Write, FileShare.None)) {
+				ms.CopyTo (file);
 			}
 		}
 
@@ -344,7 +344,7 @@ namespace FenneMex.MapServer
 			WebMercator geotransform_webmercator = WebMercator.Instance;
 			// Maps local coordinates to Web Mercator metres, which the delete tracker needs to
 			// locate tiles.
-			Func<Point, Point> local_to_locallevel21 = (Point pt) =>
+			Func<Point, Point> local_to_webmercator = (Point pt) =>
 			 	geotransform_webmercator.GpsToLocal (coordinateSystem.LocalToGps (pt));
 			String myMapDirectory = MyMapDirectory;
 
@@ -357,7 +357,7 @@ namespace FenneMex.MapServer
 				String zoom_string = GetPathLastComponent (directory_of_a_zoom_level);
 				try {
 					Int32 zoomLevel = InvariantCultureUtils.ParseInt (zoom_string);
-					TileTrackerForDelete tile_tracker = new TileTrackerForDelete (exporter.DeleteAreaFileListLoaded, destinationDir, zoomLevel, tileExtension, local_to_locallevel21);
+					TileTrackerForDelete tile_tracker = new TileTrackerForDelete (exporter.DeleteAreaFileListLoaded, destinationDir, zoomLevel, tileExtension, local_to_webmercator);
 					foreach (String directory_of_x_coordinate in Directory.EnumerateDirectories (directory_of_a_zoom_level)) {
 						String x_string = GetPathLastComponent (directory_of_x_coordinate);
 						Int32 x_coordinate = InvariantCultureUtils.ParseInt (x_string);
@@ -640,7 +640,7 @@ namespace FenneMex.MapServer
 			Dtm.ColorTable colortable = exporter.ColFile == null ? Dtm.ColorTable.CreateDefault () : Dtm.ColorTable.LoadFile (exporter.ColFile.FullPath);
 			ITransform cs = TransformFactory.Create (CoordinateSystem);
 			WebMercator geotransform_webmercator = new WebMercator ();
-			Func<Point, Point> local_to_locallevel21 = (Point pt) =>
+			Func<Point, Point> local_to_webmercator = (Point pt) =>
 			 	geotransform_webmercator.GpsToLocal (cs.LocalToGps (pt));
 			WebServerUploader uploader = Server.FrontendUploader;
 
@@ -652,7 +652,7 @@ namespace FenneMex.MapServer
 			String filepath_taskShow = Path.Combine (WebDirectory, FILENAME_TASK_SHOW);
 			if (exporter.TaskShowFile != null && exporter.TaskShowFile.Length > 0) {
 				taskShow = TaskFile.LoadFromFile (exporter.TaskShowFile.FullPath);
-				taskShow.ToGeoJson (filepath_taskShow, local_to_locallevel21);
+				taskShow.ToGeoJson (filepath_taskShow, local_to_webmercator);
 			}
 
 			List<DtmGroup> grouped_dtm_matrices = new List<DtmGroup> ();
@@ -876,7 +876,7 @@ namespace FenneMex.MapServer
 							bounds.TopLeft, bounds.TopRight, bounds.BottomRight, bounds.BottomLeft
 						},
 					};
-					tf.ToGeoJson (filepath_taskShow, local_to_locallevel21);
+					tf.ToGeoJson (filepath_taskShow, local_to_webmercator);
 				}
 			}
 			List<Rect> webmercator_areas = new List<Rect> ();
@@ -956,7 +956,7 @@ namespace FenneMex.MapServer
 				TileTrackerForDelete png_tile_tracker
 					= new TileTrackerForDelete (
 						exporter.DeleteAreaFileListLoaded,
-						Path.Combine (my_map_directory, COLORMAP_DIRECTORY), level_of_detail, ".png", local_to_locallevel21);
+						Path.Combine (my_map_directory, COLORMAP_DIRECTORY), level_of_detail, ".png", local_to_webmercator);
 
 				Exception dtm_ex = null;
 				// Coordinates of tiles containing the DTM file
@@ -994,8 +994,8 @@ namespace FenneMex.MapServer
 								for (int each_local_x = 0; each_local_x < 256; each_local_x++) {
 									System.Drawing.Point pixel_location = new System.Drawing.Point (basePixel.X + each_local_x, basePixel.Y + each_local_y);
 									try {
-										Point webmercator_point = TileSystem.PixelXYToLatLong (pixel_location, level_of_detail);
-										Point locallevel21_point = cs.GpsToLocal (webmercator_point);
+										Point gps_point = TileSystem.PixelXYToLatLong (pixel_location, level_of_detail);
+										Point local_point = cs.GpsToLocal (gps_point);
 										Boolean inserted = false;
 										foreach(var group in grouped_dtm_matrices)
 										{
@@ -1005,7 +1005,7 @@ namespace FenneMex.MapServer
 											// ones where they overlap.
 											for (int each_matrix_index = matrices.Count - 1; each_matrix_index >= 0; each_matrix_index--) {
 												Matrix matrix = matrices[each_matrix_index].Item2;
-												var (in_range, matrix_location) = matrix.GetIndices (locallevel21_point);
+												var (in_range, matrix_location) = matrix.GetIndices (local_point);
 												if (!in_range) {
 													continue;
 												}
@@ -1219,13 +1219,13 @@ namespace FenneMex.MapServer
 				TileTrackerForDelete tile_tracker
 					= new TileTrackerForDelete (
 						exporter.DeleteAreaFileListLoaded,
-						Path.Combine (my_map_directory, DEPTHMAP_DIRECTORY), depthZoomLevel, FILE_EXTENSION_VECTORTILE, local_to_locallevel21);
+						Path.Combine (my_map_directory, DEPTHMAP_DIRECTORY), depthZoomLevel, FILE_EXTENSION_VECTORTILE, local_to_webmercator);
 
 
 				points.Clear ();
 				foreach(var group in grouped_dtm_matrices) {
 					Rect iarea = group.Bounds;
-					Int32Rect webmercatorBounds = LocalToTiles (iarea, local_to_locallevel21, depthZoomLevel);
+					Int32Rect webmercatorBounds = LocalToTiles (iarea, local_to_webmercator, depthZoomLevel);
 					// The area is widened by one tile's width on the ground, so points just
 					// outside a group can still fall into its edge tiles.
 					Double expand_size = groundResolution * 256;
@@ -1308,13 +1308,13 @@ namespace FenneMex.MapServer
 									continue;
 
 								Point location2 = ematrix.IndicesToCoordinates (new System.Drawing.Point (ii, jj));
-								Point locallvl21 = local_to_locallevel21 (location2);
-								System.Drawing.Point pixelAdjusted = MVT.MetersToTile (locallvl21, depthZoomLevel);
+								Point webmercator_point = local_to_webmercator (location2);
+								System.Drawing.Point pixelAdjusted = MVT.MetersToTile (webmercator_point, depthZoomLevel);
 								// Only points whose tile lies within the group's own tile
 								// rectangle are kept, so the widened cut area only helps with
 								// picking a block's peak.
 								if (webmercatorBounds.Contains (pixelAdjusted)) {
-									points.Add (DepthPoint.Create (locallvl21, z, fullpath_ematrix));
+									points.Add (DepthPoint.Create (webmercator_point, z, fullpath_ematrix));
 								}
 							}
 						}
@@ -1561,8 +1561,8 @@ namespace FenneMex.MapServer
 			if (taskFiles.Count > 0) {
 				ITransform coordinateSystem = TransformFactory.Create (CoordinateSystem);
 				var geotransform_webmercator = new WebMercator ();
-				Func<Point, Point> local_to_locallevel21 = (Point pt) => geotransform_webmercator.GpsToLocal (coordinateSystem.LocalToGps (pt));
-				String geojson = TaskFile.ToGeoJson (taskFiles, local_to_locallevel21);
+				Func<Point, Point> local_to_webmercator = (Point pt) => geotransform_webmercator.GpsToLocal (coordinateSystem.LocalToGps (pt));
+				String geojson = TaskFile.ToGeoJson (taskFiles, local_to_webmercator);
 				File.WriteAllText (filepath_taskAll, geojson);
 			} else if (File.Exists (filepath_taskAll)) {
 				File.Delete (filepath_taskAll);
@@ -1614,13 +1614,13 @@ namespace FenneMex.MapServer
 					c.Common = c.Common || LastExporter.TaskWorkarea != exporter.TaskWorkarea;
 					c.Dxf = !IsDxfProcessingDisabled && (c.Dxf || !U.FileInfo.IsEqualTo (LastExporter.DxfFiles, exporter.DxfFiles));
 					if (IsPartialUpdate) {
-						String newique = PartialUpdateScan.ToString (exporter.PartialZipLastIndex);
+						String newPartialUpdate = PartialUpdateScan.ToString (exporter.PartialZipLastIndex);
 						// oldExporter is the same as LastExporter here, which is known to be
 						// non-null.
-						String oldique = PartialUpdateScan.ToString (oldExporter.PartialZipLastIndex);
+						String oldPartialUpdate = PartialUpdateScan.ToString (oldExporter.PartialZipLastIndex);
 						c.Dtm = c.Dtm || !U.FileInfo.IsEqualTo (LastExporter.DtmFiles, exporter.DtmFiles)
 							|| LastExporter.ColFile != exporter.ColFile || LastExporter.HistoryFile != exporter.HistoryFile
-							|| newique != oldique;
+							|| newPartialUpdate != oldPartialUpdate;
 					} else {
 						c.Dtm = c.Dtm || !U.FileInfo.IsEqualTo (LastExporter.DtmFiles, exporter.DtmFiles)
 							|| LastExporter.ColFile != exporter.ColFile || LastExporter.HistoryFile != exporter.HistoryFile
@@ -1634,13 +1634,13 @@ namespace FenneMex.MapServer
 				return false;
 			}
 
-			Exception o = null;
-			string s = $"dxf:{c.DxfEffective} dtm:{c.DtmEffective} tasks:{c.TasksEffective} geotiff:{c.GeoTiffEffective}";
+			Exception failure = null;
+			string components = $"dxf:{c.DxfEffective} dtm:{c.DtmEffective} tasks:{c.TasksEffective} geotiff:{c.GeoTiffEffective}";
 			try {
 				Server?.LogProjectActivity (this, "Start", ProjectState.START);
 
 				string timestampText = MapServerViewModel.CreateIsoTimestamp (now);
-				Log ("Export", $"Project: {Name} {s}");
+				Log ("Export", $"Project: {Name} {components}");
 
 				if (c.DxfEffective && !IsDxfProcessingDisabled) {
 					ToVectorMap (exporter, timestampText);
@@ -1660,15 +1660,15 @@ namespace FenneMex.MapServer
 
 				LastExporter = exporter;
 			} catch (Exception ex) {
-				o = ex;
+				failure = ex;
 				Server?.LogProjectActivity (this, Utils.InnermostMessage (ex), ProjectState.ERROR);
 				throw;
 			} finally {
 				DateTime end = DateTime.Now;
 				double duration = end.Subtract (now).TotalSeconds;
 				Server?.Log ("Export", Invariant ($"Finished in {duration:F1} seconds"));
-				if (o == null) {
-					Server?.LogProjectActivity (this, Invariant ($"Exported {s} time:{duration:F1} seconds"), ProjectState.SUCCESS);
+				if (failure == null) {
+					Server?.LogProjectActivity (this, Invariant ($"Exported {components} time:{duration:F1} seconds"), ProjectState.SUCCESS);
 				}
 			}
 			return true;
@@ -2212,18 +2212,18 @@ namespace FenneMex.MapServer
 			Rect tileBoundingRect3857 = Rect.Empty;
 			Rect tileBoundingRect4326 = Rect.Empty;
 			for (int i = 0; i < task.Points.Count; i++) {
-				Point webmercator = task.Points[i];
-				Point local = cs.LocalToGps (webmercator);
-				Point webmercator2 = geotransform_webmercator.GpsToLocal (local);
+				Point local = task.Points[i];
+				Point gps = cs.LocalToGps (local);
+				Point webmercator = geotransform_webmercator.GpsToLocal (gps);
 
-				tileBoundingRect4326.Union (webmercator2);
-				tileBoundingRect3857.Union (local);
+				tileBoundingRect3857.Union (webmercator);
+				tileBoundingRect4326.Union (gps);
 				// Only the bounds are computed here. The tile results are discarded, and only the
 				// work directories are deleted.
-				TileSystem.PixelToTile (TileSystem.MetersToPixel (webmercator2, MAX_LEVEL_OF_DETAIL));
-				MVT.MetersToTile (webmercator2, MAX_LEVEL_OF_DETAIL);
+				TileSystem.PixelToTile (TileSystem.MetersToPixel (webmercator, MAX_LEVEL_OF_DETAIL));
+				MVT.MetersToTile (webmercator, MAX_LEVEL_OF_DETAIL);
 			}
-			var task_tiles = geotransform_webmercator.GpsToLocal (tileBoundingRect3857);
+			var task_tiles = geotransform_webmercator.GpsToLocal (tileBoundingRect4326);
 			for (int zoomLevel = MAX_LEVEL_OF_DETAIL; zoomLevel >= ClearTilesCacheMinimumZoom; zoomLevel--) {
 				MVT.MetersToTile (task_tiles.TopLeft, zoomLevel);
 				MVT.MetersToTile (task_tiles.BottomRight, zoomLevel);
