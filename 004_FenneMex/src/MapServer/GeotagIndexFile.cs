@@ -251,30 +251,30 @@ namespace FenneMex.MapServer
         if( project.SourceDirectory != null )
         {
           projectGeotags = Path.Combine(project.SourceDirectory, GEOTAG_DIRECTORY);
-          var projectIndex = Path.Combine(projectGeotags, INDEX_FILENAME);
-          if( File.Exists(projectIndex) )
+          var projectIndexFile = Path.Combine(projectGeotags, INDEX_FILENAME);
+          if( File.Exists(projectIndexFile) )
           {
             // Once read, the file is returned as it is, with no check against the subdirectories
             // actually present.
-            var read = FenneMex.Json.U.LoadFileOrDefault<ProjectIndex>(projectIndex);
+            var read = FenneMex.Json.U.LoadFileOrDefault<ProjectIndex>(projectIndexFile);
             read._Project = project;
             return read;
           }
         }
 
-        var projectIndex2 = new ProjectIndex { _Project = project, Index = new ObservableCollection<GeotagComplete>()};
+        var projectIndex = new ProjectIndex { _Project = project, Index = new ObservableCollection<GeotagComplete>()};
 
         if( project.SourceDirectory == null || project.WebDirectory == null || !Directory.Exists(projectGeotags) )
         {
-          return projectIndex2;
+          return projectIndex;
         }
 
         // With no geotag name only the base paths are used. Building the updater also creates the
         // Geotag folder in the web directory.
-        var updater2 = new GeotagUpdater(projectIndex2, null, null);
+        var updater = new GeotagUpdater(projectIndex, null, null);
         {
           // read index from existing geotags on project directory, server-side only.
-          foreach( var geotagDirectory in Directory.EnumerateDirectories(updater2.Paths[0].BaseDirectory) )
+          foreach( var geotagDirectory in Directory.EnumerateDirectories(updater.Paths[0].BaseDirectory) )
           {
             var geotagIndex = FenneMex.Json.U.LoadFileOrDefault<GeotagComplete>(Path.Combine(geotagDirectory, INDEX_FILENAME));
 
@@ -294,17 +294,17 @@ namespace FenneMex.MapServer
               }
             }
 
-            projectIndex2.Index.Add(geotagIndex);
+            projectIndex.Index.Add(geotagIndex);
           }
 
-          var content = FenneMex.Json.U.StoreFileIfChanged(updater2.Paths[0].BaseIndexFile, projectIndex2);
-          for( int n = 1; n < updater2.Paths.Length; n++ )
+          var content = FenneMex.Json.U.StoreFileIfChanged(updater.Paths[0].BaseIndexFile, projectIndex);
+          for( int n = 1; n < updater.Paths.Length; n++ )
           {
-            FileUtils.WriteAllTextIfChanged(updater2.Paths[n].BaseIndexFile, content);
+            FileUtils.WriteAllTextIfChanged(updater.Paths[n].BaseIndexFile, content);
           }
         }
 
-        return projectIndex2;
+        return projectIndex;
       }
 
       /// <summary>

@@ -243,8 +243,8 @@ namespace FenneMex.MapServer
             var result = new List<RockFile>();
             // Smoothing radius in cells is the diameter in cells plus one. For example, a 0.5 m
             // diameter on a 0.25 m grid gives a radius of 3 cells.
-            double MINDISTANCEROUG = minDiameter / grid + 1.0;
-            float[,] smoothedMatrix = Smooth2dCircle(o_mtx, MINDISTANCEROUG);
+            double smoothingRadius = minDiameter / grid + 1.0;
+            float[,] smoothedMatrix = Smooth2dCircle(o_mtx, smoothingRadius);
             // Search radius for snapping to the raw shallowest cell. With the same 0.5 m diameter
             // and 0.25 m grid it is 2.5 cells.
             double pointSearchRadius = minDiameter / grid + 0.5;
@@ -415,7 +415,7 @@ namespace FenneMex.MapServer
         {
             // One timestamp is taken for the whole run, so every rock found across all models
             // carries the same ticks.
-            var timestmapUtc = DateTime.UtcNow;
+            var timestampUtc = DateTime.UtcNow;
             var areaPolygons = LoadAreaFiles(this.AreaFilePaths, sourceDirectory);
             var excludePolygons = LoadAreaFiles(this.ExcludeAreaFilePaths, sourceDirectory);
             var result = new List<RockFile>();
@@ -425,7 +425,7 @@ namespace FenneMex.MapServer
             {
                 var document = FenneMex.Dtm.Document.AutoLoad(CombinePathWithSourceIfNeeded(filepath, sourceDirectory));
                 Matrix dtmMatrix = new Matrix(document);
-                var rockfiles = RockDetection.DetectRocks(document, dtmMatrix, this.MinimumDiameter, this.MinimumHeight, areaPolygons, excludePolygons, timestmapUtc);
+                var rockfiles = RockDetection.DetectRocks(document, dtmMatrix, this.MinimumDiameter, this.MinimumHeight, areaPolygons, excludePolygons, timestampUtc);
                 result.AddRange(rockfiles);
             }
             return result;
@@ -617,20 +617,20 @@ namespace FenneMex.MapServer
                 // Builds the tile bounding box of the four rotated corners from zero-size
                 // rectangles. Right and Bottom are exclusive for Rectangle, so the loops use <= to
                 // include the last tile.
-                var tilesRect2 = new System.Drawing.Rectangle(tilesRect[0], new System.Drawing.Size(0, 0));
+                var tilesBounds = new System.Drawing.Rectangle(tilesRect[0], new System.Drawing.Size(0, 0));
                 for (int i = 1; i < tilesRect.Length; i++)
                 {
-                    tilesRect2 = System.Drawing.Rectangle.Union(tilesRect2, new System.Drawing.Rectangle(tilesRect[i], new System.Drawing.Size(0, 0)));
+                    tilesBounds = System.Drawing.Rectangle.Union(tilesBounds, new System.Drawing.Rectangle(tilesRect[i], new System.Drawing.Size(0, 0)));
                 }
 
-                for (int x = tilesRect2.Left; x <= tilesRect2.Right; x++)
+                for (int x = tilesBounds.Left; x <= tilesBounds.Right; x++)
                 {
                     if (!this.TilesToDelete.TryGetValue(x, out var rows))
                     {
                         rows = new HashSet<int>();
                         this.TilesToDelete.Add(x, rows);
                     }
-                    for (int y = tilesRect2.Top; y <= tilesRect2.Bottom; y++)
+                    for (int y = tilesBounds.Top; y <= tilesBounds.Bottom; y++)
                     {
                         if (!rows.Contains(y))
                         {

@@ -389,10 +389,10 @@ namespace FenneMex.MapServer
             // with a copy of the previous last vertex, so the drawn line has no gaps.
             if (lwpls.Count >= 100)
             {
-              var lwpl1 = lwpls.Last().Clone() as LwPolylineVertex;
+              var lastVertex = lwpls.Last().Clone() as LwPolylineVertex;
               doc.AddEntity(new LwPolyline(lwpls, false) { Layer = layer, Thickness = 3.0 });
               lwpls.Clear();
-              lwpls.Add(lwpl1);
+              lwpls.Add(lastVertex);
             }
             lwpls.Add(lwpl);
           }

@@ -56,7 +56,7 @@ namespace FenneMex.MapServer
         /// Shared read access, so files still being appended or rotated by other writers can be
         /// opened.
         /// </summary>
-        internal static FileStream fr(string filepath)
+        internal static FileStream OpenReadShared(string filepath)
         {
             return FileUtils.NewFileStream(filepath, FileMode.Open, FileAccess.Read,
                 FileShare.ReadWrite | FileShare.Delete);
@@ -107,11 +107,11 @@ namespace FenneMex.MapServer
                 {
                     if (fi.Name.EndsWith(".txt", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        fin = fr(fi.FullName);
+                        fin = OpenReadShared(fi.FullName);
                     }
                     else if (fi.Name.EndsWith(".txt.gz", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        var fin2 = fr(fi.FullName);
+                        var fin2 = OpenReadShared(fi.FullName);
                         try
                         {
                             // If wrapping fails, the raw stream is disposed here, since it is not
