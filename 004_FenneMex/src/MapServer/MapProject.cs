@@ -411,15 +411,12 @@ namespace FenneMex.MapServer
 		public void ToVectorMap (ProjectExporter exporter, String timestampText)
 		{
 			DateTime start = DateTime.Now;
-			DateTime basetime = start;
 
 			ITransform cs = TransformFactory.Create (CoordinateSystem);
 			CopyStats stats = new CopyStats ();
 
 			String tempdir = CreateTemporaryDirectory (Name, start);
 			try {
-				StringBuilder sb = new StringBuilder ();
-
 				List<Dxf.Layer> layers = null;
 				List<String> geojson_filepaths = new List<String> ();
 
@@ -475,7 +472,7 @@ namespace FenneMex.MapServer
 				Directory.Delete (tempdir, true);
 			}
 			DateTime end = DateTime.Now;
-			TimeSpan duration = end.Subtract (basetime);
+			TimeSpan duration = end.Subtract (start);
 			Log (nameof (ToVectorMap), Invariant ($"Exported vector map in {stats.Tiles} tiles, total {stats.Bytes} bytes in {duration.TotalSeconds} seconds."));
 		}
 
@@ -2090,7 +2087,6 @@ namespace FenneMex.MapServer
 			IEnumerable<VesselTrackPoint> points = VesselTrackPoint.ScanDirectory (vesselLogDir, coordinateTransform, Log).SparsePoints (30000);
 
 			List<VesselTrackPoint> points2 = new List<VesselTrackPoint> ();
-			double min_base = -1;
 
 
 			var dxf_work = new DxfExporter (outputDirectory, vesselName, "", Log);
@@ -2151,9 +2147,6 @@ namespace FenneMex.MapServer
 				// invalid.
 				if (seek_base < 1000) {
 					continue;
-				}
-				if (min_base < 0 || seek_base < min_base) {
-					min_base = seek_base;
 				}
 
 				if (points2.Count == 0) {

@@ -94,8 +94,7 @@ namespace FenneMex.MapServer
       foreach( string directory in zipDirectories )
       {
         string versionName = Path.GetFileName(directory);
-        int parsedInt = -1;
-        if( !FileName.MatchesTimestampPattern( versionName ) && !versionName.TryParsePrefixInt('_', out parsedInt ))
+        if( !FileName.MatchesTimestampPattern( versionName ) && !versionName.TryParsePrefixInt('_', out _ ))
         {
           continue;
         }
@@ -111,7 +110,7 @@ namespace FenneMex.MapServer
             {
               firstFiles.Add(fi);
             }
-            else if( fi.Name.TryParsePrefixInt('_', out int parsedInt2 ) )
+            else if( fi.Name.TryParsePrefixInt('_', out _ ) )
             {
               // Partial archives larger than the vessel's limit are dropped before validation, so
               // a shipment never includes them.

@@ -249,7 +249,6 @@ namespace FenneMex.MapServer
             // and 0.25 m grid it is 2.5 cells.
             double pointSearchRadius = minDiameter / grid + 0.5;
             HashSet<System.Drawing.Point> assignedXYs = new HashSet<System.Drawing.Point>();
-            int ignored = 0;
             // A cell counts as a candidate only when it is strictly higher than all 8 neighbours
             // in the smoothed grid. Plateaus of equal values therefore never yield a peak.
             for (int y = 4; y < ylen; y++)
@@ -295,11 +294,10 @@ namespace FenneMex.MapServer
                                 continue;
                             }
                             // Several smoothed peaks can snap to the same raw cell. Only the first
-                            // one is kept, and later ones are just counted in ignored.
+                            // one is kept, and later ones are skipped.
                             var shallowestPoint = ShallowestLocation(o_mtx, x, y, pointSearchRadius);
                             if (assignedXYs.Contains(shallowestPoint))
                             {
-                                ignored++;
                                 continue;
                             }
                             // The cell is marked as assigned before the area test, so a peak that
@@ -461,8 +459,7 @@ namespace FenneMex.MapServer
             // nearest with ties to even.
             double rounded = 0.01 * Math.Ceiling(100 * z);
 
-            var line = FormattableString.Invariant($"{localpos.X:F2},{localpos.Y:F2},{rounded:F2},{ticksNetUtc},{userId}");
-            return line;
+            return FormattableString.Invariant($"{localpos.X:F2},{localpos.Y:F2},{rounded:F2},{ticksNetUtc},{userId}");
         }
 
         public string ToLine()
@@ -560,8 +557,7 @@ namespace FenneMex.MapServer
                 {
                     foreach (var rock in rocks)
                     {
-                        var write = rock.ToLine();
-                        streamWriter.WriteLine(write);
+                        streamWriter.WriteLine(rock.ToLine());
                     }
                 }
             }
@@ -695,7 +691,6 @@ namespace FenneMex.MapServer
             {
                 return 0;
             }
-            var total = TilesToDelete.Values.Select(l => l.Count).Sum();
             int deleted = 0;
             foreach (var col in this.TilesToDelete)
             {

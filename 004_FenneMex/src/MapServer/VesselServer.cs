@@ -204,8 +204,7 @@ namespace FenneMex.MapServer
             // truncated by the socket.
             var buffer = new byte[1500];
             var as_buffer = new ArraySegment<byte>(buffer);
-            var anyv4_ep = new IPEndPoint(IPAddress.Any, 0);
-            var remote_ep = anyv4_ep;
+            var remote_ep = new IPEndPoint(IPAddress.Any, 0);
             var sb = new StringBuilder();
 
             while (true)

@@ -172,12 +172,10 @@ namespace FenneMex.MapServer
         {
             // One millisecond is 10000 ticks.
             var min_delta_ticks = TimeSpan.TicksPerMillisecond * minimumTimeBetweenPointsMs;
-            var point_count = 0;
             // Starting at 0 ticks lets the first point through.
             var last_ts = 0L;
             foreach (var p in points)
             {
-                ++point_count;
                 var ts = p.TimestampUtc.Ticks;
                 if ((ts - last_ts) < min_delta_ticks)
                     continue;

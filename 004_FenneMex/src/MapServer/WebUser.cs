@@ -193,14 +193,9 @@ namespace FenneMex.MapServer
 			// Delete rocks near the deletion position.
 			var list = RockFile.Read(fileName);
 			var newList = new List<RockFile>();
-			double minDistance = -1;
 			foreach (var rock in list)
 			{
 				double dist = Distance(rock.Location, local);
-				if (minDistance < 0 || dist < minDistance)
-				{
-					minDistance = dist;
-				}
 				// Every rock within 0.1 of the position is removed, not just the nearest one.
 				if (dist > EPSILON_DISTANCE) // Not too nearby.
 				{
