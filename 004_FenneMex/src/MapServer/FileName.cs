@@ -34,7 +34,7 @@ namespace FenneMex.MapServer
             int start_name = filepath.LastIndexOfAny(AllSeparators) + 1; // if no match, then 0 == start of name.
             var past_name = start_name - 1;
 
-            int earlist_dot = -1;
+            int earliest_dot = -1;
             do
             {
                 // Each pass tries the 17 characters ending before the next dot, or before the end
@@ -46,7 +46,7 @@ namespace FenneMex.MapServer
                 }
                 else
                 {
-                    if (earlist_dot < 0) earlist_dot = past_name;
+                    if (earliest_dot < 0) earliest_dot = past_name;
                 }
 
                 // Try to extract timestamp backwards from past_name.
@@ -61,8 +61,8 @@ namespace FenneMex.MapServer
 
             // When nothing matches, the fallback range stops at the first dot in the name so
             // extensions are left out.
-            if (past_name == filepath.Length && earlist_dot >= 0)
-                past_name = earlist_dot; // we prefer to return the timestamp than the total name if that's possible.
+            if (past_name == filepath.Length && earliest_dot >= 0)
+                past_name = earliest_dot; // we prefer to return the timestamp than the total name if that's possible.
 
             // in this case, we didn't succeeded to find a global timestamp looking at everything.
             // let's try to find a timestamp before the extension. Only the name, longest timestamp possible.
