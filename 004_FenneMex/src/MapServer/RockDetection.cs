@@ -243,13 +243,12 @@ namespace FenneMex.MapServer
             var result = new List<RockFile>();
             // Smoothing radius in cells is the diameter in cells plus one. For example, a 0.5 m
             // diameter on a 0.25 m grid gives a radius of 3 cells.
-            double MINDISTANCEROUG = minDiameter / grid + 1.0;
-            float[,] smoothedMatrix = Smooth2dCircle(o_mtx, MINDISTANCEROUG);
+            double smoothingRadius = minDiameter / grid + 1.0;
+            float[,] smoothedMatrix = Smooth2dCircle(o_mtx, smoothingRadius);
             // Search radius for snapping to the raw shallowest cell. With the same 0.5 m diameter
             // and 0.25 m grid it is 2.5 cells.
             double pointSearchRadius = minDiameter / grid + 0.5;
             HashSet<System.Drawing.Point> assignedXYs = new HashSet<System.Drawing.Point>();
-            int ignored = 0;
             // A cell counts as a candidate only when it is strictly higher than all 8 neighbours
             // in the smoothed grid. Plateaus of equal values therefore never yield a peak.
             for (int y = 4; y < ylen; y++)
@@ -295,11 +294,10 @@ namespace FenneMex.MapServer
                                 continue;
                             }
                             // Several smoothed peaks can snap to the same raw cell. Only the first
-                            // one is kept, and later ones are just counted in ignored.
+                            // one is kept, and later ones are skipped.
                             var shallowestPoint = ShallowestLocation(o_mtx, x, y, pointSearchRadius);
                             if (assignedXYs.Contains(shallowestPoint))
                             {
-                                ignored++;
                                 continue;
                             }
                             // The cell is marked as assigned before the area test, so a peak that
@@ -415,7 +413,7 @@ namespace FenneMex.MapServer
         {
             // One timestamp is taken for the whole run, so every rock found across all models
             // carries the same ticks.
-            var timestmapUtc = DateTime.UtcNow;
+            var timestampUtc = DateTime.UtcNow;
             var areaPolygons = LoadAreaFiles(this.AreaFilePaths, sourceDirectory);
             var excludePolygons = LoadAreaFiles(this.ExcludeAreaFilePaths, sourceDirectory);
             var result = new List<RockFile>();
@@ -425,7 +423,7 @@ namespace FenneMex.MapServer
             {
                 var document = FenneMex.Dtm.Document.AutoLoad(CombinePathWithSourceIfNeeded(filepath, sourceDirectory));
                 Matrix dtmMatrix = new Matrix(document);
-                var rockfiles = RockDetection.DetectRocks(document, dtmMatrix, this.MinimumDiameter, this.MinimumHeight, areaPolygons, excludePolygons, timestmapUtc);
+                var rockfiles = RockDetection.DetectRocks(document, dtmMatrix, this.MinimumDiameter, this.MinimumHeight, areaPolygons, excludePolygons, timestampUtc);
                 result.AddRange(rockfiles);
             }
             return result;
@@ -461,8 +459,7 @@ namespace FenneMex.MapServer
             // nearest with ties to even.
             double rounded = 0.01 * Math.Ceiling(100 * z);
 
-            var line = FormattableString.Invariant($"{localpos.X:F2},{localpos.Y:F2},{rounded:F2},{ticksNetUtc},{userId}");
-            return line;
+            return FormattableString.Invariant($"{localpos.X:F2},{localpos.Y:F2},{rounded:F2},{ticksNetUtc},{userId}");
         }
 
         public string ToLine()
@@ -560,8 +557,7 @@ namespace FenneMex.MapServer
                 {
                     foreach (var rock in rocks)
                     {
-                        var write = rock.ToLine();
-                        streamWriter.WriteLine(write);
+                        streamWriter.WriteLine(rock.ToLine());
                     }
                 }
             }
@@ -617,20 +613,20 @@ namespace FenneMex.MapServer
                 // Builds the tile bounding box of the four rotated corners from zero-size
                 // rectangles. Right and Bottom are exclusive for Rectangle, so the loops use <= to
                 // include the last tile.
-                var tilesRect2 = new System.Drawing.Rectangle(tilesRect[0], new System.Drawing.Size(0, 0));
+                var tilesBounds = new System.Drawing.Rectangle(tilesRect[0], new System.Drawing.Size(0, 0));
                 for (int i = 1; i < tilesRect.Length; i++)
                 {
-                    tilesRect2 = System.Drawing.Rectangle.Union(tilesRect2, new System.Drawing.Rectangle(tilesRect[i], new System.Drawing.Size(0, 0)));
+                    tilesBounds = System.Drawing.Rectangle.Union(tilesBounds, new System.Drawing.Rectangle(tilesRect[i], new System.Drawing.Size(0, 0)));
                 }
 
-                for (int x = tilesRect2.Left; x <= tilesRect2.Right; x++)
+                for (int x = tilesBounds.Left; x <= tilesBounds.Right; x++)
                 {
                     if (!this.TilesToDelete.TryGetValue(x, out var rows))
                     {
                         rows = new HashSet<int>();
                         this.TilesToDelete.Add(x, rows);
                     }
-                    for (int y = tilesRect2.Top; y <= tilesRect2.Bottom; y++)
+                    for (int y = tilesBounds.Top; y <= tilesBounds.Bottom; y++)
                     {
                         if (!rows.Contains(y))
                         {
@@ -695,7 +691,6 @@ namespace FenneMex.MapServer
             {
                 return 0;
             }
-            var total = TilesToDelete.Values.Select(l => l.Count).Sum();
             int deleted = 0;
             foreach (var col in this.TilesToDelete)
             {

@@ -56,7 +56,7 @@ namespace FenneMex.MapServer
         /// Shared read access, so files still being appended or rotated by other writers can be
         /// opened.
         /// </summary>
-        internal static FileStream fr(string filepath)
+        internal static FileStream OpenReadShared(string filepath)
         {
             return FileUtils.NewFileStream(filepath, FileMode.Open, FileAccess.Read,
                 FileShare.ReadWrite | FileShare.Delete);
@@ -107,11 +107,11 @@ namespace FenneMex.MapServer
                 {
                     if (fi.Name.EndsWith(".txt", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        fin = fr(fi.FullName);
+                        fin = OpenReadShared(fi.FullName);
                     }
                     else if (fi.Name.EndsWith(".txt.gz", StringComparison.InvariantCultureIgnoreCase))
                     {
-                        var fin2 = fr(fi.FullName);
+                        var fin2 = OpenReadShared(fi.FullName);
                         try
                         {
                             // If wrapping fails, the raw stream is disposed here, since it is not
@@ -171,13 +171,11 @@ namespace FenneMex.MapServer
             int minimumTimeBetweenPointsMs)
         {
             // One millisecond is 10000 ticks.
-            var min_delta_ticks = 10000L * minimumTimeBetweenPointsMs;
-            var point_count = 0;
+            var min_delta_ticks = TimeSpan.TicksPerMillisecond * minimumTimeBetweenPointsMs;
             // Starting at 0 ticks lets the first point through.
             var last_ts = 0L;
             foreach (var p in points)
             {
-                ++point_count;
                 var ts = p.TimestampUtc.Ticks;
                 if ((ts - last_ts) < min_delta_ticks)
                     continue;
