@@ -192,7 +192,7 @@ namespace FenneMex.Dtm
                     if (shouldLoad)
                     {
                         byte[] buffer = _ReadToBuffer(header.Length);
-                        int count = header.Length / 4;
+                        int count = header.Length / SECTION_NAME_LENGTH;
                         if (r.SectionNames == null)
                         {
                             r.SectionNames = new List<string>(count);
@@ -203,7 +203,7 @@ namespace FenneMex.Dtm
                         }
 
                         for (int i = 0; i < count; i++)
-                            r.SectionNames.Add(Encoding.ASCII.GetString(buffer, 4 * i, 4));
+                            r.SectionNames.Add(Encoding.ASCII.GetString(buffer, SECTION_NAME_LENGTH * i, SECTION_NAME_LENGTH));
 
                         r.IsLoaded = true;
                     }
@@ -214,7 +214,7 @@ namespace FenneMex.Dtm
                         int type = header.Length & TYPE_MASK;
                         int size = header.Length & ~TYPE_MASK;
 
-                        int count = size / 32;
+                        int count = size / AreaInfo.SIZE;
                         // The closing header only repeats the length, with no content after it.
                         byte[] buffer = type == TYPE_END ? null : _ReadToBuffer(size);
 
@@ -235,7 +235,7 @@ namespace FenneMex.Dtm
 
                                 for (int i = 0; i < count; i++)
                                 {
-                                    int offset = i * 32;
+                                    int offset = i * AreaInfo.SIZE;
                                     AreaInfo ai = new AreaInfo();
                                     ai.Ygrid = BitConverter.ToInt32(buffer, offset);
                                     ai.Xgrid = BitConverter.ToInt32(buffer, offset + 4);

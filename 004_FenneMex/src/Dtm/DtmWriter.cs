@@ -25,8 +25,7 @@ namespace FenneMex.Dtm
         public void WriteAscii(string s, int n)
         {
             byte[] buffer = _GetBuffer(Math.Max(s.Length, n));
-            int k = Math.Min(s.Length, n);
-            Encoding.ASCII.GetBytes(s, 0, k, buffer, 0);
+            Encoding.ASCII.GetBytes(s, 0, Math.Min(s.Length, n), buffer, 0);
 
             for (int i = s.Length; i < n; i++)
                 buffer[i] = 0;
@@ -92,7 +91,7 @@ namespace FenneMex.Dtm
             byte[] buffer = _GetBuffer(8);
             foreach (double d in v)
             {
-                double x = (double)d;
+                double x = d;
                 byte* ptr = (byte*)&x;
                 for (int i = 0; i < 8; i++) buffer[i] = ptr[i];
                 _stream.Write(buffer, 0, 8);
@@ -101,14 +100,14 @@ namespace FenneMex.Dtm
 
         public void WriteSection(Section s)
         {
-            if (s.Header.Name == "d3ni") // Special section requires the count of stored items
+            if (s.Header.Name == Document.SECTIONNAME_SPECIALINFO) // Special section requires the count of stored items
             {
                 if (s.SpecialInfos == null)
                     return;
-                s.Header.Length = s.SpecialInfos.Count * 32 + 8 + 1;
+                s.Header.Length = s.SpecialInfos.Count * AreaInfo.SIZE + 8 + 1;
             }
 
-            WriteAscii(s.Header.Name, 4);
+            WriteAscii(s.Header.Name, Section.NAME_LENGTH);
             WriteInt32(s.Header.Length);
 
             if (s.Children != null)
@@ -151,25 +150,25 @@ namespace FenneMex.Dtm
             {
                 foreach (string n in s.SectionNames)
                 {
-                    WriteAscii(n, 4);
+                    WriteAscii(n, Section.NAME_LENGTH);
                 }
                 return;
             }
 
             if (s.SpecialInfos != null)
             {
-                foreach (var i in s.SpecialInfos)
+                foreach (var info in s.SpecialInfos)
                 {
-                    WriteInt32(i.Ygrid);
-                    WriteInt32(i.Xgrid);
-                    WriteInt32(i.Area);
-                    WriteInt32(i.Unknown1);
-                    WriteUInt32(i.TimestampUnix);
-                    WriteInt32(i.Unknown3);
-                    WriteFloat32(i.ZMin);
-                    WriteFloat32(i.ZMax);
+                    WriteInt32(info.Ygrid);
+                    WriteInt32(info.Xgrid);
+                    WriteInt32(info.Area);
+                    WriteInt32(info.Unknown1);
+                    WriteUInt32(info.TimestampUnix);
+                    WriteInt32(info.Unknown3);
+                    WriteFloat32(info.ZMin);
+                    WriteFloat32(info.ZMax);
                 }
-                WriteAscii(s.Header.Name, 4);
+                WriteAscii(s.Header.Name, Section.NAME_LENGTH);
                 WriteInt32(s.Header.Length - 1);
                 return;
             }

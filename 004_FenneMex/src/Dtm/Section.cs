@@ -257,17 +257,17 @@ namespace FenneMex.Dtm
             {
                 // prev holds the last printed row. Bytes past the end of the payload are compared
                 // as zero, matching how HexDumpRow copies them.
-                byte[] prev = new byte[8];
+                byte[] prev = new byte[BYTES_PER_ROW];
                 HexDumpRow(tabs, Bytes, 0, prev, tw);
                 // The row count comes from Header.Length, not Bytes.Length. For example, Length 20
                 // gives (20 + 7) / 8 = 3 rows.
-                int byteRows = (int)((Header.Length + 8 - 1) / 8);
+                int byteRows = (Header.Length + BYTES_PER_ROW - 1) / BYTES_PER_ROW;
                 bool star = false;
                 for (int row = 1; row < byteRows; row++)
                 {
-                    int rowOffset = row * 8;
+                    int rowOffset = row * BYTES_PER_ROW;
                     bool equals = true;
-                    for (int i = 0; i < 8; i++)
+                    for (int i = 0; i < BYTES_PER_ROW; i++)
                     {
                         int j = rowOffset + i;
                         int b = j >= this.Bytes.Length ? 0 : this.Bytes[j];
@@ -301,8 +301,8 @@ namespace FenneMex.Dtm
         /// </summary>
         internal static void HexDumpRow(string tabs, byte[] payload, int offset, byte[] copy, TextWriter tw)
         {
-            HexDump(tabs, payload, offset, 8, tw);
-            for (int i = 0; i < 8; i++)
+            HexDump(tabs, payload, offset, BYTES_PER_ROW, tw);
+            for (int i = 0; i < BYTES_PER_ROW; i++)
             {
                 int j = offset + i;
                 copy[i] = j < payload.Length ? payload[j] : (byte)0;
@@ -338,14 +338,14 @@ namespace FenneMex.Dtm
             StringBuilder ascii = new StringBuilder();
             // Rows round up. For example, n = 20 gives 3 rows of 8, and the tail is padded with
             // "__".
-            int rows = (int)((n + BYTES_PER_ROW - 1) / BYTES_PER_ROW);
+            int rows = (n + BYTES_PER_ROW - 1) / BYTES_PER_ROW;
             for (int row = 0; row < rows; row++)
             {
                 hexa.Clear();
                 ascii.Clear();
                 hexa.Append(tabs);
                 // The printed offset is absolute within payload, not relative to the start offset.
-                int rowOffset = (int)(offset + row * BYTES_PER_ROW);
+                int rowOffset = offset + row * BYTES_PER_ROW;
                 hexa.Append($"{rowOffset:X04}: ");
                 for (int i = 0; i < BYTES_PER_ROW; i++)
                 {
@@ -382,7 +382,7 @@ namespace FenneMex.Dtm
                 {
                     Type = TypeSection.CONTAINER,
                     Name = name,
-                    Length = children.Sum(x => 8 + x.Header.Length),
+                    Length = children.Sum(x => HeaderSection.SIZE + x.Header.Length),
                 },
                 Children = children
             };
@@ -434,7 +434,7 @@ namespace FenneMex.Dtm
                 {
                     Type = TypeSection.SPECIALINFO,
                     Name = name,
-                    Length = 32 * areaInfos.Count + 9
+                    Length = AreaInfo.SIZE * areaInfos.Count + 9
                 },
                 SpecialInfos = areaInfos
             };
