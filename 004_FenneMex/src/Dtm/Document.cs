@@ -95,8 +95,7 @@ namespace FenneMex.Dtm
 			// cannot seek. Areas are therefore built in a second pass over the collected sections.
 			using (var reader = new DtmReader(stream, DtmReader.Options.NONE))
 			{
-				var magic = reader.ReadStringAsciiZ(100);
-				result.FileMagic = magic;
+				result.FileMagic = reader.ReadStringAsciiZ(100);
 				result.Sections = new List<Section>();
 
 				while (reader.Position < reader.Length)
@@ -132,8 +131,7 @@ namespace FenneMex.Dtm
 			result.AreaWidth = zRtta.ChildByName(SECTIONNAME_zisa).Int32s[0];
 			// Each four-character section name is packed into a little-endian UInt32 from its
 			// ASCII bytes so it can be cast to SectionName.
-			var section_names = SectionNamesOf(zRtta);
-			result._Settings = new DocumentSettings(result.AreaWidth, result.Grid, section_names);
+			result._Settings = new DocumentSettings(result.AreaWidth, result.Grid, SectionNamesOf(zRtta));
 			foreach (var section in result.Sections)
 			{
 				switch (section.Header.Name)
@@ -212,8 +210,7 @@ namespace FenneMex.Dtm
 					{
 						if (entry.Name.EndsWith(".dtm", true, CultureInfo.CurrentCulture))
 						{
-							var doc = Load(entry);
-							return doc;
+							return Load(entry);
 						}
 					}
 				}
@@ -269,8 +266,7 @@ namespace FenneMex.Dtm
 			if (Areas.Count == 0)
 				return Rectangle.Empty;
 
-			var a = Areas[0];
-			var rc = DrawingRectangleOfArea(a);
+			var rc = DrawingRectangleOfArea(Areas[0]);
 			foreach (var area in Areas)
 			{
 				// The union begins with the first area, so an empty rectangle at the origin never
@@ -391,18 +387,13 @@ namespace FenneMex.Dtm
 				return result;
 			}
 
-			var DEFINITION_AreaWidth = AreaWidth;
-
 			// Keys are area coordinates divided by the area width, so neighbouring areas differ by
 			// exactly 1 in x or y.
-			var RectOfAreary = new Rectangle(area0.Xgrid / DEFINITION_AreaWidth, area0.Ygrid / DEFINITION_AreaWidth, 0, 0);
-
 			var areaDictionary = new Dictionary<System.Drawing.Point, AreaScan>();
 			foreach (var area in this.Areas)
 			{
-				var grid_x = area.Xgrid / DEFINITION_AreaWidth;
-				var grid_y = area.Ygrid / DEFINITION_AreaWidth;
-				RectOfAreary = Rectangle.Union(RectOfAreary, new Rectangle(grid_x, grid_y, 0, 0));
+				var grid_x = area.Xgrid / AreaWidth;
+				var grid_y = area.Ygrid / AreaWidth;
 				var key = new System.Drawing.Point(grid_x, grid_y);
 				// Areas holding only NaN are left out, so they neither form a group nor join two
 				// groups together.
@@ -412,7 +403,6 @@ namespace FenneMex.Dtm
 				}
 			}
 
-			int totalArea2 = 0;
 			foreach (var kvp in areaDictionary)
 			{
 				var areaScan = kvp.Value;
@@ -430,7 +420,6 @@ namespace FenneMex.Dtm
 					// end up in the same document.
 					new AreaScanner { Destination = current.Areas, Areas = areaDictionary }.ScanAndAdd(kvp.Key);
 					result.Add(current);
-					totalArea2 += current.Areas.Count;
 				}
 			}
 
