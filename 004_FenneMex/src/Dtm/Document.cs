@@ -90,7 +90,7 @@ namespace FenneMex.Dtm
 		{
 			var result = new Document();
 			List<AreaInfo> areaInfos = null;
-			Section zRtta = null;
+			Section rtta = null;
 			// The stream is read strictly front to back in one pass, because zip entry streams
 			// cannot seek. Areas are therefore built in a second pass over the collected sections.
 			using (var reader = new DtmReader(stream, DtmReader.Options.NONE))
@@ -111,7 +111,7 @@ namespace FenneMex.Dtm
 					{
 						case SECTIONNAME_rtta:
 							{
-								zRtta = section;
+								rtta = section;
 								break;
 							}
 						case SECTIONNAME_SPECIALINFO:
@@ -127,11 +127,11 @@ namespace FenneMex.Dtm
 			result.Areas = new List<Area>();
 			// The rtta section is required; a file without one fails here on a null reference.
 			// Grid and area width are taken from its zisc and zisa children.
-			result.Grid = zRtta.ChildByName(SECTIONNAME_zisc).Floats[0];
-			result.AreaWidth = zRtta.ChildByName(SECTIONNAME_zisa).Int32s[0];
+			result.Grid = rtta.ChildByName(SECTIONNAME_zisc).Floats[0];
+			result.AreaWidth = rtta.ChildByName(SECTIONNAME_zisa).Int32s[0];
 			// Each four-character section name is packed into a little-endian UInt32 from its
 			// ASCII bytes so it can be cast to SectionName.
-			result._Settings = new DocumentSettings(result.AreaWidth, result.Grid, SectionNamesOf(zRtta));
+			result._Settings = new DocumentSettings(result.AreaWidth, result.Grid, SectionNamesOf(rtta));
 			foreach (var section in result.Sections)
 			{
 				switch (section.Header.Name)
@@ -357,21 +357,21 @@ namespace FenneMex.Dtm
 				(int)Math.Ceiling(crop.Width / Grid),
 				(int)Math.Ceiling(crop.Height / Grid));
 
-			var donor = new Document();
-			donor.FileMagic = FileMagic;
-			donor.Sections = this.Sections;
-			donor.Areas = new List<Area>();
-			donor.Grid = this.Grid;
-			donor.AreaWidth = this.AreaWidth;
-			donor._Settings = this._Settings;
+			var cropped = new Document();
+			cropped.FileMagic = FileMagic;
+			cropped.Sections = this.Sections;
+			cropped.Areas = new List<Area>();
+			cropped.Grid = this.Grid;
+			cropped.AreaWidth = this.AreaWidth;
+			cropped._Settings = this._Settings;
 			foreach (var a in Areas)
 			{
 				var ar = DrawingRectangleOfArea(a);
 				var intersection = Rectangle.Intersect(index_rect, ar);
 				if (!intersection.IsEmpty)
-					donor.Areas.Add(a);
+					cropped.Areas.Add(a);
 			}
-			return donor;
+			return cropped;
 		}
 		/// <summary>
 		/// Find adjacent areas, grouped
@@ -512,12 +512,12 @@ namespace FenneMex.Dtm
 						if (!double.IsNaN(d2))
 						{
 							var d1 = a1.VAL[i];
-							var dx = merger(d1, d2);
+							var merged = merger(d1, d2);
 							// A point counts as differing only when it already had a value that
 							// the merger changed. The counters are not returned.
-							if (!double.IsNaN(d1) && d1 != dx)
+							if (!double.IsNaN(d1) && d1 != merged)
 								countDifferingPoints++;
-							a1.VAL[i] = dx;
+							a1.VAL[i] = merged;
 							if (addnum)
 								a1.NUM[i] = a2.NUM[i];
 							if (addsdv)
@@ -1045,7 +1045,7 @@ namespace FenneMex.Dtm
 
 		List<Section> SectionsFromAreas()
 		{
-			var opts = new List<Section>();
+			var sections = new List<Section>();
 
 			// Check which members the areas have.
 			// Create the settings section with name sdib
@@ -1088,8 +1088,7 @@ namespace FenneMex.Dtm
 				AddNameIfNeeded(ref doth_NIMd, section_names, SECTIONNAME_NIMd, count_NIMd, areaCount);
 			}
 			settings.Add(Section.CreateSectionNames(SECTIONNAME_sdib, section_names));
-			var sdib = Section.CreateContainer(SECTIONNAME_rtta, settings);
-			opts.Add(sdib);
+			sections.Add(Section.CreateContainer(SECTIONNAME_rtta, settings));
 
 			save_arinfos = new List<AreaInfo>();
 			foreach (var a in Areas)
@@ -1111,17 +1110,16 @@ namespace FenneMex.Dtm
 					area_settings.Add(Section.CreateFloats64(SECTIONNAME_XAMd, a.MAX));
 				if (doth_NIMd)
 					area_settings.Add(Section.CreateFloats64(SECTIONNAME_NIMd, a.MIN));
-				var aera = Section.CreateContainer(SECTIONNAME_AREA, area_settings);
-				opts.Add(aera);
+				sections.Add(Section.CreateContainer(SECTIONNAME_AREA, area_settings));
 				save_arinfos.Add(a.Info);
 			}
 
 			save_siinfo = Section.CreateAreaInfos(SECTIONNAME_SPECIALINFO, save_arinfos);
-			opts.Add(save_siinfo);
+			sections.Add(save_siinfo);
 			// A trailing d3ni section records the length of the info section, and is written after
 			// it.
-			opts.Add(Section.CreateAreaInfosLast(SECTIONNAME_SPECIALINFO, save_siinfo.Header.Length));
-			return opts;
+			sections.Add(Section.CreateAreaInfosLast(SECTIONNAME_SPECIALINFO, save_siinfo.Header.Length));
+			return sections;
 		}
 		#endregion Export
 
