@@ -61,17 +61,17 @@ namespace FenneMex.Dtm
         public (bool, System.Drawing.Point) GetIndices(System.Windows.Point xy)
         {
             var ib = IndexBounds;
-            var iy = (int)(Math.Round(xy.X / GridSize - 0.5) - ib.X);
-            if (iy < 0 || iy >= ib.Width)
+            var ix = (int)(Math.Round(xy.X / GridSize - 0.5) - ib.X);
+            if (ix < 0 || ix >= ib.Width)
             {
                 return (false, System.Drawing.Point.Empty);
             }
-            var ix = (int)(Math.Round(xy.Y / GridSize - 0.5) - ib.Y);
-            if (ix < 0 || ix >= ib.Height)
+            var iy = (int)(Math.Round(xy.Y / GridSize - 0.5) - ib.Y);
+            if (iy < 0 || iy >= ib.Height)
             {
                 return (false, System.Drawing.Point.Empty);
             }
-            return (true, new System.Drawing.Point(iy, ix));
+            return (true, new System.Drawing.Point(ix, iy));
         }
 
         /// <summary>
