@@ -183,22 +183,22 @@ namespace FenneMex.Dtm
             {
                 switch (it.Header.Name)
                 {
-                    case "rtta":
+                    case Document.SECTIONNAME_rtta:
                         rtta = it;
                         break;
-                    case "MUNi":
+                    case Document.SECTIONNAME_MUNi:
                         NUM = it.Int32s;
                         break;
-                    case "LAVd":
+                    case Document.SECTIONNAME_LAVd:
                         VAL = it.Floats;
                         break;
-                    case "VDSd":
+                    case Document.SECTIONNAME_VDSd:
                         SDV = it.Floats;
                         break;
-                    case "NIMd":
+                    case Document.SECTIONNAME_NIMd:
                         MIN = it.Floats;
                         break;
-                    case "XAMd":
+                    case Document.SECTIONNAME_XAMd:
                         MAX = it.Floats;
                         break;
                 }
@@ -207,10 +207,8 @@ namespace FenneMex.Dtm
             Width = width;
             // The "rtta" section must be present and must contain "lclb" and "wrlb". Without them,
             // decoding fails here.
-            var lclb = rtta.ChildByName("lclb");
-            Xgrid = lclb.Int32s[0];
-            var wrlb = rtta.ChildByName("wrlb");
-            Ygrid = wrlb.Int32s[0];
+            Xgrid = rtta.ChildByName(Document.SECTIONNAME_lclb).Int32s[0];
+            Ygrid = rtta.ChildByName(Document.SECTIONNAME_wrlb).Int32s[0];
             Grid = grid;
         }
 
@@ -278,8 +276,7 @@ namespace FenneMex.Dtm
                     throw new ArgumentOutOfRangeException(nameof(x), x, FormattableString.Invariant($"Expected range [0 ... {Width})"));
                 }
 
-                var index = IndexOf(x, y);
-                return VAL[index];
+                return VAL[IndexOf(x, y)];
             }
         }
 
@@ -298,8 +295,7 @@ namespace FenneMex.Dtm
                     throw new ArgumentOutOfRangeException(nameof(point.X), point.X, FormattableString.Invariant($"Expected range [0 ... {Width})"));
                 }
 
-                var index = IndexOf(point.X, point.Y);
-                return VAL[index];
+                return VAL[IndexOf(point.X, point.Y)];
             }
             set
             {
@@ -314,8 +310,7 @@ namespace FenneMex.Dtm
                     throw new ArgumentOutOfRangeException(nameof(point.X), point.X, FormattableString.Invariant($"Expected range [0 ... {Width})"));
                 }
 
-                var index = IndexOf(point.X, point.Y);
-                VAL[index] = value;
+                VAL[IndexOf(point.X, point.Y)] = value;
             }
         }
 
@@ -373,9 +368,9 @@ namespace FenneMex.Dtm
                         {
                             for (var k = 0; k < grid1; k++)
                             {
-                                var x = j1 + r;
-                                var y = i1 + k;
-                                var c = area.IndexOf(y, x);
+                                var row = j1 + r;
+                                var col = i1 + k;
+                                var c = area.IndexOf(col, row);
                                 var d = area.VAL[c];
                                 // NaN cells are left out of the average. A pixel with no valid
                                 // cells becomes fully transparent.
