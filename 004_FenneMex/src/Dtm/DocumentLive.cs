@@ -47,18 +47,16 @@ namespace FenneMex.Dtm
 
         public DocumentLive(string filename)
         {
-            FileMode filemode = FileMode.Open;
-
             _File = new FileStream(
                  filename,
-                filemode,
+                FileMode.Open,
                     FileAccess.ReadWrite,
                 FileShare.Read | FileShare.Write | FileShare.Delete);
             _Reader = new DtmReader(_File, DtmReader.Options.NONE);
 
-            List<AreaInfo> context_specialInfos = null;
+            List<AreaInfo> areaInfos = null;
             Section infoSection = null;
-            var localList = new ObservableCollection<Area>();
+            var areas = new ObservableCollection<Area>();
             using (var rdr = new DtmReader(_File, DtmReader.Options.NONE))
             {
                 _FileMagic = rdr.ReadStringAsciiZ(100);
@@ -71,13 +69,13 @@ namespace FenneMex.Dtm
                     _Sections.Add(s);
                     switch (s.Header.Name)
                     {
-                        case "rtta":
+                        case Document.SECTIONNAME_rtta:
                             infoSection = s;
                             break;
-                        case "d3ni":
+                        case Document.SECTIONNAME_SPECIALINFO:
                             if (s.SpecialInfos != null)
                             {
-                                context_specialInfos = s.SpecialInfos;
+                                areaInfos = s.SpecialInfos;
                             }
                             break;
                     }
@@ -88,33 +86,33 @@ namespace FenneMex.Dtm
                 _File.Dispose();
                 throw new ApplicationException($"No settings section (rtta) in the DTM file {filename}");
             }
-            Grid = infoSection.ChildByName("zisc").Floats[0];
-            AreaSize = infoSection.ChildByName("zisa").Int32s[0];
+            Grid = infoSection.ChildByName(Document.SECTIONNAME_zisc).Floats[0];
+            AreaSize = infoSection.ChildByName(Document.SECTIONNAME_zisa).Int32s[0];
 
             foreach (var s in _Sections)
             {
                 switch (s.Header.Name)
                 {
-                    case "aera":
+                    case Document.SECTIONNAME_AREA:
                         AreaInfo specialInfo = null;
-                        if (context_specialInfos != null && localList.Count < context_specialInfos.Count)
+                        if (areaInfos != null && areas.Count < areaInfos.Count)
                         {
-                            specialInfo = context_specialInfos[localList.Count];
+                            specialInfo = areaInfos[areas.Count];
                         }
-                        var nwarea = new Area(s, specialInfo, AreaSize, Grid);
-                        var areaRect = DrawingRectangleOfArea(nwarea);
-                        _IndexBounds = localList.Count == 0 ? areaRect : _IndexBounds.Union(areaRect);
-                        localList.Add(nwarea);
+                        var area = new Area(s, specialInfo, AreaSize, Grid);
+                        var areaRect = DrawingRectangleOfArea(area);
+                        _IndexBounds = areas.Count == 0 ? areaRect : _IndexBounds.Union(areaRect);
+                        areas.Add(area);
                         break;
-                    case "d3ni":
+                    case Document.SECTIONNAME_SPECIALINFO:
                         if (s.SpecialInfos != null)
                         {
-                            context_specialInfos = s.SpecialInfos;
+                            areaInfos = s.SpecialInfos;
                         }
                         break;
                 }
             }
-            Areas = localList;
+            Areas = areas;
         }
         public void Dispose()
         {
