@@ -56,16 +56,16 @@ namespace FenneMex.DtmEx
 
         public void GetContent<T>(SectionName section, T[] buffer, int offset, int length) where T : unmanaged
         {
-            int playloadOffset = Settings.AreaPayloadOffset[section];
-            // The + 8 skips the element's own header to reach its first value.
-            long start = Record.Offset + playloadOffset + 8;
+            int payloadOffset = Settings.AreaPayloadOffset[section];
+            // Section.HEADER_SIZE skips the element's own header to reach its first value.
+            long start = Record.Offset + payloadOffset + Section.HEADER_SIZE;
             File.ReadArray(start, buffer, offset, length);
         }
 
         public void SetContent<T>(SectionName section, T[] buffer, int offset, int length) where T : unmanaged
         {
-            int playloadOffset = Settings.AreaPayloadOffset[section];
-            long start = Record.Offset + playloadOffset + 8;
+            int payloadOffset = Settings.AreaPayloadOffset[section];
+            long start = Record.Offset + payloadOffset + Section.HEADER_SIZE;
             File.WriteArray(start, buffer, offset, length);
         }
 
@@ -74,14 +74,14 @@ namespace FenneMex.DtmEx
             // Values are row-major with Width per row, so (x, y) = (2, 1) with Width 64 is element
             // 66. x and y are not range checked.
             long offset = Record.Offset +                 // To the start of this Area in the file
-                Settings.AreaPayloadOffset[section] + 8 +   // To the payload of specified content
+                Settings.AreaPayloadOffset[section] + Section.HEADER_SIZE +   // To the payload of specified content
                 (y * Width + x) * section.GetElementSize(); // ... at the specified x y position.
             return File.Read<T>(offset);
         }
         public void SetContentXY<T>(SectionName section, int x, int y, T t) where T: unmanaged
         {
             long offset = Record.Offset +                 // To the start of this Area in the file
-                Settings.AreaPayloadOffset[section] + 8 + // To the payload of specified content
+                Settings.AreaPayloadOffset[section] + Section.HEADER_SIZE + // To the payload of specified content
                 (y * Width + x) * section.GetElementSize(); // ... at the specified x y position.
             File.Write(offset, t);
         }
@@ -89,7 +89,7 @@ namespace FenneMex.DtmEx
         public void ReadArray<T>(int offsetInArea, T[] buffer, int offset, int n) where T : unmanaged
         {
             // offsetInArea is relative to a point 8 bytes before Record.Offset.
-            long pos = this.Record.Offset - 8 + offsetInArea;
+            long pos = this.Record.Offset - Section.HEADER_SIZE + offsetInArea;
             File.ReadArray(pos, buffer, offset, n);
         }
 
