@@ -28,7 +28,7 @@ namespace FenneMex.DtmEx
         /// Packs the first four characters little-endian, so name[0] is the lowest byte. A shorter
         /// string throws IndexOutOfRangeException.
         /// </summary>
-        private static SectionName SectioNameOfString(string name)
+        private static SectionName SectionNameOfString(string name)
         {
             return (SectionName)((uint)name[0] | ((uint)name[1] << 8) | ((uint)name[2] << 16) | ((uint)name[3] << 24));
         }
@@ -76,7 +76,7 @@ namespace FenneMex.DtmEx
                     // The first element starts after 32 bytes. Each element then takes an 8-byte
                     // header plus AreaSize² values. With AreaSize 64 and one double element, it
                     // starts at 32, and the next would start at 32 + 8 + 4096*8 = 32808.
-                    int offset = 16 + 16; // HEADER + 2 * ("Size" : 8).
+                    int offset = Area.ATTRIBUTES_SIZE_EXTERNAL; // HEADER + 2 * ("Size" : 8).
                     int areaSize = (AreaSurfaceSize);
                     for (int i = 0; i < n; i++)
                     {
@@ -85,7 +85,7 @@ namespace FenneMex.DtmEx
                             value: offset,
                             key: element
                         );
-                        offset += 8 + areaSize * element.GetElementSize();
+                        offset += Section.HEADER_SIZE + areaSize * element.GetElementSize();
                     }
                     _AreaPayloadOffset = elementsOffset;
                 }
@@ -102,7 +102,7 @@ namespace FenneMex.DtmEx
                 {
                     // Cached after the first call, using -1 as the "not computed" marker. It
                     // equals 8 + GetAreaPayloadSize.
-                    _AreaSizeExternal = 8 + GetAreaPayloadSize(); // 8: HEADER
+                    _AreaSizeExternal = Section.HEADER_SIZE + GetAreaPayloadSize();
                 }
                 return _AreaSizeExternal;
             }
@@ -126,19 +126,19 @@ namespace FenneMex.DtmEx
             // element. The array has n + 2 words for the outer header.
             int n = 9 + this.AreaElements.Length;
             uint[] buffer = new uint[n + 2]; // Two 4-byte blobs in the header buffer.
-            buffer[0] = 1635021938u;
+            buffer[0] = (uint)SectionName.rtta;
             // The outer length is in bytes and covers the n words after the header.
             buffer[1] = (uint)(4 * n);
-            buffer[2] /* "zisc" */ = 1668508026u;
+            buffer[2] = (uint)SectionName.zisc;
             buffer[3] = 8;
             var zisc = BitConverter.DoubleToInt64Bits(Grid);
             // Grid is stored as its 64-bit pattern split into low then high 32-bit words.
             buffer[4] = (uint)(zisc & 0xffffffff);
             buffer[5] = (uint)((zisc >> 32) & 0xffffffff);
-            buffer[6] /* "zisa" */ = 1634953594u;
+            buffer[6] = (uint)SectionName.zisa;
             buffer[7] = 4;
             buffer[8] = (uint)AreaSize;
-            buffer[9] /* "sdib" */ = 1651074163u;
+            buffer[9] = (uint)SectionName.sdib;
             buffer[10] = (uint)(4 * AreaElements.Length);
             for (int i = 0; i < AreaElements.Length; i++)
             {
@@ -152,10 +152,10 @@ namespace FenneMex.DtmEx
         {
             // This uses the same layout as AreaPayloadOffset, so the total is the offset just past
             // the last element.
-            int size = 16 + 16;
+            int size = Area.ATTRIBUTES_SIZE_EXTERNAL;
             int area = (AreaSize * AreaSize);
             foreach (SectionName type in AreaElements)
-                size += 8 + (type.GetElementSize() * area);
+                size += Section.HEADER_SIZE + (type.GetElementSize() * area);
             return size;
         }
 
