@@ -47,7 +47,7 @@ namespace FenneMex.Foreshore
             // A fresh tile starts fully at 32767, the value ToDrawingBitmap skips as having no
             // depth.
             for (Int32 i = 0; i < Depth.Length; ++i)
-                Depth[i] = 32767;
+                Depth[i] = UNKNOWN_DEPTH;
         }
 
         /// <summary>
@@ -71,8 +71,7 @@ namespace FenneMex.Foreshore
             {
                 // A DateTime of Unspecified kind is taken as local time here, so the Unix seconds
                 // depend on that kind.
-                var offs = new DateTimeOffset(value);
-                _LastWriteTimeUnix = offs.ToUnixTimeSeconds();
+                _LastWriteTimeUnix = new DateTimeOffset(value).ToUnixTimeSeconds();
                 _LastWriteTimeUtc = value;
             }
             get
@@ -87,8 +86,7 @@ namespace FenneMex.Foreshore
             {
                 // Sets the UTC time first, whose setter recomputes the seconds, then overwrites
                 // them with the exact value given.
-                var offs = DateTimeOffset.FromUnixTimeSeconds(value);
-                LastWriteTimeUtc = offs.UtcDateTime;
+                LastWriteTimeUtc = DateTimeOffset.FromUnixTimeSeconds(value).UtcDateTime;
                 _LastWriteTimeUnix = value;
             }
             get
@@ -172,7 +170,7 @@ namespace FenneMex.Foreshore
         public static Int16 MetersToDepth(Double meters)
         {
             if (Double.IsNaN(meters))
-                return 32767;
+                return UNKNOWN_DEPTH;
             // Clamps before the cast so out-of-range depths saturate and do not wrap: 400 m gives
             // 32767 and -400 m gives -32768. NaN maps to the no-data value.
             return (Int16)Math.Min(32767, Math.Max(-32768, meters * METERS_TO_DEPTH));
