@@ -205,7 +205,7 @@ namespace FenneMex.Foreshore
 			List<string> filepaths = System.IO.Directory.EnumerateFiles(settings.SeabedPath, "*.*").ToList();
 			// Each tile file holds 250x250 pixels of 5 bytes each. This one buffer is reused for
 			// every file.
-			byte[] buffer = new byte[250 * 250 * 5];
+			byte[] buffer = new byte[Tile.WIDTH * Tile.WIDTH * 5];
 			foreach(string filepath in filepaths)
 			{
 				if (filepath.EndsWith(".sbf", StringComparison.InvariantCultureIgnoreCase))
@@ -232,7 +232,7 @@ namespace FenneMex.Foreshore
 		{
 			DocumentSettings settings = dtm.Settings;
 			// settings.Grid is scaled by 0.001 here, but ApplyPatch uses Grid without scaling.
-			double dtmGrid = (double)settings.Grid * 0.001;
+			double dtmGrid = settings.Grid * 0.001;
 			AreaBuffer activeArea = null;
 			System.Windows.Point origin = Settings.Origin;
 			Dictionary<Point, AreaBuffer> loadMapByPositionGrid = new Dictionary<Point, AreaBuffer>();
@@ -244,12 +244,12 @@ namespace FenneMex.Foreshore
 				Tile tile = Tiles[iTile];
 				// One tile is 250 pixels of 0.1 m, which is 25 m. That matches
 				// INDEX_TO_TILE_OFFSET.
-				for(int y=0; y<250; y++)
+				for(int y=0; y<Tile.WIDTH; y++)
 				{
 					// Transform row to y coordinate and area y grid.
 					double yForeshore = origin.Y + tile.Offset.Y + y * PIXELS_TO_METERS;
 					(int yDtmGrid, int yDtmRow, double yDtmRemainder) = settings.CoordinateToGridAndIndex(yForeshore);
-					for (int x=0; x<250; x++)
+					for (int x=0; x<Tile.WIDTH; x++)
 					{
 						// Get foreshore depth and process only if it is known.
 						short depthShort = tile[y, x];
@@ -257,7 +257,7 @@ namespace FenneMex.Foreshore
 						{
 							continue;
 						}
-						double depth = depthShort * 0.01;
+						double depth = depthShort * Tile.DEPTH_TO_METERS;
 						// Transform column to x coordinate and area x grid.
 						double xForeshore = origin.X + tile.Offset.X + x * PIXELS_TO_METERS;
 						(int xDtmGrid, int xDtmColumn, double xDtmRemainder) = settings.CoordinateToGridAndIndex(xForeshore);
@@ -351,7 +351,7 @@ namespace FenneMex.Foreshore
 		{
 			double PixelOf(int coordinate, double origin)
 			{
-				return coordinate * METERS_TO_PIXELS * grid + 5.0 * grid - 10 * origin;
+				return coordinate * METERS_TO_PIXELS * grid + 5.0 * grid - METERS_TO_PIXELS * origin;
 			}
 			return new System.Windows.Point(PixelOf(locationGrid.X, fsOrigin.X), PixelOf(locationGrid.Y, fsOrigin.Y));
 		}
@@ -402,7 +402,7 @@ namespace FenneMex.Foreshore
 								// Depths are stored in centimetres as short. Any NaN sample,
 								// including an edge next to a missing neighbour area, writes
 								// UNKNOWN_DEPTH.
-								short depthShort = double.IsNaN(depth) ? Tile.UNKNOWN_DEPTH : (short)Math.Round(depth * 100);
+								short depthShort = double.IsNaN(depth) ? Tile.UNKNOWN_DEPTH : (short)Math.Round(depth * Tile.METERS_TO_DEPTH);
 								int ox = offsetFS.X + pCol;
 								project[oy, ox] = depthShort;
 							}
@@ -415,7 +415,7 @@ namespace FenneMex.Foreshore
 				}
 			}
 			// Save.
-			byte[] buffer = new byte[250 * 250 * 5];
+			byte[] buffer = new byte[Tile.WIDTH * Tile.WIDTH * 5];
 			foreach(Tile tile in project.Tiles)
 			{
 				// Every tile that was touched gets the newest area timestamp of the whole patch.
@@ -487,13 +487,13 @@ namespace FenneMex.Foreshore
 			get
 			{
 				// Get bounds check in rows and if out of bounds:
-				(int rowDiv, int rowRem) = PositiveDivRemAdd(y, 250, -TilesMatrixOrigin.Y);
+				(int rowDiv, int rowRem) = PositiveDivRemAdd(y, Tile.WIDTH, -TilesMatrixOrigin.Y);
 				if(rowDiv<0 || rowDiv>=TilesMatrix.GetLength(0))
 				{
 					return Tile.UNKNOWN_DEPTH;
 				}
 				// Get bounds check in columns and if out of bounds:
-				(int colDiv, int colRem) = PositiveDivRemAdd(x, 250, -TilesMatrixOrigin.X);
+				(int colDiv, int colRem) = PositiveDivRemAdd(x, Tile.WIDTH, -TilesMatrixOrigin.X);
 				if(colDiv < 0 || colDiv >= TilesMatrix.GetLength(1))
 				{
 					return Tile.UNKNOWN_DEPTH;
@@ -508,9 +508,9 @@ namespace FenneMex.Foreshore
 			}
 			set
 			{
-				(int rowDiv, int rowRem) = PositiveDivRem(y, 250);
+				(int rowDiv, int rowRem) = PositiveDivRem(y, Tile.WIDTH);
 				int row = rowDiv - TilesMatrixOrigin.Y;
-				(int colDiv, int colRem) = PositiveDivRem(x, 250);
+				(int colDiv, int colRem) = PositiveDivRem(x, Tile.WIDTH);
 				int col = colDiv - TilesMatrixOrigin.X;
 				// Outside the matrix, a new tile is added and the whole matrix is rebuilt from
 				// Tiles. The padding in CreateTilesMatrix keeps these rebuilds rare.
@@ -554,7 +554,7 @@ namespace FenneMex.Foreshore
 					if (buffer == null)
 					{
 						// Create buffer for Tiles containing 250x250 pixels.
-						buffer = new byte[250 * 250 * 5];
+						buffer = new byte[Tile.WIDTH * Tile.WIDTH * 5];
 					}
 					using (FileStream stream = File.Open(GetTileFilePath(Settings.SeabedPath, tile.Offset), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read | FileShare.Write | FileShare.Delete))
 					{
