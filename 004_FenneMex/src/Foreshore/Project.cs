@@ -159,9 +159,7 @@ namespace FenneMex.Foreshore
 			Directory = directory;
 			Settings = settings;
 			Tiles = tiles;
-			(var origin,var matrix) = CreateTilesMatrix(tiles);
-			TilesMatrixOrigin = origin;
-			TilesMatrix = matrix;
+			(TilesMatrixOrigin, TilesMatrix) = CreateTilesMatrix(tiles);
 		}
 		private void Log(string message)
 		{
@@ -190,9 +188,9 @@ namespace FenneMex.Foreshore
 		{
 			// The sign goes into the file name as 'p' or 'm' and the magnitude follows. Example:
 			// (-25, 50) becomes "m25xp50.sbf".
-			char prefix = tileOffset.X >= 0 ? 'p' : 'm';
-			char prefiy = tileOffset.Y >= 0 ? 'p' : 'm';
-			return Path.Combine(seabedDirectory, FormattableString.Invariant($"{prefix}{Math.Abs(tileOffset.X)}x{prefiy}{Math.Abs(tileOffset.Y)}.sbf"));
+			char prefixX = tileOffset.X >= 0 ? 'p' : 'm';
+			char prefixY = tileOffset.Y >= 0 ? 'p' : 'm';
+			return Path.Combine(seabedDirectory, FormattableString.Invariant($"{prefixX}{Math.Abs(tileOffset.X)}x{prefixY}{Math.Abs(tileOffset.Y)}.sbf"));
 		}
 		/// <summary>
 		/// The tiles are added to project.Tiles after construction, so TilesMatrix is built again
@@ -221,8 +219,7 @@ namespace FenneMex.Foreshore
 							continue;   // To be on the safe side, assume that reading has succeeded if all bytes were transferred.
 						}
 					}
-					Tile tile = new Tile(info.LastWriteTimeUtc, buffer, offset);
-					project.Tiles.Add(tile) ;
+					project.Tiles.Add(new Tile(info.LastWriteTimeUtc, buffer, offset));
 				}
 			}
 			(project.TilesMatrixOrigin, project.TilesMatrix) = CreateTilesMatrix(project.Tiles);
@@ -335,12 +332,12 @@ namespace FenneMex.Foreshore
 						}
 					}
 				}
-				Area terminal = dtm.AddEmptyArea(area.LocationGrid, DateTimeOffset.FromUnixTimeSeconds(area.TimestampUnix), aMin, aMax);
+				Area dtmArea = dtm.AddEmptyArea(area.LocationGrid, DateTimeOffset.FromUnixTimeSeconds(area.TimestampUnix), aMin, aMax);
 				if(double.IsNaN(aMin) || double.IsNaN(aMax))
 				{
-					Log(FormattableString.Invariant($"SaveAsDtm: Area {iArea} at {terminal.LocalBounds} is all empty."));
+					Log(FormattableString.Invariant($"SaveAsDtm: Area {iArea} at {dtmArea.LocalBounds} is all empty."));
 				}
-				terminal.SetContent<double>(SectionName.LAVd, area.Depth, 0, area.Depth.Length);
+				dtmArea.SetContent<double>(SectionName.LAVd, area.Depth, 0, area.Depth.Length);
 			}
 		}
 		/// <summary>
@@ -519,9 +516,7 @@ namespace FenneMex.Foreshore
 					// Enlarge existing and lazily recreated matrix.
 					Tile newTile = new Tile(DateTime.UtcNow, new Point(colDiv * Project.INDEX_TO_TILE_OFFSET, rowDiv * Project.INDEX_TO_TILE_OFFSET));
 					Tiles.Add(newTile);
-					(var originNew, var matrixNew) = CreateTilesMatrix(Tiles);
-					TilesMatrixOrigin = originNew;
-					TilesMatrix = matrixNew;
+					(TilesMatrixOrigin, TilesMatrix) = CreateTilesMatrix(Tiles);
 					newTile[rowRem, colRem] = value;
 				}
 				else
@@ -627,9 +622,7 @@ namespace FenneMex.Foreshore
 			{
 				Tiles.RemoveAt(Tiles.Count - 1);
 			}
-			(var origin,var matrix) = CreateTilesMatrix(Tiles);
-			TilesMatrixOrigin = origin;
-			TilesMatrix = matrix;
+			(TilesMatrixOrigin, TilesMatrix) = CreateTilesMatrix(Tiles);
 		}
 		/// <summary>
 		/// TilesMatrix is rebuilt here, so it no longer holds the removed tiles.
@@ -710,11 +703,11 @@ namespace FenneMex.Foreshore
 						Depth[iRow, iCol] = _ReadBuffer[iRow * Width + iCol];
 					}
 				}
-				if (Doc.AreasByPositionGrid.TryGetValue(new Point(location.X, location.Y + Width), out Area topter))
+				if (Doc.AreasByPositionGrid.TryGetValue(new Point(location.X, location.Y + Width), out Area northArea))
 				{
 					for(int i=0; i<Width; i++)
 					{
-						Depth[Width, i] = topter.GetContentXY<double>(SectionName.LAVd, i, 0);
+						Depth[Width, i] = northArea.GetContentXY<double>(SectionName.LAVd, i, 0);
 					}
 				}
 				else
@@ -724,11 +717,11 @@ namespace FenneMex.Foreshore
 						Depth[Width, i] = Document.Double_NaN;
 					}
 				}
-				if(Doc.AreasByPositionGrid.TryGetValue(new Point(location.X + Width, location.Y),out Area righter))
+				if(Doc.AreasByPositionGrid.TryGetValue(new Point(location.X + Width, location.Y),out Area eastArea))
 				{ 
 					for (int i = 0; i < Width; i++)
 					{
-						Depth[i, Width] = righter.GetContentXY<double>(SectionName.LAVd, 0, i);
+						Depth[i, Width] = eastArea.GetContentXY<double>(SectionName.LAVd, 0, i);
 					}
 				}
 				else
@@ -738,9 +731,9 @@ namespace FenneMex.Foreshore
 						Depth[i, Width] = Document.Double_NaN;
 					}
 				}
-				if(Doc.AreasByPositionGrid.TryGetValue(new Point(location.X + Width,location.Y + Width),out Area righter2))
+				if(Doc.AreasByPositionGrid.TryGetValue(new Point(location.X + Width,location.Y + Width),out Area northEastArea))
 				{
-					Depth[Width, Width] = righter2.GetContentXY<double>(SectionName.LAVd, 0, 0);
+					Depth[Width, Width] = northEastArea.GetContentXY<double>(SectionName.LAVd, 0, 0);
 				}
 				else
 				{
